@@ -1,0 +1,18 @@
+using SalonManagement.Data;
+using SalonManagement.Models;
+using SalonManagement.Models.Checkout;
+using SalonManagement.Services.Checkout;
+
+namespace SalonManagement.Services.Checkout;
+
+public interface ILoyaltyEngine
+{
+    /// <summary>
+    /// The preview returns a Final value that ApplyAsync does not.
+    /// </summary>
+    Task<(decimal Earned, decimal RedeemedConverted, decimal Final)> PreviewAsync(string customerKey, decimal spend);
+    /// <summary>
+    /// Only ApplyAsync takes the redeem flag. customerKey is a string here and in the preview.
+    /// </summary>
+    Task<(decimal Earned, decimal RedeemedConverted)> ApplyAsync(string customerKey, decimal spend, bool redeem);
+}

@@ -1,0 +1,19 @@
+using Microsoft.EntityFrameworkCore;
+using SalonManagement.Data;
+using SalonManagement.Models;
+using SalonManagement.Models.Checkout;
+using SalonManagement.Services.Checkout;
+
+namespace SalonManagement.Services.Checkout;
+
+public interface IMembershipEngine
+{
+    /// <summary>
+    /// Returns Active, Percent and OneShot together for the given spend.
+    /// </summary>
+    Task<(bool Active, decimal Percent, bool OneShot)> EvaluateAsync(string customerKey, decimal serviceTotal);
+    /// <summary>
+    /// discountPercent is a decimal. Nothing is returned.
+    /// </summary>
+    Task EnrollAsync(string customerKey, decimal discountPercent);
+}

@@ -1,0 +1,11 @@
+namespace SalonManagement.Services.Interfaces;
+
+/// <summary>
+/// Members number implicitly from 0, so reordering changes any stored values.
+/// </summary>
+public enum CloudWriteKind
+{
+    Success,
+    Conflict,
+    Offline
+}
