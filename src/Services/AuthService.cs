@@ -315,7 +315,7 @@ public class AuthService : IAuthService
             }
         }
 
-        if (employee.Role is EmployeeRole.Receptionist or EmployeeRole.Cashier)
+        if (employee.Role is EmployeeRole.Receptionist)
         {
             var msg = await PunchPayrollHoursAsync(employee);
             var message = await AppendNoticesAsync(employee.Id, msg);
@@ -353,7 +353,7 @@ public class AuthService : IAuthService
 
             var justClockedIn = false;
             string base_;
-            if (employee.Role is EmployeeRole.Receptionist or EmployeeRole.Cashier)
+            if (employee.Role is EmployeeRole.Receptionist)
             {
                 base_ = await EnsurePayrollClockInAsync(employee);
                 justClockedIn = base_.Contains("clocked in", StringComparison.OrdinalIgnoreCase);

@@ -129,7 +129,7 @@ public partial class EmployeeDayService : IEmployeeDayService
 
         // A split partner counts as assigned, so either half of a dual ticket can hand it off.
         var assignedPair = turn.EmployeeId == actorEmployeeId || turn.PartnerEmployeeId == actorEmployeeId;
-        var manager = actor.Role is EmployeeRole.Manager or EmployeeRole.Admin or EmployeeRole.Receptionist;
+        var manager = actor.Role is EmployeeRole.Manager or EmployeeRole.Owner or EmployeeRole.Receptionist;
         if (!assignedPair && !manager)
             return TicketScanResult.Fail("Only the assigned technician (or desk) can switch tech on this ticket.");
 

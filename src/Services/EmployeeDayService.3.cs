@@ -208,7 +208,7 @@ public partial class EmployeeDayService : IEmployeeDayService
         if (turn.EmployeeId != employeeId
             && turn.PartnerEmployeeId != employeeId
             && turn.Status != TicketStatus.CheckedIn
-            && turn.Status != TicketStatus.Pending)
+            && turn.Status != TicketStatus.Waiting)
             throw new InvalidOperationException("This ticket is not assigned to you.");
 
         turn.Status = TicketStatus.Completed;

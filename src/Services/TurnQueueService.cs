@@ -58,7 +58,7 @@ public class TurnQueueService : ITurnQueueService
 
         if (!employee.IsFloorStaff)
         {
-            throw new InvalidOperationException(employee.Role is EmployeeRole.Stylist or EmployeeRole.Technician
+            throw new InvalidOperationException(employee.Role is EmployeeRole.Technician
                 ? "Turn on “Add me to the floor” in Profile before creating tickets."
                 : "Only floor staff can create desk tickets.");
         }
@@ -196,7 +196,7 @@ public class TurnQueueService : ITurnQueueService
                 CustomerName = customerName,
                 ServiceId = service.Id,
                 Price = priceOverride ?? service.Price,
-                TurnType = preferred ? TurnType.Preferred : TurnType.Normal,
+                TurnType = preferred ? TurnType.Requested : TurnType.WalkIn,
                 Timestamp = DateTime.Now,
                 IsCompleted = false,
                 QueuePosition = position,

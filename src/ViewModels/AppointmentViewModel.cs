@@ -2032,12 +2032,12 @@ public partial class AppointmentViewModel : ViewModelBase
             // clients who have arrived always stay.
             var cut = DateTime.Now.AddMinutes(-20);
             filtered = filtered.Where(a =>
-                (a.Status == AppointmentStatus.Pending && a.AppointmentTime >= cut)
-                || a.Status is AppointmentStatus.CheckedIn or AppointmentStatus.InService);
+                (a.Status == AppointmentStatus.Scheduled && a.AppointmentTime >= cut)
+                || a.Status is AppointmentStatus.CheckedIn or AppointmentStatus.InProgress);
         }
         else if (string.Equals(filter, "Here", StringComparison.OrdinalIgnoreCase))
         {
-            filtered = filtered.Where(a => a.Status is AppointmentStatus.CheckedIn or AppointmentStatus.InService);
+            filtered = filtered.Where(a => a.Status is AppointmentStatus.CheckedIn or AppointmentStatus.InProgress);
         }
 
         AppointmentsToday = new ObservableCollection<Appointment>(
@@ -2059,7 +2059,7 @@ public partial class AppointmentViewModel : ViewModelBase
     {
         // Only pending bookings can be edited, by any role. A technician may edit only bookings
         // assigned to them.
-        if (appointment.Status != AppointmentStatus.Pending)
+        if (appointment.Status != AppointmentStatus.Scheduled)
         {
             return false;
         }

@@ -240,7 +240,7 @@ namespace SalonManagement.ViewModels
             // error, and no tickets, catalog or camera are loaded.
             if (!employee.IsFloorStaff)
             {
-                Subtitle = employee.Role is EmployeeRole.FrontDesk or EmployeeRole.Staff
+                Subtitle = employee.Role is EmployeeRole.Receptionist or EmployeeRole.Helper
                     ? _loc.T("TicketNeedFloor")
                     : _loc.T("TicketNeedFloorStaff");
                 ScanCode = string.Empty;

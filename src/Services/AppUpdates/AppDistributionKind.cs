@@ -10,6 +10,6 @@ namespace SalonManagement.Services.AppUpdates;
 public enum AppDistributionKind
 {
     Unpackaged,
-    MicrosoftStore,
-    SideloadMsix
+    Store,
+    Sideload
 }

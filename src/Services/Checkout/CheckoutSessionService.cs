@@ -245,7 +245,7 @@ public sealed class CheckoutSessionService : ICheckoutSessionService
         await _receipts.StoreAsync(tx, draft.Ticket, "Print");
         await _analytics.TrackAsync(CheckoutAnalyticsKind.CheckoutCompleted, tx.Id, draft.Ticket.TurnId,
             $"{draft.Ticket.TicketNumber}:{totals.GrandTotal}");
-        await _analytics.TrackAsync(CheckoutAnalyticsKind.TipAdded, tx.Id, draft.Ticket.TurnId,
+        await _analytics.TrackAsync(CheckoutAnalyticsKind.TipAmount, tx.Id, draft.Ticket.TurnId,
             draft.TipTotal.ToString("0.00"));
 
         // Each distinct payment method is tracked once, so two card payments produce a single

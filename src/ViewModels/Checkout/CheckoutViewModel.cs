@@ -382,7 +382,7 @@ public partial class CheckoutViewModel : ViewModelBase
                 return;
             }
 
-            if (result.Status == TicketStatus.Pending)
+            if (result.Status == TicketStatus.Waiting)
             {
                 SwitchScanError = _loc.T("CheckoutScanNeedStart");
                 return;

@@ -147,7 +147,7 @@ public static class AppointmentTimelinePresenter
 
         return new BoardOpsSnapshot(
             items.Count(a => a.Status != AppointmentStatus.Completed),
-            items.Count(a => a.Status is AppointmentStatus.Confirmed or AppointmentStatus.CheckedIn),
+            items.Count(a => a.Status is AppointmentStatus.Scheduled or AppointmentStatus.CheckedIn),
             items.Count(a => a.Status == AppointmentStatus.InProgress),
             items.Count(a => a.Status == AppointmentStatus.CheckedIn),
             open_Slots,
@@ -442,7 +442,7 @@ public static class AppointmentTimelinePresenter
 
         var upNext = all
             .Where(x =>
-                x.Appointment.Status == AppointmentStatus.Pending
+                x.Appointment.Status == AppointmentStatus.Scheduled
                 && x.Appointment.AppointmentTime >= clock
             )
             .OrderBy(x => x.Appointment.AppointmentTime)
