@@ -10,8 +10,6 @@ namespace SalonManagement.Services
         private const string DictionaryTag = "AppLocalization";
         private ResourceDictionary? _currentDict;
 
-        private static readonly Dictionary<string, Dictionary<string, string>> Catalog;
-
         public event EventHandler? LanguageChanged;
 
         public void SetLanguage(string code)
