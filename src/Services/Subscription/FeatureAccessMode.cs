@@ -9,7 +9,7 @@ namespace SalonManagement.Services.Subscription;
 /// </summary>
 public enum FeatureAccessMode
 {
-    Denied = 0,
+    Blocked = 0,
     ReadOnly = 1,
     Full = 2,
 }
