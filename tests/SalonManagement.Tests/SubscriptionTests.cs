@@ -1,0 +1,82 @@
+using SalonManagement.Models.Subscription;
+using SalonManagement.Services.Onboarding;
+using SalonManagement.Services.Subscription;
+
+namespace SalonManagement.Tests;
+
+[CollectionDefinition("LocalAppData", DisableParallelization = true)]
+public class LocalAppDataCollection { }
+
+// The stores write under LocalApplicationData, which on Linux follows XDG_DATA_HOME: each test points
+// it at a fresh temp folder.
+[Collection("LocalAppData")]
+public class SubscriptionTests : IDisposable
+{
+    private readonly string? _savedXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly string _dir = Directory.CreateTempSubdirectory("salon-subs-").FullName;
+
+    public SubscriptionTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _savedXdg);
+        Directory.Delete(_dir, true);
+    }
+
+    [Fact]
+    public void Unpaid_profile_makes_the_workspace_read_only_and_a_paid_one_allows_it()
+    {
+        var store = new SubscriptionStateStore();
+        var access = new WorkspaceSubscriptionAccess(store);
+        Assert.Equal(FeatureAccessMode.Blocked, access.Mode);
+
+        store.Save("salon-1", new SalonSubscriptionProfile { Status = "past_due" });
+        access.Refresh("salon-1");
+        Assert.Equal(FeatureAccessMode.ReadOnly, access.Mode);
+
+        store.Save("salon-1", new SalonSubscriptionProfile { Status = "active", MaxStaff = 2 });
+        access.Refresh("salon-1");
+        Assert.Equal(FeatureAccessMode.Full, access.Mode);
+        // The cache of one salon does not unlock another.
+        access.Refresh("salon-2");
+        Assert.Equal(FeatureAccessMode.Blocked, access.Mode);
+    }
+
+    [Fact]
+    public void Trial_is_full_inside_its_period_and_read_only_after_it()
+    {
+        var inside = new SalonSubscriptionProfile { Status = "trialing", TrialEndsAtUtc = DateTime.UtcNow.AddDays(3) };
+        var past = new SalonSubscriptionProfile { Status = "trialing", TrialEndsAtUtc = DateTime.UtcNow.AddDays(-1) };
+        Assert.Equal(FeatureAccessMode.Full, SubscriptionAccessRules.ResolveMode(inside));
+        Assert.Equal(FeatureAccessMode.ReadOnly, SubscriptionAccessRules.ResolveMode(past));
+    }
+
+    [Fact]
+    public void Staff_limit_refuses_one_employee_too_many()
+    {
+        var store = new SubscriptionStateStore();
+        store.Save("salon-1", new SalonSubscriptionProfile { Status = "active", MaxStaff = 3 });
+        var access = new WorkspaceSubscriptionAccess(store);
+        access.Refresh("salon-1");
+
+        Assert.True(access.CanAddStaff(2).canAdd);
+        var (canAdd, message) = access.CanAddStaff(3);
+        Assert.False(canAdd);
+        Assert.Contains("3", message);
+    }
+
+    [Fact]
+    public void Finishing_onboarding_is_kept_across_restarts()
+    {
+        var store = new FirstRunOnboardingStore();
+        store.BeginSetupGuide();
+        Assert.False(store.IsOnboardingFinished);
+        Assert.True(store.NeedsSetupGuideBanner);
+
+        store.FinishOnboarding();
+
+        var reopened = new FirstRunOnboardingStore();
+        Assert.True(reopened.IsOnboardingFinished);
+        Assert.False(reopened.NeedsSetupGuideBanner);
+    }
+}
