@@ -60,7 +60,7 @@ app.MapPost("/api/devices", (HttpRequest r, JsonObject body) => Program.Locked(s
 }));
 
 // ---- subscription (billing): unpaid unless a test sets it through /test/subscription ----
-app.MapGet("/api/subscription/{salonId}", (string salonId) => Program.Locked(s, () =>
+app.MapGet("/api/saloncheckin/{salonId}/subscription", (string salonId) => Program.Locked(s, () =>
     Results.Ok(s.Subscriptions.TryGetValue(salonId, out var set) ? set : new JsonObject
     {
         ["salonId"] = salonId, ["status"] = "unpaid", ["tier"] = "none", ["isPaused"] = false, ["isTrialActive"] = false,
