@@ -817,6 +817,8 @@ public static class SeedData
         await TryAlterAsync(db, "ALTER TABLE SalonSettings ADD COLUMN KioskLanPin TEXT");
         await TryAlterAsync(db, "ALTER TABLE SalonSettings ADD COLUMN CloudSalonId TEXT");
         await TryAlterAsync(db, "ALTER TABLE SalonSettings ADD COLUMN OvertimeSettingsJson TEXT");
+        await TryAlterAsync(db, "ALTER TABLE SalonSettings ADD COLUMN HolidayJson TEXT");
+        await TryAlterAsync(db, "ALTER TABLE SalonSettings ADD COLUMN PromotionJson TEXT");
 
         await db.Database.ExecuteSqlRawAsync(
             """
