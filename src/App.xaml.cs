@@ -130,10 +130,12 @@ public partial class App : System.Windows.Application
                     new SalonCheckinApiClient(
                         new HttpClient(),
                         sp.GetRequiredService<SalonCheckinApiOptions>(),
-                        sp.GetRequiredService<CloudSessionStore>()));
+                        sp.GetRequiredService<CloudSessionStore>(),
+                        sp.GetRequiredService<SmsStoreWalletClient>()));
 
                 // Owner-facing SMS top-up wallet client.
-                services.AddSingleton<SmsStoreWalletClient>();
+                services.AddSingleton(sp => new SmsStoreWalletClient(
+                    null, sp.GetRequiredService<SalonCheckinApiOptions>().SmsWalletBaseUrl));
 
                 services.AddSingleton<SubscriptionStateStore>();
                 // Registered as a singleton so that `App.WorkspaceSubscription`

@@ -11,6 +11,8 @@ public sealed class SalonCheckinApiOptions
     public string BaseUrl { get; set; } = "";
     public string SalonId { get; set; } = "";
     public int RequestTimeoutSeconds { get; set; } = 15;
+    /// <summary>Base address of the SMS wallet (/api/sms/*); blank means SmsStoreWalletClient.DefaultWebsiteBaseUrl.</summary>
+    public string? SmsWalletBaseUrl { get; set; }
 }
 
 /// <summary>Read/write helpers to keep <c>appsettings.json</c> in sync with the salon id.</summary>

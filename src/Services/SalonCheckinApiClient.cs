@@ -30,12 +30,12 @@ public sealed class SalonCheckinApiClient : ISalonCheckinApiClient
 
     public bool IsEnabled => _enabled;
 
-    public SalonCheckinApiClient(HttpClient http, SalonCheckinApiOptions options, CloudSessionStore session)
+    public SalonCheckinApiClient(HttpClient http, SalonCheckinApiOptions options, CloudSessionStore session, SmsStoreWalletClient smsWallet)
     {
         _http = http;
         _options = options;
         _session = session;
-        _smsWallet = new SmsStoreWalletClient(null, null);
+        _smsWallet = smsWallet;
         // An empty BaseUrl disables every call. Each public method checks _enabled first, and
         // BaseAddress and Timeout are then left untouched.
         _enabled = !string.IsNullOrWhiteSpace(_options.BaseUrl);
@@ -359,11 +359,11 @@ public sealed class SalonCheckinApiClient : ISalonCheckinApiClient
         }
     }
 
-    public Task UpdateTicketAsync(string ticketId, string status, string? technicianName,
-        string? serviceName, decimal price, CancellationToken cancellationToken = default) =>
-        PublishDeskTicketAsync(ticketId, status, technicianName, null, serviceName, price, cancellationToken);
+    public Task UpdateTicketAsync(string ticketId, string? status = null, string? technicianName = null,
+        string? newService = null, decimal newPrice = 0, CancellationToken cancellationToken = default) =>
+        PublishDeskTicketAsync(ticketId, status, technicianName, null, newService, newPrice, cancellationToken);
 
-    public async Task PublishDeskTicketAsync(string ticketId, string status, string? technicianName, string? clientName,
+    public async Task PublishDeskTicketAsync(string ticketId, string? status, string? technicianName, string? clientName,
         string? serviceName, decimal price, CancellationToken cancellationToken = default)
     {
         // The ticket id is trimmed before it goes in the path, so stray whitespace cannot create a
@@ -546,14 +546,14 @@ public sealed class SalonCheckinApiClient : ISalonCheckinApiClient
     }
 
     public async Task<bool> SetStaffMobileAccessAsync(
-        string phone, string? name, bool revoke, CancellationToken cancellationToken = default)
+        string phone, string? name, bool blocked, CancellationToken cancellationToken = default)
     {
         if (!_enabled || string.IsNullOrWhiteSpace(phone)) return false;
         string? salonId = ResolveConfiguredSalonId();
         if (string.IsNullOrWhiteSpace(salonId)) return false;
 
-        // The revoke flag chooses the endpoint instead of being sent in the body.
-        string path = revoke ? "revoke" : "restore";
+        // The blocked flag chooses the endpoint instead of being sent in the body.
+        string path = blocked ? "revoke" : "restore";
         try
         {
             using var response = await _http.PostAsJsonAsync(

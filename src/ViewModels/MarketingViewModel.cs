@@ -339,13 +339,13 @@ public partial class MarketingViewModel : ViewModelBase
     {
         // The local rows are shown first so the panel fills without waiting on the forced pull.
         await LoadClientsAsync().ConfigureAwait(true);
-        await _clients.PullAsync(force: true).ConfigureAwait(true);
+        await _clients.PullAsync(background: false).ConfigureAwait(true);
     }
 
     [RelayCommand]
     private async Task PullClientsAsync()
     {
-        var result = await _clients.PullAsync(force: false).ConfigureAwait(true);
+        var result = await _clients.PullAsync(background: true).ConfigureAwait(true);
         await LoadClientsAsync().ConfigureAwait(true);
         // Patterns are tested top-down: a failed cloud read with nothing found comes before plain
         // empty, and two-source results before single-source ones.

@@ -1,7 +1,8 @@
 // Stand-in for the salon cloud's check-in hub (api/saloncheckin/*) and marketing (api/marketing/*):
 // desk tickets and their lookups, check-in events, the salon profile/catalog, the staff phone app
-// bridge (mobile checkouts, time-clock punches, technician day), the client directory, marketing
-// settings, birthdays and logs. In-memory state only (StubState).
+// bridge (mobile checkouts, time-clock punches, technician day), the desk's payment rails and
+// clock-in security (recorded), the client directory, marketing settings, birthdays and logs.
+// In-memory state only (StubState).
 using System.Text.Json.Nodes;
 
 namespace SalonCloudStub;
@@ -101,6 +102,16 @@ public static class SalonCheckinRoutes
             Program.Locked(s, () =>
             {
                 s.TechnicianDays[$"{salonId}|{techKey}|{day}"] = body;
+                return Results.Ok();
+            }));
+        hub.MapGet("/{salonId}/technician-day/{techKey}/{day}", (string salonId, string techKey, string day) => Program.Locked(s, () =>
+            s.TechnicianDays.TryGetValue($"{salonId}|{techKey}|{day}", out var snapshot) ? Results.Ok(snapshot) : Results.NotFound()));
+
+        foreach (string kind in new[] { "payment-rails", "clock-security" })
+            hub.MapPut($"/{{salonId}}/{kind}", (string salonId, JsonObject body) => Program.Locked(s, () =>
+            {
+                body["salonId"] = salonId;
+                s.Record(kind, body);
                 return Results.Ok();
             }));
 

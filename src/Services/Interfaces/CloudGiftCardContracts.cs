@@ -30,6 +30,10 @@ public sealed class CloudGiftCardDto
     public decimal CurrentBalance { get; set; }
     public decimal InitialValue { get; set; }
 
+    /// <summary>Set by the desk, never by the hub: true when the lookup itself failed.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool IsLookupError { get; set; }
+
     /// <summary>
     /// A zero Balance falls back to CurrentBalance, so a card whose real balance is zero still
     /// reads CurrentBalance when that field is non-zero.

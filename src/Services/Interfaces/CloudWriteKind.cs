@@ -6,6 +6,7 @@ namespace SalonManagement.Services.Interfaces;
 public enum CloudWriteKind
 {
     Success,
+    Ok = Success,
     Conflict,
     Offline
 }

@@ -94,7 +94,7 @@ public interface ISalonCheckinApiClient
     /// holiday hours) to the cloud. Returns true on success; false when offline.
     /// </summary>
     Task<bool> PushBookingScheduleAsync(int openMinutes, int closeMinutes,
-        IReadOnlyList<(string Name, string Phone, bool OffToday, string Specialty, bool IsActive)> technicians,
+        IReadOnlyList<(string Id, string Name, bool Enabled, string Turns, bool Active)> technicians,
         IReadOnlyList<CloudBookingWeekDay>? weekDays = null,
         IReadOnlyList<CloudBookingHoliday>? holidays = null,
         CancellationToken cancellationToken = default);
@@ -144,9 +144,9 @@ public interface ISalonCheckinApiClient
     // ---- Back-office ticket sync (live tech status) ----------------------
 
     /// <summary>
-    /// Pushes a ticket status change (with technician, service and price) to the cloud.
+    /// Pushes a ticket status change (with technician, service and price) to the cloud; a null status keeps the cloud's.
     /// </summary>
-    Task UpdateTicketAsync(string ticketId, string status, string? technicianName, string? serviceName, decimal price, CancellationToken cancellationToken = default);
+    Task UpdateTicketAsync(string ticketId, string? status = null, string? technicianName = null, string? newService = null, decimal newPrice = 0, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Mirrors a desk ticket transition to the cloud.
@@ -190,7 +190,7 @@ public interface ISalonCheckinApiClient
     /// Desk grants or revokes mobile staff-app access for a single staff member.
     /// Returns true on success; false when the cloud round failed.
     /// </summary>
-    Task<bool> SetStaffMobileAccessAsync(string phone, string name, bool revoke, CancellationToken cancellationToken = default);
+    Task<bool> SetStaffMobileAccessAsync(string phone, string name, bool blocked, CancellationToken cancellationToken = default);
 
     // ---- Cloud-side config pushes ----------------------------------------
 
