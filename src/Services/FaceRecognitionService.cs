@@ -69,7 +69,7 @@ public class FaceRecognitionService : IFaceRecognitionService
         }
     }
 
-    public async Task<(bool Success, string Message)> EnrollAsync(int employeeId, string imagePath)
+    public async Task<(bool ok, string message)> EnrollAsync(int employeeId, string imagePath)
     {
         var employee = await _employees.GetByIdAsync(employeeId);
         if (employee == null) return (false, "Employee not found.");
@@ -303,7 +303,7 @@ public class FaceRecognitionService : IFaceRecognitionService
         {
             var face = FaceBiometrics.DetectFace(bmp);
             if (face == null) return;
-            desc = FaceBiometrics.Describe(bmp, face);
+            desc = FaceBiometrics.Describe(bmp, face.Value);
         }
 
         // Wrong-length descriptors would not compare against probes, so they are neither cached

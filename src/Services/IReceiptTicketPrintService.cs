@@ -2,7 +2,6 @@ using System.Windows;
 using Microsoft.EntityFrameworkCore;
 using SalonManagement.Data;
 using SalonManagement.Models;
-using SalonManagement.Security;
 using SalonManagement.Services.Interfaces;
 
 namespace SalonManagement.Services;
