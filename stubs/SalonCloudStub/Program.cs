@@ -14,17 +14,18 @@ var app = builder.Build();
 var s = new StubState();
 
 // ---- sign-in, registration, devices: plain stand-ins ----
+// Each OTP is "sent" as a recorded "otp" (read through /test/sent?kind=otp); only that code verifies.
 app.MapPost("/api/auth/activation/otp", (AuthBody b) => Program.Locked(s, () =>
 {
     if (string.IsNullOrWhiteSpace(b.StoreId)) return Results.BadRequest(new { error = "Salon ID is required." });
     if (s.Accounts.ContainsKey(b.StoreId)) return Results.Conflict(new { error = "That salon ID is already registered." });
-    string challengeId = s.NextId("otp");
-    s.Challenges[challengeId] = b.StoreId;
-    s.Record("otp", b);
+    string challengeId = s.NextId("otp"), code = StubState.NewOtp();
+    s.Challenges[challengeId] = code;
+    s.Record("otp", new { b.StoreId, b.Phone, code });
     return Results.Ok(new { challengeId });
 }));
 app.MapPost("/api/auth/activation/verify", (AuthBody b) => Program.Locked(s, () =>
-    b.ChallengeId is not null && s.Challenges.ContainsKey(b.ChallengeId) && !string.IsNullOrWhiteSpace(b.Code)
+    b.ChallengeId is not null && s.Challenges.TryGetValue(b.ChallengeId, out var code) && code == b.Code?.Trim()
         ? Results.Ok(new { verificationToken = "verified-" + b.ChallengeId })
         : Results.BadRequest(new { error = "Code not accepted." })));
 app.MapPost("/api/auth/register", (AuthBody b) => Program.Locked(s, () =>
@@ -47,11 +48,19 @@ app.MapPost("/api/auth/login", (AuthBody b) => Program.Locked(s, () =>
 }));
 app.MapPost("/api/auth/pos-login/otp", (AuthBody b) => Program.Locked(s, () =>
 {
-    s.Record("otp", b);
+    if (b.StoreId is null || !s.Accounts.TryGetValue(b.StoreId, out var account)
+        || StubState.PhoneKey(account.Phone) != StubState.PhoneKey(b.Phone))
+        return Results.NotFound(new { error = "No account matches that Salon ID and phone." });
+    string code = StubState.NewOtp();
+    s.Challenges[account.StoreId + "|" + StubState.PhoneKey(b.Phone)] = code;
+    s.Record("otp", new { b.StoreId, b.Phone, code });
     return Results.Ok(new { message = "Code sent." });
 }));
-app.MapPost("/api/auth/pos-login/verify", (AuthBody b) =>
-    string.IsNullOrWhiteSpace(b.Code) ? Results.BadRequest(new { error = "Code not accepted." }) : Results.Ok(new { storeId = b.StoreId }));
+app.MapPost("/api/auth/pos-login/verify", (AuthBody b) => Program.Locked(s, () =>
+    b.StoreId is not null && s.Accounts.TryGetValue(b.StoreId, out var account)
+    && s.Challenges.TryGetValue(account.StoreId + "|" + StubState.PhoneKey(b.Phone), out var code) && code == b.Code?.Trim()
+        ? Results.Ok(new { storeId = account.StoreId })
+        : Results.BadRequest(new { error = "Code not accepted." })));
 app.MapPost("/api/devices", (HttpRequest r, JsonObject body) => Program.Locked(s, () =>
 {
     if (Program.Bearer(r) is null) return Results.Unauthorized();

@@ -27,7 +27,7 @@ public sealed class StubState
     public readonly Dictionary<string, Wallet> Wallets = new(StringComparer.OrdinalIgnoreCase);
     public readonly Dictionary<string, string> Tokens = new();            // bearer token -> store id
     public readonly Dictionary<string, Account> Accounts = new(StringComparer.OrdinalIgnoreCase);
-    public readonly Dictionary<string, string> Challenges = new();        // challenge id -> store id
+    public readonly Dictionary<string, string> Challenges = new();        // challenge id (or store|phone) -> OTP code
     public readonly Dictionary<string, JsonObject> Subscriptions = new(StringComparer.OrdinalIgnoreCase);
     public readonly List<Recorded> Sent = new();                          // e-mail, SMS, AI, inbox, events
     public KioskConfig Kiosk = new();
@@ -48,6 +48,8 @@ public sealed class StubState
         Tokens[token] = storeId;
         return token;
     }
+
+    public static string NewOtp() => Random.Shared.Next(100000, 1000000).ToString();
 
     public static string PhoneKey(string? phone)
     {

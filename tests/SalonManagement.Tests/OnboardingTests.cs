@@ -1,0 +1,87 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Microsoft.EntityFrameworkCore;
+using SalonManagement.Configuration;
+using SalonManagement.Repositories;
+using SalonManagement.Services;
+using SalonManagement.Services.Onboarding;
+
+namespace SalonManagement.Tests;
+
+// Registration and sample data against the stand-in cloud and a seeded temp database.
+// The session store writes under LocalApplicationData, pointed at a temp folder (XDG_DATA_HOME).
+[Collection("LocalAppData")]
+public class OnboardingTests : IClassFixture<CloudStubFixture>, IDisposable
+{
+    private readonly CloudStubFixture _stub;
+    private readonly string? _savedXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly string _dir = Directory.CreateTempSubdirectory("salon-onboard-").FullName;
+
+    public OnboardingTests(CloudStubFixture stub)
+    {
+        _stub = stub;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _savedXdg);
+        Directory.Delete(_dir, true);
+    }
+
+    private CloudRegistrationApiClient Registration() => new(new HttpClient(), new SalonCheckinApiOptions { BaseUrl = _stub.BaseUrl });
+
+    /// <summary>The code the stand-in last texted.</summary>
+    private async Task<string> LastOtpAsync()
+        => (string)(await _stub.Http.GetFromJsonAsync<JsonArray>("test/sent?kind=otp"))![^1]!["body"]!["code"]!;
+
+    [Fact]
+    public async Task Registering_a_salon_and_signing_in_gives_a_token()
+    {
+        var api = Registration();
+        var (sent, _, body) = await api.RequestActivationOtpAsync("salon-new", "dev-1", "5550101234");
+        Assert.True(sent);
+        var verified = await api.VerifyActivationOtpAsync(CloudRegistrationApiClient.ReadJsonString(body, "challengeId")!, await LastOtpAsync());
+        Assert.NotNull(CloudRegistrationApiClient.ReadJsonString(verified, "verificationToken", "token"));
+
+        Assert.True((await api.RegisterStoreOwnerAsync("salon-new", "owner", "5550101234", "4321", salonName: "New Nails")).ok);
+        var login = await api.LoginAsync("salon-new", "owner", "4321");
+        Assert.NotNull(CloudRegistrationApiClient.ReadJsonString(login, "token", "accessToken"));
+        Assert.Null(await api.LoginAsync("salon-new", "owner", "9999"));
+    }
+
+    [Fact]
+    public async Task A_wrong_sms_code_is_refused_and_the_issued_one_links_the_account()
+    {
+        var api = Registration();
+        await api.RegisterStoreOwnerAsync("Salon-Link", "owner", "5550102222", "1357");
+        Assert.True((await api.RequestPosLoginOtpAsync("salon-link", "(555) 010-2222", "owner")).ok);
+        var code = await LastOtpAsync();
+
+        var (ok, status, _) = await api.VerifyPosLoginOtpAsync("salon-link", "5550102222", code == "111111" ? "222222" : "111111");
+        Assert.Equal((false, 400), (ok, status));
+        var (linked, _, body) = await api.VerifyPosLoginOtpAsync("salon-link", "5550102222", code);
+        Assert.True(linked);
+        Assert.Equal("Salon-Link", CloudRegistrationApiClient.ReadJsonString(body, "storeId"));
+        // No cloud configured reads as offline (status 0).
+        Assert.Equal(0, (await new CloudRegistrationApiClient(new HttpClient(), new SalonCheckinApiOptions())
+            .RequestPosLoginOtpAsync("salon-link", "5550102222", "owner")).status);
+    }
+
+    [Fact]
+    public async Task Sample_data_adds_its_staff_and_services_and_removing_it_takes_them_away()
+    {
+        using var db = await TestDb.CreateAsync();
+        var sample = new SampleDataService(db.Db, new AuditService(db.Db));
+
+        Assert.True((await sample.InstallAsync()).Success);
+        Assert.Equal(3, (await db.Db.Employees.ToListAsync()).Count(SampleDataService.IsSampleEmployee));
+        Assert.Equal(8, await db.Db.Services.CountAsync());
+        Assert.Equal(4, await db.Db.ServiceCategories.CountAsync());
+
+        Assert.True((await sample.RemoveAsync()).Changed);
+        Assert.DoesNotContain(await db.Db.Employees.ToListAsync(), SampleDataService.IsSampleEmployee);
+        Assert.Equal(0, await db.Db.Services.CountAsync() + await db.Db.ServiceCategories.CountAsync());
+        Assert.False(await sample.HasSampleDataAsync());
+    }
+}
