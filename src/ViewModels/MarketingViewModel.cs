@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using SalonManagement.Models;
 using SalonManagement.Repositories.Interfaces;
 using SalonManagement.Services.Interfaces;
 using SalonManagement.Services.Onboarding;

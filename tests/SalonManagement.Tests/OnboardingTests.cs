@@ -5,10 +5,11 @@ using SalonManagement.Configuration;
 using SalonManagement.Repositories;
 using SalonManagement.Services;
 using SalonManagement.Services.Onboarding;
+using SalonManagement.ViewModels;
 
 namespace SalonManagement.Tests;
 
-// Registration and sample data against the stand-in cloud and a seeded temp database.
+// Registration, marketing and sample data against the stand-in cloud and a seeded temp database.
 // The session store writes under LocalApplicationData, pointed at a temp folder (XDG_DATA_HOME).
 [Collection("LocalAppData")]
 public class OnboardingTests : IClassFixture<CloudStubFixture>, IDisposable
@@ -66,6 +67,54 @@ public class OnboardingTests : IClassFixture<CloudStubFixture>, IDisposable
         // No cloud configured reads as offline (status 0).
         Assert.Equal(0, (await new CloudRegistrationApiClient(new HttpClient(), new SalonCheckinApiOptions())
             .RequestPosLoginOtpAsync("salon-link", "5550102222", "owner")).status);
+    }
+
+    [Fact]
+    public async Task Marketing_settings_load_back_an_added_client_is_listed_and_a_promo_sms_uses_a_credit()
+    {
+        using var db = await TestDb.CreateAsync();
+        var loc = new LanguageService();
+        var settings = new SalonSettingsRepository(db.Db, db.Gate);
+        var session = new CloudSessionStore();
+        var (api, wallet) = _stub.Desk("salon-mkt", session);
+        var options = new SalonCheckinApiOptions { BaseUrl = _stub.BaseUrl, SalonId = "salon-mkt" };
+        async Task<MarketingViewModel> OpenAsync(ClientDirectoryService directory)
+        {
+            var vm = new MarketingViewModel(loc, api, settings, directory, session, wallet, null!);
+            // The page's load ends by raising PromoPreview.
+            var loaded = new TaskCompletionSource();
+            vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.PromoPreview)) loaded.TrySetResult(); };
+            await loaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            return vm;
+        }
+
+        var first = await OpenAsync(new ClientDirectoryService(db.Db, api, settings, options));
+        first.GoogleReviewUrl = "https://g.page/r/salon-mkt";
+        first.ReviewSmsEnabled = true;
+        await first.SaveCommand.ExecuteAsync(null);
+        Assert.Equal(loc.T("MktSaved"), first.StatusMessage);
+
+        var birthday = DateTime.Today.AddDays(5);
+        (first.AddName, first.AddPhone, first.AddMonth, first.AddDay) = ("Mia Tran", "5550103333", $"{birthday.Month}", $"{birthday.Day}");
+        await first.AddBirthdayCommand.ExecuteAsync(null);
+        Assert.Equal("Mia Tran", Assert.Single(first.UpcomingBirthdays).Name);
+
+        // The client directory pull (as the background pull does) brings the client to this desk.
+        var directory = new ClientDirectoryService(db.Db, api, settings, options);
+        Assert.Equal(1, (await directory.PullAsync()).Count);
+        var second = await OpenAsync(directory);
+        Assert.Equal(("https://g.page/r/salon-mkt", true), (second.GoogleReviewUrl, second.ReviewSmsEnabled));
+        second.ClientSearch = "Mia";
+        for (int i = 0; i < 100 && second.Clients.Count == 0; i++) await Task.Delay(50);
+        var row = Assert.Single(second.Clients);
+
+        var token = (string)(await (await _stub.Http.PostAsJsonAsync("test/sms-wallet", new { storeId = "salon-mkt", credits = 5 }))
+            .Content.ReadFromJsonAsync<JsonObject>())!["token"]!;
+        session.SaveAuthToken(token);
+        second.PromoMessage = "{hi}, 10% off at {salon} this week. Reply STOP to opt out.";
+        await second.SendOneCommand.ExecuteAsync(row);
+        Assert.Equal(loc.T("MktPromoSent", 1, 1), second.StatusMessage);
+        Assert.Equal(4, (await wallet.GetWalletAsync(token))!.CreditsRemaining);
     }
 
     [Fact]
