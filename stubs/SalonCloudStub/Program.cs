@@ -2,7 +2,7 @@
 // check-in kiosk's LAN API (/local/*), for runs and tests on this machine. In-memory state only.
 // Start: dotnet run --project stubs/SalonCloudStub --urls http://127.0.0.1:5080
 // This file: the host, sign-in / registration / device and subscription stand-ins, the SMS wallet,
-// AI text and e-mail stand-ins, and the test-only routes under /test/.
+// AI text and e-mail stand-ins, the side-loaded update manifest, and the test-only routes under /test/.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using SalonCloudStub;
@@ -121,6 +121,16 @@ app.MapPost("/api/email/send", (JsonObject body) => Program.Locked(s, () =>
     s.Record("email", body);
     return Results.Ok(new { ok = true });
 }));
+
+// ---- side-loaded update manifest (point AppUpdate:SideloadUpdateManifestUrl here); its version is the
+// stand-in's setting UpdateManifest:Version (e.g. --UpdateManifest:Version 9.0.0.0 to see the prompt) ----
+app.MapGet("/downloads/salonmanagement-update.json", (HttpRequest r) => Results.Ok(new
+{
+    version = app.Configuration["UpdateManifest:Version"] ?? "1.0.0.0",
+    downloadPageUrl = $"{r.Scheme}://{r.Host}/downloads/salon-management.html"
+}));
+app.MapGet("/downloads/salon-management.html", () =>
+    Results.Content("<html><body><h1>Salon Management</h1><p>Update download (stand-in).</p></body></html>", "text/html"));
 
 // ---- test-only routes ----
 app.MapPut("/test/subscription/{salonId}", (string salonId, JsonObject body) => Program.Locked(s, () =>
