@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Extensions.DependencyInjection;
 using SalonManagement.Services;
-using SalonManagement.ViewModels.Pages;
 using System.Windows;
 
 namespace SalonManagement.ViewModels
