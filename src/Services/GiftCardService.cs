@@ -755,9 +755,10 @@ public class GiftCardService : IGiftCardService
             local.Code = code;
 
         // A zero value from the cloud keeps the local initial value, but the balance is always
-        // taken from the cloud.
+        // taken from the cloud. The cloud value includes the desk's promotion bonus (see
+        // PushSaleToCloudAsync), which InitialValue keeps apart.
         if (remote.ResolvedValue > 0)
-            local.InitialValue = remote.ResolvedValue;
+            local.InitialValue = remote.ResolvedValue - local.PromotionBonus;
 
         local.CurrentBalance = remote.ResolvedBalance;
         local.ExpiresAt = remote.ExpiresAt ?? local.ExpiresAt;

@@ -581,7 +581,7 @@ public partial class GiftCardViewModel : ViewModelBase
             // Keeps the amount requested, since the owner receipt needs it after RedeemAmount is
             // reset; a zero amount prints no owner receipt.
             var redeemed = RedeemAmount;
-            var card = await _giftCards.RedeemAsync(FirstCode(), RedeemAmount, staffId: ActionStaffId());
+            var card = await _giftCards.RedeemAsync(FirstCode(), RedeemAmount, employeeId: ActionStaffId());
             ShowCard(card);
             StatusMessage = _loc.T("GiftCardRedeemedMsg", card.CurrentBalance);
             RedeemAmount = 0m;
@@ -614,7 +614,7 @@ public partial class GiftCardViewModel : ViewModelBase
                 return;
 
             // The void is for the card found from the redeem or lookup field, not SelectedCard.
-            var card = await _giftCards.VoidLastRedeemAsync(FirstCode(), staffId: ActionStaffId());
+            var card = await _giftCards.VoidLastRedeemAsync(FirstCode(), employeeId: ActionStaffId());
             ShowCard(card);
             StatusMessage = _loc.T("GiftCardVoidedMsg", card.CurrentBalance);
             await RefreshVoidStateAsync(card);
@@ -897,7 +897,7 @@ public partial class GiftCardViewModel : ViewModelBase
         // The remaining balance is printed only for a partly used card; an unused or empty card
         // prints without it.
         var ok = await _print.PrintNowAsync(SelectedCard,
-            showRemaining: SelectedCard.CurrentBalance < SelectedCard.InitialValue && SelectedCard.CurrentBalance > 0m);
+            remainingBalance: SelectedCard.CurrentBalance < SelectedCard.InitialValue && SelectedCard.CurrentBalance > 0m);
         StatusMessage = ok ? _loc.T("GiftCertPrinted") : _loc.T("GiftCertPrintFailed");
     }
 

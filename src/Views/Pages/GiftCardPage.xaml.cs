@@ -42,8 +42,7 @@ public partial class GiftCardPage : UserControl
         if (e.NewFocus is TextBox tb2 && KioskTimeKeyboard.Supports(tb2))
         {
             NameKeyboard.HidePad();
-            // The number pad is bound to the box but not raised here, unlike the name pad.
-            NumberKeyboard.ShowFor(tb2, show: false);
+            NumberKeyboard.ShowFor(tb2);
             return;
         }
         // Focus moving into either pad's own buttons must leave both pads as they are, or tapping
