@@ -30,7 +30,7 @@ public class TurnEngine : ITurnEngine
 
     public async Task<TurnAssignmentResult> GetNextTechnicianForServiceAsync(
         int serviceId,
-        bool requireClockedIn = true,
+        bool priorityRuleEnabled = true,
         int? preferredEmployeeId = null,
         string? customerName = null)
     {
@@ -39,7 +39,7 @@ public class TurnEngine : ITurnEngine
             return TurnAssignmentResult.NoAvailable("Service not found.");
 
         var settings = await _settings.GetAsync();
-        var snapshots = await BuildSnapshotsAsync(service, settings, requireClockedIn);
+        var snapshots = await BuildSnapshotsAsync(service, settings, priorityRuleEnabled);
         var available = snapshots.Where(s => s.IsAvailable).ToList();
 
         // The duplicate check runs before any assignment, including a requested one.

@@ -134,7 +134,7 @@ public class TurnQueueService : ITurnQueueService
             // The engine's choice comes first. Next is the available technician with the fewest
             // turns, with ties broken by lowest score. The last fallback is any active floor staff
             // member in name order, whatever their clock or break status.
-            assignment = await _engine.GetNextTechnicianForServiceAsync(serviceId, isWalkIn: true, customerName: customerName);
+            assignment = await _engine.GetNextTechnicianForServiceAsync(serviceId, customerName: customerName);
             if (assignment.Technician is not null)
             {
                 employee = assignment.Technician;
