@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using SalonManagement.Data;
 using SalonManagement.Models;
 using SalonManagement.Services;
-using SalonManagement.Services.PayrollApi;
 
 namespace SalonManagement.Services;
 

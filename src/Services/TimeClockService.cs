@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using SalonManagement.Constants;
 using SalonManagement.Data;
 using SalonManagement.Helpers;
 using SalonManagement.Models;

@@ -30,15 +30,15 @@ public class DashboardMetrics
     public decimal ProductivityScore { get; set; }
 
     /// <summary>
-    /// Each tuple pairs an hour label with the amount for that hour.
+    /// Each tuple pairs an hour label with the revenue for that hour.
     /// </summary>
-    public List<(string Hour, decimal Amount)> BusyHours { get; set; } = [];
+    public List<(string Hour, decimal Revenue)> BusyHours { get; set; } = [];
 
-    public List<(string TechnicianName, int TurnCount)> TopTechnicians { get; set; } = [];
+    public List<(string Name, int Count)> TopTechnicians { get; set; } = [];
 
-    public List<(string ServiceName, int Quantity, decimal Amount)> TopServices { get; set; } = [];
+    public List<(string Name, int Count, decimal Revenue)> TopServices { get; set; } = [];
 
-    public List<(string CategoryName, int Quantity, decimal Amount)> CategoryBreakdown { get; set; } = [];
+    public List<(string Category, int Count, decimal Revenue)> CategoryBreakdown { get; set; } = [];
 
     public List<DashboardClockRecord> ClockRecords { get; set; } = [];
 

@@ -2,31 +2,6 @@ using SalonManagement.Models;
 
 namespace SalonManagement.Services.Interfaces;
 
-/// <summary>V1 time-clock rules service: identify (PIN → name →
-/// Punch Card → badge), clock-in / clock-out (B1 rules apply), and live
-/// today's-hours read. Sole writer of <c>TimeClock</c>; auto-closes
-/// stale open punches via <c>WorkPairClosedReason.AutoCloseMidnight</c>.
-/// Per V1 spec §4 / §5.</summary>
-public interface ITimeClockService
-{
-    /// <summary>Resolve an employee by PIN, full name, or 1-based punch-card
-    /// badge index (mapped into the active-employee list). Returns failure
-    /// for unknown / archived / out-of-range lookups.</summary>
-    Task<TimeClockIdentifyResult> IdentifyAsync(string lookup);
-
-    /// <summary>Clock in. Picks station per <c>StationAssignmentEngine</c>;
-    /// rejects when the employee already has an open <c>WorkPair</c>.</summary>
-    Task<TimeClockActionResult> ClockInAsync(int employeeId, string? station);
-
-    /// <summary>Clock out and close the open <c>WorkPair</c> if any. Returns
-    /// the day's hours snapshot for V1 confirmation display.</summary>
-    Task<TimeClockActionResult> ClockOutAsync(int employeeId);
-
-    /// <summary>Today's hours snapshot from <c>WorkPair</c>. Counts an open
-    /// pair's elapsed time up to <c>now</c> as work time.</summary>
-    Task<TodayHoursSnapshot> GetTodayAsync(int employeeId);
-}
-
 /// <summary>Outcome of an identify lookup.</summary>
 public sealed class TimeClockIdentifyResult
 {
