@@ -10,7 +10,7 @@ namespace SalonManagement.Services
         // ===================================================================
         // PAYROLL — employee clock sessions over a date range.
         // ===================================================================
-        public async Task<PayrollResult> GetPayrollAsync(DateTime fromDate, DateTime toDate)
+        private async Task<PayrollResult> GetPayrollCoreAsync(DateTime fromDate, DateTime toDate)
         {
             // Both bounds are truncated to midnight, so the range covers whole days; toDate's day
             // is included by making the upper bound exclusive at the next midnight.
@@ -39,64 +39,30 @@ namespace SalonManagement.Services
             var rows = statuses.Select(s =>
             {
                 var login = s.LoginTime!.Value;
-                var end = ResolveShiftEnd(s, autoCloses);
-                // Hours run from the first login to the resolved shift end, not to the
-                // extra-logout time picked further down, so Hours and Pay can differ from the
-                // displayed clock-out.
+                var close = ShiftCloseReport.Find(autoCloses, s.EmployeeId, s.Date);
+                // An open shift ends at its auto-close stamp when it has one, else now.
+                var end = s.LogoutTime ?? close?.AutoCloseTime ?? DateTime.Now;
                 var hours = (decimal)(end - login).TotalHours;
                 // A shift end earlier than login would give negative pay; clamping to zero keeps
                 // the totals from being pulled down.
                 if (hours < 0) hours = 0;
+                var pay = hours * s.Employee.HourlyRate;
+                var status = s.LogoutTime != null ? "Completed" : "In Progress";
 
-                // A status can carry several LoginTime/LogoutTime pairs; take the
-                // last close as the clock-out, and flag the day once any close is
-                // missing its LogoutTime. Both come from extra work, so the main
-                // row's times and flags are rewritten to match.
-                DateTime? logout = s.LogoutTime;
-                bool nestedOpen = false;
-                if (!string.IsNullOrEmpty(s.ExtraLogins) || !string.IsNullOrEmpty(s.ExtraLogouts))
+                return new PayrollRow
                 {
-                    var logouts = GetExtraLogs(s.ExtraLogouts);
-                    // With extra pairs, the last extra logout wins; with none, the main logout is
-                    // kept, and if that is also missing the current time stands in, so such a day
-                    // reads as Completed.
-                    logout = logouts.Count > 0 ? logouts[^1] : (logout ?? DateTime.Now);
-                    // More extra logins than extra logouts means one session was never closed;
-                    // e.g. 3 logins and 2 logouts flags the day.
-                    nestedOpen = GetExtraLogs(s.ExtraLogins).Count > logouts.Count;
-                }
-
-                var startTxt = login.ToString("t");
-                // An open shift shows the current time as its end text.
-                var endTxt = logout != null ? logout.Value.ToString("t") : DateTime.Now.ToString("t");
-                var status = logout != null ? "Completed" : "In Progress";
-                // Late or early marks only flag a shift once it has a logout, while an unclosed
-                // extra session flags it regardless.
-                var shiftFlagged = nestedOpen || ((s.IsLoginLate || s.IsLogoutEarly) && logout != null);
-
-                return new PayrollRow(
-                    s.EmployeeId,
-                    s.Employee.FullName,
-                    s.Date,
-                    login,
-                    login.ToString("t"),
-                    logout,
-                    logout != null ? logout.Value.ToString("t") : "—",
-                    ResolveShiftEndText(s, autoCloses),
-                    endTxt,
-                    status,
-                    hours,
-                    s.Employee.HourlyRate,
-                    hours * s.Employee.HourlyRate,
-                    s.IsLoginLate || nestedOpen,
-                    s.IsLogoutEarly || nestedOpen,
-                    s.IsLoginLate && s.LoginDelayMinutes > 0 ? $"Late {s.LoginDelayMinutes}m" : "",
-                    s.IsLogoutEarly && s.LogoutDelayMinutes > 0 ? $"Early {s.LogoutDelayMinutes}m" : "",
-                    shiftFlagged,
-                    s.IsLoginLateManual || s.IsLogoutEarlyManual || s.IsLoginModified || s.IsLogoutModified,
-                    (s.ShiftStart?.ToString("HH:mm") ?? "09:00") + " - " + (s.ShiftEnd?.ToString("HH:mm") ?? "17:00"),
-                    startTxt + " - " + endTxt,
-                    s.LoginModifiedBy, s.LogoutModifiedBy);
+                    FullName = s.Employee.FullName,
+                    Role = s.Employee.Role.ToString(),
+                    DateText = s.Date.ToString("ddd M/d"),
+                    InText = login.ToString("t"),
+                    OutText = s.LogoutTime?.ToString("t") ?? "—",
+                    HoursText = hours.ToString("0.00"),
+                    Hours = hours,
+                    PayType = s.Employee.SalaryType.ToString(),
+                    Pay = pay,
+                    PayText = pay.ToString("C"),
+                    StatusText = ShiftCloseReport.Annotate(status, close, _loc)
+                };
             }).ToList();
 
             // Totals are summed over the built rows, so they always match what the report shows.

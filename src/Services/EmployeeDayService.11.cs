@@ -7,7 +7,7 @@ namespace SalonManagement.Services;
 
 public partial class EmployeeDayService : IEmployeeDayService
 {
-    public async Task<EmployeeReportResult> GetRangeAsync(
+    private async Task<EmployeeReportResult> GetRangeAsync(
         int? employeeId,
         string? ticketNumber = null,
         DateTime? fromDate = null,
@@ -69,14 +69,15 @@ public partial class EmployeeDayService : IEmployeeDayService
             CustomerName = string.IsNullOrWhiteSpace(t.CustomerName) ? "—" : t.CustomerName,
             ServiceName = t.Service?.Name ?? "—",
             TechnicianName = t.Employee?.FullName ?? $"#{t.EmployeeId}",
-            Amount = t.Amount,
-            TipAmount = t.Tip,
+            // A dual ticket gives each technician half; the all-staff report counts it once in full.
+            Amount = eid.HasValue && t.IsDualTicket ? Math.Round(t.Price / 2m, 2) : t.Price,
+            TipAmount = t.Tips.Where(x => eid == null || x.EmployeeId == eid).Sum(x => x.Amount),
             TurnCredit = t.TurnCredit,
             Status = TicketDisplay.DisplayStatus(t.Status),
             StatusText = TicketDisplay.StatusText(t.Status),
             CheckInText = t.Timestamp.ToString("t"),
-            CheckOutText = t.EndTimestamp?.ToString("t") ?? "—",
-            TurnTypeText = t.TurnType,
+            CheckOutText = t.CheckOutTime?.ToString("t") ?? "—",
+            TurnTypeText = t.TurnType.ToString(),
             TipSplitText = t.Tips.Count > 1 ? $"Split ×{t.Tips.Count}" : "Individual",
             RoleOnTicket = eid.HasValue && t.PartnerEmployeeId == eid ? "Partner" : "Primary",
             ActivityTime = t.Timestamp,

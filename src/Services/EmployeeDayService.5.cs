@@ -1,11 +1,9 @@
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.EntityFrameworkCore;
-using SalonManagement.Bootstrap;
 using SalonManagement.Data;
 using SalonManagement.Models;
 using SalonManagement.Models.Checkout;
 using SalonManagement.Services.Interfaces;
-using SalonManagement.Services.ServiceCatalog;
 using System.Net.Http;
 using System.Text.Json;
 
@@ -22,70 +20,6 @@ public partial class EmployeeDayService : IEmployeeDayService
         // Any exception, including from an unreachable peer, yields null instead of propagating.
         try { return await _lan.GetTicketAsync(code).ConfigureAwait(false); }
         catch { return null; }
-    }
-
-    private async Task<DayTicketRow> ImportCloudTicketAsync(CloudTicketDto cloud, Employee employee)
-    {
-        // Load all services at once for name→id matching
-        var allSvcs = await _db.Services.ToListAsync().ConfigureAwait(false);
-        // Only services whose trimmed name matches a catalog entry, ignoring case, contribute ids;
-        // unmatched names are dropped here but still appear in the display text built below.
-        var serviceIds = cloud.Services
-            .Where(s => !string.IsNullOrWhiteSpace(s.Name))
-            .Select(s => allSvcs
-                .FirstOrDefault(db => string.Equals(db.Name, s.Name!.Trim(),
-                    StringComparison.OrdinalIgnoreCase))?.Id)
-            .Where(id => id > 0)
-            .Select(id => id!.Value)
-            .ToList();
-
-        // Zero when no service name matched the catalog.
-        var primaryServiceId = serviceIds.FirstOrDefault();
-
-        var turn = new Turn
-        {
-            TicketNumber = cloud.TicketNumber?.Trim() ?? string.Empty,
-            Status       = MapCloudStatus(cloud.Status),
-            Price        = cloud.TotalPrice,
-            Timestamp    = cloud.CreatedAt,
-            EmployeeId   = employee.Id,
-            CustomerName = FirstNonEmpty(cloud.CustomerDisplayName),
-            Notes        = $"[cloud-import:{cloud.TicketNumber}]",
-        };
-        await _db.Turns.AddAsync(turn).ConfigureAwait(false);
-        // Saved before linking services because EnsureTurnServiceAsync needs the generated
-        // turn.Id.
-        await _db.SaveChangesAsync().ConfigureAwait(false);
-
-        // The index passed with each service keeps the cloud ordering of the matched services.
-        foreach (var (svcId, idx) in serviceIds.Select((id, i) => (id, i)))
-            await ServiceCatalogMigrationService.EnsureTurnServiceAsync(
-                _db, turn.Id, svcId, idx, estimateMinutesOverride: null).ConfigureAwait(false);
-
-        var svcNames = cloud.Services
-            .Where(s => !string.IsNullOrWhiteSpace(s.Name))
-            .Select(s => s.Name!).ToList();
-
-        return new DayTicketRow
-        {
-            TurnId         = turn.Id,
-            Status         = turn.Status,
-            ActivityTime   = turn.Timestamp,
-            ServicesCombined = svcNames.Count == 0 ? "—" : string.Join(" + ", svcNames),
-            TipAmount      = 0m,
-            CashTipAmount  = 0m,
-            CardTipAmount  = 0m,
-            AdditionalTipEntries = new List<AdditionalTipEntryRow>(),
-            CustomerName   = turn.CustomerName,
-            Amount         = turn.Price,
-            IsTipOnly      = false,
-            HasTransferredGratuity = false,
-            IsCompleted    = turn.IsCompleted,
-            TurnCredit     = turn.TurnCredit,
-            QueueIndex     = 0,
-            QueuePosition  = 0,
-            IsOwnedByStaff = true,
-        };
     }
 
     private static TicketStatus MapCloudStatus(string status)

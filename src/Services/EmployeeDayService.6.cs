@@ -6,7 +6,7 @@ namespace SalonManagement.Services;
 
 public partial class EmployeeDayService : IEmployeeDayService
 {
-    public async Task BackfillNotesServicesAsync(IReadOnlyList<DayTicketRow> rows)
+    private async Task AttachSavedServicesManyAsync(IReadOnlyList<DayTicketRow> rows)
     {
         if (rows.Count == 0) return;
 

@@ -11,7 +11,7 @@ public partial class EmployeeDayService : IEmployeeDayService
     /// Returns a failure result on bad input, but throws when the requested service is missing or
     /// inactive.
     /// </summary>
-    public async Task<TicketScanResult> CorrectTicketAsync(
+    private async Task<TicketScanResult> CorrectCompletedTicketCoreAsync(
         int turnId,
         int employeeId,
         int? serviceId = null,

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.EntityFrameworkCore;
 using SalonManagement.Data;
-using SalonManagement.Messages;
 using SalonManagement.Models;
 using SalonManagement.Services.Interfaces;
 
@@ -13,6 +12,10 @@ namespace SalonManagement.Services;
 public partial class EmployeeDayService : IEmployeeDayService
 {
     // ── Smart clock-in (auto-triggered by first ticket start) ──────
+
+    /// <summary>Puts the technician on the clock before a ticket starts; AutoClockedIn is true on a fresh clock-in.</summary>
+    private Task<(bool Ok, bool AutoClockedIn, bool AutoEndedBreak, string ScanTime, string Detail)>
+        EnsureOnClockForTicketStartAsync(int employeeId) => TryClockInForTicketAsync(employeeId);
 
     /// <summary>
     /// Idempotent. Returns (clockedIn, alreadyClockedIn, breakWasEnded, clockInDisplayTime, endingBreakName).

@@ -7,7 +7,7 @@ namespace SalonManagement.Services;
 
 public partial class EmployeeDayService : IEmployeeDayService
 {
-    public async Task<EmployeeDayBoard> GetBoardAsync(int employeeId, DateTime? date = null)
+    private async Task<EmployeeDayBoard> GetDayBoardCoreAsync(int employeeId, DateTime? date)
     {
         var emp = await _employees.GetByIdAsync(employeeId) ?? throw new InvalidOperationException("Employee not found.");
         // Only the date part of the argument is used, so the window runs from midnight to the next
@@ -35,7 +35,9 @@ public partial class EmployeeDayService : IEmployeeDayService
 
         // Rows include leftovers, so the open count on the board can include tickets from earlier
         // days.
-        var rows = turns.Select(TicketDisplay.ToRow).ToList();
+        var rows = turns.Select(t => MapRow(t, employeeId)).ToList();
+        await AttachSavedServicesManyAsync(rows);
+        await AttachMobileCheckoutFlagsAsync(rows);
 
         var tips = await _db.Tips.AsNoTracking()
             .Where(t => t.EmployeeId == employeeId && t.CreatedAt >= day && t.CreatedAt < end)
@@ -65,7 +67,7 @@ public partial class EmployeeDayService : IEmployeeDayService
 
         // The amount falls back to completed takings only when the non-cancelled sum is zero.
         // Turns likewise fall back when the credit sum is zero or negative.
-        var empBoard = new EmployeeDayBoard
+        return new EmployeeDayBoard
         {
             EmployeeName = emp.FullName,
             Position = $"{emp.Position} · {emp.Role}",
@@ -81,25 +83,23 @@ public partial class EmployeeDayService : IEmployeeDayService
                     : todayTurns.Where(t => t.IsCompleted || t.Status == TicketStatus.Completed).Sum(t => t.TurnCredit)),
             OpenTickets = rows.Count(r => r.Status == TicketStatus.Waiting || r.Status == TicketStatus.CheckedIn),
             CompletedTickets = rows.Count(r => r.Status == TicketStatus.Completed),
+
+            WaitForNextTurnText = waitText,
+            MinutesUntilNextTurn = waitMins,
+
+            DutyStatusText = _engine.ResolveDutyStatus(emp, status, rows.Any(r => r.Status == TicketStatus.CheckedIn)).ToString(),
+            LastTurnTimeText = status?.LastTurnTime?.ToString("t") ?? "—",
+            AverageDurationText = status != null && status.AverageDurationMinutes > 0
+                ? $"{status.AverageDurationMinutes:0} min avg" : "—",
+
+            HoursWorked = techDay.HoursWorked,
+            ServiceHours = techDay.ServiceHours,
+            IdleHours = techDay.IdleHours,
+            ProductivityScore = techDay.ProductivityScore,
+            HoursWorkedText = TicketDisplay.HoursText(techDay.HoursWorked),
+            ServiceHoursText = TicketDisplay.HoursText(techDay.ServiceHours),
+            IdleHoursText = TicketDisplay.HoursText(techDay.IdleHours),
+            ProductivityText = TicketDisplay.ProductivityText(techDay.ProductivityScore),
         };
-
-        empBoard.WaitForNextTurnText = waitText;
-        empBoard.MinutesUntilNextTurn = waitMins;
-
-        empBoard.DutyStatusText = _engine.ResolveDutyStatus(emp, status, rows.Any(r => r.Status == TicketStatus.CheckedIn)).ToString();
-        empBoard.LastTurnTimeText = status?.LastTurnTime?.ToString("t") ?? "—";
-        empBoard.AverageDurationText = status != null && status.AverageDurationMinutes > 0
-            ? $"{status.AverageDurationMinutes:0} min avg" : "—";
-
-        empBoard.HoursWorked = techDay.HoursWorked;
-        empBoard.ServiceHours = techDay.ServiceHours;
-        empBoard.IdleHours = techDay.IdleHours;
-        empBoard.ProductivityScore = techDay.ProductivityScore;
-        empBoard.HoursWorkedText = TicketDisplay.HoursText(techDay.HoursWorked);
-        empBoard.ServiceHoursText = TicketDisplay.HoursText(techDay.ServiceHours);
-        empBoard.IdleHoursText = TicketDisplay.HoursText(techDay.IdleHours);
-        empBoard.ProductivityText = TicketDisplay.ProductivityText(techDay.ProductivityScore);
-
-        return empBoard;
     }
 }

@@ -190,7 +190,7 @@ public partial class EmployeeDayService : IEmployeeDayService
                 return TicketScanResult.Fail(clock.Detail);
             }
 
-            await CheckInTicketAsync(turn.Id, employeeId, allowDualParticipant: true);
+            await CheckInTicketAsync(turn.Id, employeeId, alreadyEnsuredOnClock: true);
             var row = await ReloadRowAsync(turn.Id, employeeId);
             var msg = $"{employee.FullName} started {row?.ServiceName ?? "service"} · {TicketOf(turn)}";
             // Auto clock-in takes priority over auto-ended break in the message, so only one of

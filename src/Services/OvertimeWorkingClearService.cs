@@ -66,7 +66,7 @@ public sealed class OvertimeWorkingClearService : IOvertimeWorkingClearService
             .AsNoTracking()
             .Include(t => t.Service)
             .Include(t => t.Employee)
-            .Where(t => t.Status == TurnStatus.Working
+            .Where(t => t.Status == TicketStatus.CheckedIn
                      && !t.IsCompleted
                      && t.CheckOutTime == null
                      && t.Timestamp >= day)
@@ -96,7 +96,7 @@ public sealed class OvertimeWorkingClearService : IOvertimeWorkingClearService
                 await TrySmsClearedAsync(turn, elapsed, threshold).ConfigureAwait(false);
 
                 // SAME authorized release the staff "Clock out" button uses (server-side staff trust, no PIN).
-                await _day.CheckOutTicketAsync(turn.Id, turn.EmployeeId, null, isBreakAutoCheckout: false).ConfigureAwait(false);
+                await _day.CheckOutTicketAsync(turn.Id, turn.EmployeeId, null).ConfigureAwait(false);
                 // The throttle entry is dropped only after a successful checkout; a ticket whose
                 // checkout keeps failing stays throttled to one text per hour.
                 _smsSentAt.TryRemove(turn.Id, out _);

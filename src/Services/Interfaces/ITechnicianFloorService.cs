@@ -1,5 +1,3 @@
-using SalonManagement.Models.Dashboard;
-
 namespace SalonManagement.Services.Interfaces;
 
 /// <summary>
