@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using SalonManagement.Data;
 using SalonManagement.Repositories.Interfaces;
 using SalonManagement.Services.Interfaces;
 
@@ -21,6 +22,7 @@ public sealed class PayrollApiHost : IPayrollApiHost, IDisposable
     private readonly IPayrollApiService _api;
     private readonly ISalonSettingsRepository _settings;
     private readonly IAuditService _audit;
+    private readonly SalonDbGate _gate;
     private HttpListener? _listener;
     private CancellationTokenSource? _cts;
     private Task? _loop;
@@ -31,11 +33,13 @@ public sealed class PayrollApiHost : IPayrollApiHost, IDisposable
     public PayrollApiHost(
         IPayrollApiService api,
         ISalonSettingsRepository settings,
-        IAuditService audit)
+        IAuditService audit,
+        SalonDbGate gate)
     {
         _api = api;
         _settings = settings;
         _audit = audit;
+        _gate = gate;
     }
 
     public void Start()
@@ -77,7 +81,7 @@ public sealed class PayrollApiHost : IPayrollApiHost, IDisposable
             listener.Start();
             _listener = listener;
             ListenUrl = url;
-            await _audit.LogAsync("PayrollApiStarted", url);
+            await _gate.RunAsync(() => _audit.LogAsync("PayrollApiStarted", url));
 
             while (!token.IsCancellationRequested && listener.IsListening)
             {
@@ -95,7 +99,7 @@ public sealed class PayrollApiHost : IPayrollApiHost, IDisposable
         }
         catch (Exception ex)
         {
-            await _audit.LogAsync("PayrollApiFailed", ex.Message);
+            await _gate.RunAsync(() => _audit.LogAsync("PayrollApiFailed", ex.Message));
         }
     }
 
@@ -136,7 +140,8 @@ public sealed class PayrollApiHost : IPayrollApiHost, IDisposable
             var from = ParseDay(q["periodStart"] ?? q["from"], DateTime.Today.AddDays(-6));
             var to = ParseDay(q["periodEnd"] ?? q["to"], DateTime.Today);
 
-            object? body = path switch
+            // The handlers share the app's DbContext, so each request runs inside the gate.
+            object? body = await _gate.RunAsync<object?>(async () => path switch
             {
                 "/api/health" => new { ok = true, service = "SalonManagement" },
                 "/api/staff/payroll-export" => await _api.ExportAsync(from, to),
@@ -151,7 +156,7 @@ public sealed class PayrollApiHost : IPayrollApiHost, IDisposable
                 "/api/payroll/audit" => await _api.GetAuditAsync(from, to),
                 "/api/payroll/reconciliation" => await _api.GetReconciliationAsync(from, to),
                 _ => null
-            };
+            });
 
             // Any route outside the table yields a null body, which maps to 404.
             ctx.Response.StatusCode = body is null ? 404 : 200;

@@ -252,7 +252,7 @@ public sealed class PayrollApiService : IPayrollApiService
         // A turn counts as done if either its status is Completed or its completed flag is set.
         var turns = await _db.Turns
             .AsNoTracking()
-            .Where(t => t.Timestamp >= from.Date && t.Timestamp < toExclusive && (t.Status == TurnStatus.Completed || t.IsCompleted))
+            .Where(t => t.Timestamp >= from.Date && t.Timestamp < toExclusive && (t.Status == TicketStatus.Completed || t.IsCompleted))
             .ToListAsync();
         var tips = await _db.Tips
             .AsNoTracking()

@@ -223,7 +223,7 @@ public static class PayrollHours
     public static bool CountsAsPayrollHours(Employee? employee)
         => employee == null
            || employee.TaxForm != TaxForm.Form1099
-           || employee.Role != RoleType.Technician;
+           || employee.Role != EmployeeRole.Technician;
 
     public static decimal Raw(DateTime? login, DateTime? logout, int breakMinutes)
     {

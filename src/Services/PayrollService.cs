@@ -52,7 +52,7 @@ public class PayrollService : IPayrollService
         List<Turn> turns = await _db.Turns
             .AsNoTracking()
             .Where(t => t.Timestamp >= from && t.Timestamp < toExclusive &&
-                        (t.Status == TurnStatus.Completed || t.IsCompleted))
+                        (t.Status == TicketStatus.Completed || t.IsCompleted))
             .ToListAsync();
 
         List<Tip> tips = await _db.Tips
@@ -211,7 +211,7 @@ public class PayrollService : IPayrollService
         return true;
     }
 
-    public async Task<int> MarkAllUnpaidAsync(DateTime fromDate, DateTime toDate)
+    public async Task<int> MarkAllPaidAsync(DateTime fromDate, DateTime toDate)
     {
         PayrollBoard board = await GetBoardAsync(fromDate, toDate);
         // People with zero gross are skipped here, so they stay Unpaid; MarkPaidAsync still pays

@@ -7,13 +7,12 @@ public interface IPayrollService
     /// </summary>
     Task<PayrollBoard> GetBoardAsync(DateTime fromDate, DateTime toDate);
     /// <summary>
-    /// Marks per employee and range and returns a bool. MarkAllUnpaidAsync returns a count.
+    /// Marks per employee and range and returns a bool. MarkAllPaidAsync returns a count.
     /// </summary>
     Task<bool> MarkPaidAsync(int employeeId, DateTime fromDate, DateTime toDate);
     /// <summary>
-    /// Resets the paid marker for every technician in the date range that
-    /// was previously flagged via <see cref="MarkPaidAsync"/>. Returns how
-    /// many employees were cleared.
+    /// Marks paid, as <see cref="MarkPaidAsync"/> does, everyone in the date range who is still
+    /// unpaid and has gross pay above zero. Returns how many employees were marked.
     /// </summary>
-    Task<int> MarkAllUnpaidAsync(DateTime fromDate, DateTime toDate);
+    Task<int> MarkAllPaidAsync(DateTime fromDate, DateTime toDate);
 }

@@ -29,3 +29,13 @@ public sealed class PayrollRow
     public string PayText { get; init; } = "—";
     public string StatusText { get; init; } = string.Empty;
 }
+
+/// <summary>One anomaly found by the payroll validation; Code names the kind, e.g. "MissingClockOut".</summary>
+public sealed class PayrollValidationFlag
+{
+    public int EmployeeId { get; init; }
+    public string EmployeeName { get; init; } = string.Empty;
+    public DateTime? BusinessDate { get; init; }
+    public string Code { get; init; } = string.Empty;
+    public string Message { get; init; } = string.Empty;
+}
