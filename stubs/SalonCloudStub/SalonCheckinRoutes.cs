@@ -1,7 +1,8 @@
 // Stand-in for the salon cloud's check-in hub (api/saloncheckin/*) and marketing (api/marketing/*):
 // desk tickets and their lookups, check-in events, the salon profile/catalog, the staff phone app
-// bridge (mobile checkouts, time-clock punches, technician day), the desk's payment rails and
-// clock-in security (recorded), the client directory, marketing settings, birthdays and logs.
+// bridge (mobile checkouts, time-clock punches, technician day), the desk's payment rails,
+// clock-in security and payroll export (recorded), the client directory, marketing settings,
+// birthdays and logs.
 // In-memory state only (StubState).
 using System.Text.Json.Nodes;
 
@@ -130,6 +131,14 @@ public static class SalonCheckinRoutes
             body["salonId"] = salonId;
             s.Record("staff-inbox", body);
             return Results.Ok();
+        }));
+
+        // Cloud payroll: the desk's payroll export (with the owner credentials), recorded as received.
+        hub.MapPost("/{salonId}/payroll-export", (string salonId, JsonObject body) => Program.Locked(s, () =>
+        {
+            body["salonId"] = salonId;
+            s.Record("payroll-export", body);
+            return Results.Ok(new { ok = true });
         }));
 
         hub.MapGet("/{salonId}/clients", (string salonId) => Program.Locked(s, () => Results.Ok(ClientDirectory(s, salonId))));

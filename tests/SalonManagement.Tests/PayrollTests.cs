@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
+using SalonManagement.Configuration;
 using SalonManagement.Models;
 using SalonManagement.Repositories;
 using SalonManagement.Services;
@@ -142,5 +143,32 @@ public class PayrollTests
         http.DefaultRequestHeaders.Remove("X-Payroll-Key");
         http.DefaultRequestHeaders.Add("X-Payroll-Key", "wrong");
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("api/health")).StatusCode);
+    }
+}
+
+public class CloudPayrollPushTests : IClassFixture<CloudStubFixture>
+{
+    private readonly CloudStubFixture _stub;
+    public CloudPayrollPushTests(CloudStubFixture stub) => _stub = stub;
+
+    [Fact]
+    public async Task Push_sends_the_period_export_to_the_cloud_and_reports_when_no_address_is_set()
+    {
+        using var d = await PayrollDay.CreateAsync();
+        var settings = await d.Settings().GetAsync();
+        (settings.CloudPayrollStoreId, settings.CloudPayrollUsername) = ("salon-pay", "owner");
+        await d.Settings().UpdateAsync(settings);
+
+        var unset = new CloudPayrollSyncService(d.Api(), d.Settings(), new SalonCheckinApiOptions(), d.T.Gate);
+        Assert.Equal((false, "Cloud payroll is not configured."), await unset.PushNowAsync());
+
+        var sync = new CloudPayrollSyncService(d.Api(), d.Settings(), new SalonCheckinApiOptions { BaseUrl = _stub.BaseUrl }, d.T.Gate);
+        var (ok, message) = await sync.PushNowAsync();
+        Assert.True(ok, message);
+        var sent = await _stub.Http.GetFromJsonAsync<JsonArray>("test/sent?kind=payroll-export");
+        var body = sent!.Single()!["body"]!;
+        Assert.Equal(("salon-pay", "owner"), ((string?)body["storeId"], (string?)body["username"]));
+        Assert.Contains(body["payload"]!["technicians"]!.AsArray(), x => (int)x!["nailTechId"]! == d.Tech.Id && (decimal)x["serviceRevenueTotal"]! == 80m);
+        Assert.StartsWith(DateTime.Now.ToString("d"), (await d.Settings().GetAsync()).CloudPayrollLastPushStatus);
     }
 }
