@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using System.Text.Json;
 using SalonManagement.Configuration;
 using SalonManagement.Data;
 using SalonManagement.Helpers;
@@ -18,7 +17,6 @@ namespace SalonManagement.Services;
 /// </summary>
 public sealed class CloudPayrollSyncService : ICloudPayrollSyncService
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly IPayrollApiService _api;
     private readonly ISalonSettingsRepository _settings;
     private readonly SalonCheckinApiOptions _options;
@@ -69,7 +67,7 @@ public sealed class CloudPayrollSyncService : ICloudPayrollSyncService
                 phone = s.CloudPayrollPhone,
                 passcode = s.CloudPayrollPasscode,
                 payload
-            }, Json, cancellationToken);
+            }, cancellationToken);
             result = response.IsSuccessStatusCode
                 ? (true, $"{from:d} – {to:d}, {payload.Technicians.Count} staff")
                 : (false, $"HTTP {(int)response.StatusCode}");
