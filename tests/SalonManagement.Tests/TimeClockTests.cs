@@ -1,42 +1,126 @@
+using System.Net.Http.Json;
 using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.EntityFrameworkCore;
 using SalonManagement.Models;
+using SalonManagement.Repositories;
 using SalonManagement.Services;
 using SalonManagement.Services.Interfaces;
+using SalonManagement.Services.Onboarding;
 
 namespace SalonManagement.Tests;
 
-// The time clock and the shift watchdog on a seeded database. Services not yet in the build
-// (payroll labour) are a do-nothing double that records its calls.
-public class TimeClockTests
+// The time clock, the shift watchdog and phone punches, built as App.xaml.cs builds them, on a seeded
+// database and the stand-in cloud. Appointments (not in the build) and the technician-day publisher
+// (it publishes on a timer, after the test) are the Null<T> double.
+public class TimeClockTests : IClassFixture<CloudStubFixture>
 {
-    [Fact]
-    public async Task Shift_left_open_past_closing_is_closed_at_closing_time()
+    private readonly CloudStubFixture _stub;
+    public TimeClockTests(CloudStubFixture stub) => _stub = stub;
+
+    private sealed record Desk(TestDb T, TimeClockService Clock, ShiftAutoCloseService Watchdog, Employee Amy) : IDisposable
     {
-        using var t = await TestDb.CreateAsync();
-        var amy = await AddStaffAsync(t);
-        var day = DateTime.Today.AddDays(-1);
-        t.Db.EmployeeDailyStatuses.Add(new EmployeeDailyStatus { EmployeeId = amy.Id, Date = day, LoginTime = day.AddHours(10) });
-        (await t.Db.SalonSettings.SingleAsync()).AutoShiftCloseEnabled = true;
-        await t.Db.SaveChangesAsync();
-        var labor = Null<IPayrollLaborService>.Create();
-
-        await new ShiftAutoCloseService(t.Db, new AuditService(t.Db), new LanguageService(), labor).EvaluateAsync();
-
-        var status = await t.Db.EmployeeDailyStatuses.AsNoTracking().SingleAsync(s => s.EmployeeId == amy.Id);
-        Assert.Equal(day.AddHours(19), status.LogoutTime);
-        var close = await t.Db.ShiftAutoCloses.SingleAsync();
-        Assert.Equal(("TEMPORARY", day.AddHours(19)), (close.Status, close.AutoCloseTime));
-        Assert.Equal("ShiftAutoClosedNotice", (await t.Db.StaffShiftNotices.SingleAsync()).MessageKey);
-        Assert.Contains(nameof(IPayrollLaborService.SyncEmployeeDayAsync), Null<IPayrollLaborService>.Calls(labor));
+        public void Dispose() => T.Dispose();
+        public Task<EmployeeDailyStatus> StatusAsync(DateTime day) =>
+            T.Db.EmployeeDailyStatuses.AsNoTracking().SingleAsync(s => s.EmployeeId == Amy.Id && s.Date == day);
     }
 
-    private static async Task<Employee> AddStaffAsync(TestDb t, string phone = "5551234567")
+    private static async Task<Desk> OpenAsync()
     {
-        var e = new Employee { FullName = "Amy Nguyen", Phone = phone, Role = EmployeeRole.Technician, IsActive = true };
-        t.Db.Employees.Add(e);
-        await t.Db.SaveChangesAsync();
-        return e;
+        var t = await TestDb.CreateAsync();
+        var (db, gate) = (t.Db, t.Gate);
+        var amy = new Employee { FullName = "Amy Nguyen", Phone = "(555) 123-4567", Role = EmployeeRole.Technician, IsActive = true };
+        db.Employees.Add(amy);
+        await db.SaveChangesAsync();
+        var employees = new EmployeeRepository(db, gate);
+        var settings = new SalonSettingsRepository(db, gate);
+        var audit = new AuditService(db);
+        var loc = new LanguageService();
+        var labor = new PayrollLaborService(db);
+        var watchdog = new ShiftAutoCloseService(db, audit, loc, labor);
+        var engine = new TurnEngine(db, settings, employees, new ServiceRepository(db, gate), audit);
+        var clock = new TimeClockService(employees, settings, watchdog, labor, engine, audit, new QrCodeService(), loc,
+            Null<IAppointmentService>.Create());
+        return new Desk(t, clock, watchdog, amy);
+    }
+
+    [Fact]
+    public async Task Clock_in_break_and_clock_out_give_the_hours_less_the_break()
+    {
+        using var d = await OpenAsync();
+        Assert.True((await d.Clock.ClockInAsync(d.Amy.Id)).Ok);
+        // Two hours pass: the shift's stored start moves back.
+        var (status, entry) = (await d.T.Db.EmployeeDailyStatuses.SingleAsync(), await d.T.Db.PayrollTimeEntries.SingleAsync());
+        status.LoginTime = entry.ClockIn = DateTime.Now.AddHours(-2);
+        await d.T.Db.SaveChangesAsync();
+
+        Assert.True((await d.Clock.StartBreakAsync(d.Amy.Id)).Hours!.OnBreak);
+        Assert.True((await d.Clock.EndBreakAsync(d.Amy.Id)).Ok);
+        var result = await d.Clock.ClockOutAsync(d.Amy.Id);
+
+        Assert.Equal((1.98m, 1, false), (result.Hours!.Hours, result.Hours.BreakMinutes, result.Hours.OnClock));
+        Assert.EndsWith($"{1.98m:0.##} hours.", result.Message);
+        Assert.False((await d.Clock.ClockOutAsync(d.Amy.Id)).Ok);
+    }
+
+    [Fact]
+    public async Task Shift_left_open_past_closing_is_closed_at_closing_time_until_the_real_clock_out()
+    {
+        using var d = await OpenAsync();
+        var day = DateTime.Today.AddDays(-1);
+        d.T.Db.EmployeeDailyStatuses.Add(new EmployeeDailyStatus { EmployeeId = d.Amy.Id, Date = day, LoginTime = day.AddHours(10) });
+        (await d.T.Db.SalonSettings.SingleAsync()).AutoShiftCloseEnabled = true;
+        await d.T.Db.SaveChangesAsync();
+
+        await d.Watchdog.EvaluateAsync();
+
+        Assert.Equal(day.AddHours(19), (await d.StatusAsync(day)).LogoutTime);
+        var close = await d.T.Db.ShiftAutoCloses.AsNoTracking().SingleAsync();
+        Assert.Equal(("TEMPORARY", day.AddHours(19)), (close.Status, close.AutoCloseTime));
+        Assert.Equal("ShiftAutoClosedNotice", (await d.T.Db.StaffShiftNotices.SingleAsync()).MessageKey);
+        Assert.True((await d.T.Db.PayrollLaborRecords.SingleAsync()).AutoClosedFlag);
+
+        Assert.True((await d.Clock.ClockOutAsync(d.Amy.Id)).Ok);
+        Assert.Equal("FINALIZED", (await d.T.Db.ShiftAutoCloses.AsNoTracking().SingleAsync()).Status);
+    }
+
+    [Fact]
+    public async Task Clock_in_on_a_closed_day_is_refused_unless_the_setting_allows_it()
+    {
+        using var d = await OpenAsync();
+        var settings = await d.T.Db.SalonSettings.SingleAsync();
+        settings.BusinessHoursJson = JsonSerializer.Serialize(Enumerable.Range(0, 7).Select(i => new DayBusinessHours { Day = i, DayType = "CLOSED" }));
+        settings.AllowClockInOnClosedDay = false;
+        await d.T.Db.SaveChangesAsync();
+
+        var refused = await d.Clock.ClockInAsync(d.Amy.Id);
+        Assert.Equal((false, new LanguageService().T("TimeClockClosedDay")), (refused.Ok, refused.Message));
+        Assert.False(await d.T.Db.EmployeeDailyStatuses.AnyAsync());
+
+        settings.AllowClockInOnClosedDay = true;
+        await d.T.Db.SaveChangesAsync();
+        Assert.True((await d.Clock.ClockInAsync(d.Amy.Id)).Ok);
+    }
+
+    [Fact]
+    public async Task Phone_punch_is_applied_at_its_own_time_and_acked()
+    {
+        using var d = await OpenAsync();
+        var api = _stub.Desk("salon-tc", new CloudSessionStore()).Api;
+        var at = DateTime.Today.AddHours(9).AddMinutes(5);
+        await _stub.Http.PostAsJsonAsync("test/salon-tc/time-clock", new JsonObject
+            { ["phone"] = "+1 555 123 4567", ["technicianName"] = "Amy", ["punchType"] = "ClockIn", ["punchedAtLocal"] = at.ToString("s") });
+        var techDay = Null<ITechnicianDaySyncService>.Create();
+        var import = new MobileTimeClockImportService(api, new EmployeeRepository(d.T.Db, d.T.Gate), d.Clock, techDay, new AuditService(d.T.Db));
+
+        Assert.Equal(1, await import.ImportPendingAsync());
+
+        Assert.Equal(at, (await d.StatusAsync(DateTime.Today)).LoginTime);
+        Assert.Empty(await api.GetPendingMobileTimeClockAsync());
+        var punch = (await _stub.Http.GetFromJsonAsync<JsonArray>("api/saloncheckin/salon-tc/time-clock"))!.Single()!;
+        Assert.Equal("Imported · Amy Nguyen", (string?)punch["ack"]!["note"]);
+        Assert.Contains(nameof(ITechnicianDaySyncService.QueuePublish), Null<ITechnicianDaySyncService>.Calls(techDay));
     }
 }
 
