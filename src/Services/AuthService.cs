@@ -66,7 +66,7 @@ public class AuthService : IAuthService
         return true;
     }
 
-    public async Task<(bool Success, string Message, IReadOnlyList<Employee>? Matches)> LoginByPasscodeAsync(string passcode)
+    public async Task<(bool ok, string name, IReadOnlyList<Employee>? employees)> LoginByPasscodeAsync(string passcode)
     {
         if (string.IsNullOrWhiteSpace(passcode) || passcode.Length < 4)
             return (false, "Enter at least 4 digits.", null);
@@ -92,7 +92,7 @@ public class AuthService : IAuthService
         return true;
     }
 
-    public async Task<(bool Success, string Message)> LoginWithQrAsync(string qrPayload)
+    public async Task<(bool ok, string name)> LoginWithQrAsync(string qrPayload)
     {
         var resolved = await ResolveEmployeeFromStaffQrAsync(qrPayload);
         if (resolved.Employee == null)
@@ -102,7 +102,7 @@ public class AuthService : IAuthService
         return (true, $"Welcome, {resolved.Employee.FullName}");
     }
 
-    public async Task<(bool Success, string Message)> LoginWithFaceAsync(int employeeId)
+    public async Task<(bool ok, string name)> LoginWithFaceAsync(int employeeId)
     {
         var employee = await _employees.GetByIdAsync(employeeId);
         if (employee == null || !employee.IsActive)
@@ -528,7 +528,7 @@ public class AuthService : IAuthService
         return (!alreadyIn, time);
     }
 
-    public async Task<(bool Success, string Message)> ClockOutForPayrollAsync(int employeeId)
+    public async Task<(bool ok, string message)> ClockOutForPayrollAsync(int employeeId)
     {
         var employee = await _employees.GetByIdAsync(employeeId);
         if (employee == null || !employee.IsActive)

@@ -810,8 +810,8 @@ namespace SalonManagement.ViewModels
             {
                 if (!IsQrMode || IsBusy)
                     return;
+                // OnQrPayloadChanged signs in once the code looks like a complete staff QR.
                 QrPayload = code;
-                _ = LoginWithQrAsync();
             });
         }
 
