@@ -601,6 +601,15 @@ public partial class MainViewModel : ViewModelBase
         _presence.RecordActivity();
     }
 
+    /// <summary>The staff time clock; the chrome offers it only while TimeClockKioskEnabled is on.</summary>
+    [RelayCommand]
+    private void NavigateTimeClock()
+    {
+        _presence.HideAttract();
+        _navigation.NavigateTo<TimeClockKioskViewModel>();
+        _presence.RecordActivity();
+    }
+
     [RelayCommand]
     private void NavigateSettings() => this.NavigateOwnerOnly<SettingsViewModel>();
 
