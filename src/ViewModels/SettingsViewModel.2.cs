@@ -132,6 +132,7 @@ public partial class SettingsViewModel : ViewModelBase
         ISalonCheckinApiClient api,
         MainViewModel main,
         IPayrollApiService payrollApi,
+        IPayrollApiHost payrollApiHost,
         ICloudPayrollSyncService cloudPayroll,
         IAppointmentService appointments,
         ICatalogSyncService catalog,
@@ -144,7 +145,7 @@ public partial class SettingsViewModel : ViewModelBase
         FirstRunOnboardingStore firstRun,
         CloudSessionStore cloudSession,
         SmsStoreWalletClient smsWallet,
-        Services.Onboarding.SampleDataService sampleData)
+        SampleDataService sampleData)
     {
         _settings = settings;
         _theme = theme;
@@ -155,6 +156,7 @@ public partial class SettingsViewModel : ViewModelBase
         _api = api;
         _main = main;
         _payrollApi = payrollApi;
+        _payrollApiHost = payrollApiHost;
         _cloudPayroll = cloudPayroll;
         _appointments = appointments;
         _catalog = catalog;

@@ -28,6 +28,7 @@ public partial class SettingsViewModel : ViewModelBase
     private readonly ISalonCheckinApiClient _api;
     private readonly MainViewModel _main;
     private readonly IPayrollApiService _payrollApi;
+    private readonly IPayrollApiHost _payrollApiHost;
     private readonly ICloudPayrollSyncService _cloudPayroll;
     private readonly IAppointmentService _appointments;
     private readonly ICatalogSyncService _catalog;
@@ -57,7 +58,7 @@ public partial class SettingsViewModel : ViewModelBase
     [ObservableProperty] private bool _payrollApiEnabled;
     [ObservableProperty] private bool _cloudPayrollSyncEnabled;
     [ObservableProperty] private bool _otEnableDoubleTime;
-    [ObservableProperty] private string _workforcePanel;
+    [ObservableProperty] private string? _workforcePanel;
     [ObservableProperty] private bool _stripeEnabled;
     [ObservableProperty] private bool _stripeTerminalEnabled;
     [ObservableProperty] private bool _autoStartWithWindows;

@@ -15,6 +15,11 @@ public sealed class PaymentRailsConfig
     public bool StripeEnabled { get; set; }
     public bool StripePayByLinkEnabled { get; set; }
     public string? StripeSecretKey { get; set; }
+    /// <summary>Stripe Terminal (Tap to Pay on the staff phones): its switch, publishable key and location; then the webhook signing secret.</summary>
+    public bool StripeTerminalEnabled { get; set; }
+    public string? StripePublishableKey { get; set; }
+    public string? StripeLocationId { get; set; }
+    public string? StripeWebhookSecret { get; set; }
     /// <summary>ISO currency code; blank means usd.</summary>
     public string? Currency { get; set; }
 
@@ -23,6 +28,8 @@ public sealed class PaymentRailsConfig
         PropertyNameCaseInsensitive = true,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase
     };
+
+    public string ToJson() => JsonSerializer.Serialize(this, JsonOptions);
 
     /// <summary>Null, blank or malformed JSON gives an empty config.</summary>
     public static PaymentRailsConfig Parse(string? json)

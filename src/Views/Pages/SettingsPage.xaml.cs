@@ -35,8 +35,7 @@ public partial class SettingsPage : UserControl
         if (e.NewFocus is TextBox tb2 && KioskTimeKeyboard.Supports(tb2))
         {
             NameKeyboard.HidePad();
-            // The time pad is attached to the box without being raised.
-            TimeKeyboard.ShowFor(tb2, show: false);
+            TimeKeyboard.ShowFor(tb2);
             return;
         }
         // Focus landing on a pad key keeps both pads as they are, so typing does not dismiss them.
