@@ -70,7 +70,7 @@ public sealed class AppointmentReminderService : IAppointmentReminderService, ID
 
             // Due reminders fall within the next 30 minutes of local time.
             var due = await _appointments.GetDueRemindersAsync(
-                DateTime.Now, lookAheadMinutes: 30);
+                DateTime.Now, minutesAhead: 30);
             foreach (var apt in due)
             {
                 cancellationToken.ThrowIfCancellationRequested();

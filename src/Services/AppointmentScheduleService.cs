@@ -53,10 +53,10 @@ public sealed class AppointmentScheduleService : IAppointmentScheduleService
     public IReadOnlyList<AppointmentBusyBlock> ToBlocks(
         IEnumerable<Appointment> appointments, int? ignoreAppointmentId = null)
     {
-        // Only scheduled, in-progress and completed appointments block time. When
+        // Scheduled, checked-in, in-progress and completed appointments block time. When
         // ignoreAppointmentId is given, that appointment is left out.
         return appointments
-            .Where(a => a.Status is AppointmentStatus.Scheduled or AppointmentStatus.InProgress or AppointmentStatus.Completed)
+            .Where(a => a.Status is AppointmentStatus.Scheduled or AppointmentStatus.CheckedIn or AppointmentStatus.InProgress or AppointmentStatus.Completed)
             .Where(a => !ignoreAppointmentId.HasValue || a.Id != ignoreAppointmentId.Value)
             .Select(a => new AppointmentBusyBlock(
                 a.Id,
@@ -200,7 +200,7 @@ public sealed class AppointmentScheduleService : IAppointmentScheduleService
         {
             return new AppointmentPlaceResult(false, null,
                 _loc.T("ApptPartyCallSalon", party, freeCapacity, maxOnlineParty),
-                freeCapacity, maxOnlineParty, RequiresSalonContact: true);
+                freeCapacity, maxOnlineParty, RequiresCall: true);
         }
 
         // Beyond the soft allowance → hard refuse.
@@ -208,7 +208,7 @@ public sealed class AppointmentScheduleService : IAppointmentScheduleService
         {
             return new AppointmentPlaceResult(false, null,
                 _loc.T("ApptPartyCallSalon", party, freeCapacity, maxOnlineParty),
-                freeCapacity, maxOnlineParty, RequiresSalonContact: true);
+                freeCapacity, maxOnlineParty, RequiresCall: true);
         }
 
         // An open slot is confirmed without choosing an employee. This happens when assignment is

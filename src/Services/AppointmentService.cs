@@ -377,13 +377,11 @@ public class AppointmentService : IAppointmentService
         await _syncGate.WaitAsync();
         try
         {
-            return await _dbGate.RunAsync(async () =>
-            {
-                var imported = await ImportCloudAppointmentsAsync(from, to).ConfigureAwait(false);
-                if (imported > 0)
-                    CloudBookChanged?.Invoke(this, EventArgs.Empty);
-                return imported;
-            }).ConfigureAwait(false);
+            var imported = await _dbGate.RunAsync(() => ImportCloudAppointmentsAsync(from, to)).ConfigureAwait(false);
+            // Raised once the gate is released, so a handler's reload waits its turn at the gate.
+            if (imported > 0)
+                CloudBookChanged?.Invoke(this, EventArgs.Empty);
+            return imported;
         }
         finally
         {
@@ -706,7 +704,11 @@ public class AppointmentService : IAppointmentService
     {
         try
         {
+            var linkedAs = appointment.ExternalId;
             await WriteCloudAsync(appointment, reload);
+            // The cloud id is saved at once, so the next pass does not post the booking again.
+            if (appointment.ExternalId != linkedAs)
+                await _appointments.UpdateAsync(appointment);
         }
         catch
         {
@@ -995,10 +997,9 @@ public class AppointmentService : IAppointmentService
             autoAssign && !assignLater,
             open: resolved.IsClosed ? null : resolved.Open,
             close: resolved.IsClosed ? null : resolved.Close,
-            deny: null,
             partySize: appointment.PartySize,
             assignLater: assignLater,
-            bookingMode: true);
+            allowLargeParty: true);
 
         if (!placement.CanBook)
             throw new InvalidOperationException(placement.Message);

@@ -88,14 +88,14 @@ public sealed class CatalogSyncService : ICatalogSyncService
         var allowSample = StoreTesterAccounts.IsTesterStore(salonId);
 
         var categories = await _db.ServiceCategories.AsNoTracking()
-            .Where(c => c.IsActive && (allowSample || !SampleDataService.IsSampleCloudId(c.CloudId)))
+            .Where(c => c.IsActive && (allowSample || !c.CloudId.StartsWith(SampleDataService.CloudIdPrefix)))
             .OrderBy(c => c.SortOrder)
             .ThenBy(c => c.Name)
             .ToListAsync(cancellationToken).ConfigureAwait(false);
 
         var services = await _db.Services.AsNoTracking()
             .Where(s => s.IsActive
-                     && (allowSample || !SampleDataService.IsSampleCloudId(s.CloudId))
+                     && (allowSample || !s.CloudId.StartsWith(SampleDataService.CloudIdPrefix))
                      && s.CloudId != "__DESK_WALKIN__")
             .OrderBy(s => s.SortOrder)
             .ThenBy(s => s.Name)

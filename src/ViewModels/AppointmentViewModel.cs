@@ -447,6 +447,7 @@ public partial class AppointmentViewModel : ViewModelBase
         SelectedService = SelectedServices.LastOrDefault();
         // The date is set before AppointmentTime. RebuildSlots only preselects a slot when
         // AppointmentTime falls on SelectedDate.
+        var otherDay = SelectedDate.Date != appointment.AppointmentTime.Date;
         SelectedDate = appointment.AppointmentTime.Date;
         AppointmentTime = appointment.AppointmentTime;
         _returnToDayDetail = IsDayDetailOpen;
@@ -458,6 +459,9 @@ public partial class AppointmentViewModel : ViewModelBase
         OnPropertyChanged(nameof(ShowCreateForm));
         OnPropertyChanged(nameof(SelectedSlotSummary));
         RebuildSlots();
+        // A booking found on another day (phone search) gets that day's bookings for its slots.
+        if (otherDay)
+            _ = ReloadAgendaAsync();
         _ = EnsureClientNameIndexAsync();
     }
 
@@ -772,15 +776,10 @@ public partial class AppointmentViewModel : ViewModelBase
         {
             StatusMessage = _loc.T("ApptSync") + "…";
             var (from, to) = CloudWindow();
-            var imported = 0;
-            // The sync and both reloads run as one gate hold, so no other query can run between
-            // the import and the refreshed view.
-            await RunDbExclusiveAsync(async () =>
-            {
-                imported = await _appointments.SyncFromCloudAsync(from, to);
-                await LoadDayAsync();
-                await BuildCalendarAsync();
-            });
+            // The pull runs before the gate is taken here: it takes the sync lock and then the
+            // gate itself. Both reloads then run as one gate hold.
+            var imported = await _appointments.SyncFromCloudAsync(from, to);
+            await ReloadAgendaAsync();
 
             StatusMessage = _loc.T("ApptSynced", imported);
         }
@@ -821,11 +820,11 @@ public partial class AppointmentViewModel : ViewModelBase
             RefreshEligibleTechnicians();
             await LoadDayAsync();
             await BuildCalendarAsync();
-            // Show the local month first, then pull in cloud holds for days not yet on this PC.
-            await PullCloudQuietAsync();
-            await LoadDayAsync();
-            await BuildCalendarAsync();
         });
+        // Show the local month first, then pull in cloud holds for days not yet on this PC. The
+        // pull runs outside the gate, as in SyncAsync.
+        await PullCloudQuietAsync();
+        await ReloadAgendaAsync();
     }
 
     private async Task PullCloudQuietAsync()

@@ -46,7 +46,7 @@ public sealed class AppointmentCalendarDay
 }
 
 /// <summary>خانة وقت في اليوم المحدد للحجز السريع.</summary>
-public class AppointmentTimeSlotItem : ObservableObject
+public partial class AppointmentTimeSlotItem : ObservableObject
 {
     public TimeSpan Time { get; set; }
 

@@ -91,7 +91,7 @@ namespace SalonManagement.ViewModels
             _auth = auth;
             // The constructor cannot await, so the first load is fire and forget. Failures in it
             // are not observed here.
-            _ = LoadAsync();
+            _ = RefreshAsync();
         }
 
         /// <summary>
@@ -118,6 +118,8 @@ namespace SalonManagement.ViewModels
         [RelayCommand]
         private async Task RefreshAsync()
         {
+            // Opening or refreshing the page first takes in catalog changes made in the cloud.
+            await _catalog.SyncFromCloudAsync();
             await LoadAsync();
         }
 

@@ -1,4 +1,3 @@
-using SalonManagement.ViewModels.Appointments;
 
 namespace SalonManagement.Views.Appointments;
 
