@@ -35,7 +35,7 @@ public partial class ServicesPage : UserControl
         {
             NameKeyboard.HidePad();
             // The number pad is attached to the box without being raised.
-            NumberKeyboard.ShowFor(tb2, show: false);
+            NumberKeyboard.ShowFor(tb2, dockToParent: false);
             return;
         }
         // Focus landing on a pad key keeps both pads as they are, so typing does not dismiss them.
