@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using SalonManagement.Data;
 using SalonManagement.Models;
 using SalonManagement.Services.Checkout;
-using SalonManagement.Services.PayrollApi;
 using SalonManagement.Services.Interfaces;
 
 namespace SalonManagement.Services;

@@ -204,7 +204,7 @@ public sealed class MobileCheckoutImportService : IMobileCheckoutImportService
         if (!_options.Enabled)
         {
             // Mobile app already charged the client — collapse to completed only.
-            await _day.CheckOutTicketAsync(turn.Id, primary.Id, tip > 0 ? tip : null, splitEvenly: partner != null && row.SplitEvenly).ConfigureAwait(false);
+            await _day.CheckOutTicketAsync(turn.Id, primary.Id, tip > 0 ? tip : null, splitTipWithPartner: partner != null && row.SplitEvenly).ConfigureAwait(false);
             await CloseOtherOpenTurnsForTechAsync(primary.Id, turn.Id, cancellationToken).ConfigureAwait(false);
             await _api.AckMobileCheckoutAsync(row.Id, turn.Id, "Imported (checkout module off)", cancellationToken).ConfigureAwait(false);
             await _audit.LogAsync("MobileCheckoutImported", $"{ticketId} · tip {tip:C} · {primary.FullName} (no payment ledger)").ConfigureAwait(false);
@@ -217,10 +217,10 @@ public sealed class MobileCheckoutImportService : IMobileCheckoutImportService
         // Tax amount is passed as zero; only the configured rate goes to the calculator.
         var totals = _calc.Compute(
             serviceTotal: price,
-            productTotal: 0,
-            discountAmount: 0,
-            taxAmount: 0,
-            tipTotal: tip,
+            retailTotal: 0,
+            depositPaid: 0,
+            discount: 0,
+            tip: tip,
             taxRatePercent: _options.TaxRatePercent);
 
         var draft = new CheckoutDraft

@@ -99,7 +99,7 @@ public sealed class MembershipEngine : IMembershipEngine
         _options = options;
     }
 
-    public async Task<(bool EligiblePrompt, decimal DiscountAmount, bool AlreadyMember)> EvaluateAsync(
+    public async Task<(bool Qualifies, decimal DiscountAmount, bool AlreadyMember)> EvaluateAsync(
         string? customerKey,
         decimal serviceTotal)
     {
@@ -142,7 +142,7 @@ public sealed class LoyaltyEngine : ILoyaltyEngine
         _options = options;
     }
 
-    public async Task<(decimal CurrentPoints, decimal Earn, decimal RedeemValue)> PreviewAsync(
+    public async Task<(decimal CurrentPoints, decimal Earn, decimal RedeemDollar)> PreviewAsync(
         string? customerKey,
         decimal spend)
     {
@@ -156,7 +156,7 @@ public sealed class LoyaltyEngine : ILoyaltyEngine
         return (account.CurrentPoints, earn, redeem);
     }
 
-    public async Task<(decimal Earned, decimal Redeemed)> ApplyAsync(
+    public async Task<(decimal Earned, decimal RedeemDollar)> ApplyAsync(
         string? customerKey,
         decimal spend,
         bool redeem)

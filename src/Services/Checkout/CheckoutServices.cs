@@ -7,7 +7,6 @@ using Microsoft.Extensions.DependencyInjection;
 using System.Text.Json;
 using SalonManagement.Configuration;
 using SalonManagement.Models.Checkout;
-using SalonManagement.Models.TechnicianFloor;
 using SalonManagement.Repositories.Checkout;
 using SalonManagement.Repositories.Interfaces;
 using SalonManagement.Services.Subscription;
@@ -234,7 +233,7 @@ public sealed class CheckoutLauncher : ICheckoutLauncher
     public Task<SalonManagement.Services.Interfaces.TicketScanResult?> TryFinishAsync(int turnId, int employeeId, decimal? tipHint) =>
         ShowAsync(turnId, employeeId, tipHint);
 
-    public async Task<bool> TryCheckOutAsync(int turnId, int employeeId, decimal? tipHint, bool splitTip)
+    public async Task<bool> TryCheckOutAsync(int turnId, int employeeId, decimal? tipHint = null, bool splitTip = false)
     {
         var result = await ShowAsync(turnId, employeeId, tipHint);
         return result is not null && result.Ok;

@@ -280,11 +280,11 @@ public sealed class CheckoutSessionService : ICheckoutSessionService
 
         // The ticket is looked up again after closing so the result carries its post-checkout
         // state rather than the draft's copy.
-        var refreshed = await _day.LookupTicketAsync(draft.Ticket.TicketNumber, cashierEmployeeId, requireScheduled: true);
+        var refreshed = await _day.LookupTicketAsync(draft.Ticket.TicketNumber, cashierEmployeeId, allowOtherTechInService: true);
         return TicketScanResult.Success("Finished",
             isDeskCheckout
                 ? $"Desk checkout complete · {draft.Ticket.TicketNumber} (tech credited)"
                 : $"Checkout complete · {draft.Ticket.TicketNumber}",
-            refreshed.Ticket);
+            refreshed.Ticket, tx.Id);
     }
 }

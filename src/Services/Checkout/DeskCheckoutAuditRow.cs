@@ -6,11 +6,11 @@ public sealed class DeskCheckoutAuditRow
     /// <summary>Front-desk sale reference (`Txn-{id}` in audit text).</summary>
     public int TransactionId { get; init; }
 
-    /// <summary>Local-ish display prefix basis; values are UTC sale instants stored on the header.</summary>
+    /// <summary>Local sale time stored on the header (the checkout writes DateTime.Now).</summary>
     public DateTime CompletedAt { get; init; }
 
     /// <summary>Time label for the grid.</summary>
-    public string CompletedAtText => CompletedAt.ToLocalTime().ToString("g");
+    public string CompletedAtText => CompletedAt.ToString("g");
 
     /// <summary>Ticket number shown to staff.</summary>
     public string TicketNumber { get; init; } = string.Empty;

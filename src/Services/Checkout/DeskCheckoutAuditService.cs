@@ -35,7 +35,7 @@ public sealed class DeskCheckoutAuditService : IDeskCheckoutAuditService
         var rows = await _db.CheckoutTransactions.AsNoTracking()
             .Include(t => t.Payments)
             .Include(t => t.TipAllocations)
-            .Where(t => t.Status == (int)CheckoutStatus.Completed
+            .Where(t => t.Status == CheckoutStatus.Completed
                 && t.IsDeskCheckout
                 && t.CompletedAt != null
                 && t.CompletedAt >= fromLocal

@@ -8,11 +8,11 @@ namespace SalonManagement.Services.Checkout;
 public interface ILoyaltyEngine
 {
     /// <summary>
-    /// The preview returns a Final value that ApplyAsync does not.
+    /// The preview returns the current points, which ApplyAsync does not.
     /// </summary>
-    Task<(decimal Earned, decimal RedeemedConverted, decimal Final)> PreviewAsync(string customerKey, decimal spend);
+    Task<(decimal CurrentPoints, decimal Earn, decimal RedeemDollar)> PreviewAsync(string customerKey, decimal spend);
     /// <summary>
     /// Only ApplyAsync takes the redeem flag. customerKey is a string here and in the preview.
     /// </summary>
-    Task<(decimal Earned, decimal RedeemedConverted)> ApplyAsync(string customerKey, decimal spend, bool redeem);
+    Task<(decimal Earned, decimal RedeemDollar)> ApplyAsync(string customerKey, decimal spend, bool redeem);
 }

@@ -9,9 +9,9 @@ namespace SalonManagement.Services.Checkout;
 public interface IMembershipEngine
 {
     /// <summary>
-    /// Returns Active, Percent and OneShot together for the given spend.
+    /// Returns Qualifies, DiscountAmount and AlreadyMember together for the given spend.
     /// </summary>
-    Task<(bool Active, decimal Percent, bool OneShot)> EvaluateAsync(string customerKey, decimal serviceTotal);
+    Task<(bool Qualifies, decimal DiscountAmount, bool AlreadyMember)> EvaluateAsync(string customerKey, decimal serviceTotal);
     /// <summary>
     /// discountPercent is a decimal. Nothing is returned.
     /// </summary>

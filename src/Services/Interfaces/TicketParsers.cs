@@ -23,16 +23,19 @@ public sealed class TicketScanResult
     public string Message { get; init; } = string.Empty;
     public string Action { get; init; } = string.Empty;
     public DayTicketRow? Ticket { get; init; }
+    /// <summary>The checkout transaction a completed sale wrote (0 when none), for refund and void.</summary>
+    public int TransactionId { get; init; }
 
     public static TicketScanResult Fail(string message) => new() { Ok = false, Message = message };
 
-    public static TicketScanResult Success(string action, string message, DayTicketRow ticket) =>
+    public static TicketScanResult Success(string action, string message, DayTicketRow ticket, int transactionId = 0) =>
         new()
         {
             Ok = true,
             Action = action,
             Message = message,
-            Ticket = ticket
+            Ticket = ticket,
+            TransactionId = transactionId
         };
 }
 

@@ -83,6 +83,7 @@ public partial class CheckoutViewModel : ViewModelBase
     [ObservableProperty] private bool _showServiceEditor;
     private CheckoutTicketSnapshot? _ticket;
     private string? _signaturePath;
+    private decimal _loyaltyRedeemDollar;
 
     [ObservableProperty] private string _headline = "Checkout";
     [ObservableProperty] private string _customerName = string.Empty;
@@ -303,6 +304,7 @@ public partial class CheckoutViewModel : ViewModelBase
         LoyaltyPoints = pts;
         LoyaltyEarn = earn;
         LoyaltySummary = $"{pts:0} pts · earn {earn:0} · redeem {redeem:C}";
+        _loyaltyRedeemDollar = redeem;
 
         // Membership and loyalty must be evaluated before this, because Recalculate reads
         // JoinMembership and DiscountTotal.
@@ -952,7 +954,7 @@ public partial class CheckoutViewModel : ViewModelBase
             // turn a completed sale into a failure.
             await PrintGiftRemaindersAsync(draft);
             CompletionResult = result;
-            TransactionId = 0;
+            TransactionId = result.TransactionId;
             return true;
         }
         catch (Exception ex)
@@ -1297,8 +1299,9 @@ public partial class CheckoutViewModel : ViewModelBase
         // on and off does not pile up discount. Example: a 80.00 service at 10% adds 8.00.
         if (JoinMembership)
             discount += Math.Round(ServiceTotal * _options.MembershipDiscountPercent / 100m, 2);
+        // The preview's value, as the sale itself takes it: nothing below the points threshold.
         if (RedeemLoyalty)
-            discount += _options.LoyaltyRedeemValue;
+            discount += _loyaltyRedeemDollar;
 
         var totals = _calc.Compute(ServiceTotal, RetailTotal, DepositPaid, discount, TipTotal, _options.TaxRatePercent);
         TaxTotal = totals.TaxTotal;

@@ -1,0 +1,245 @@
+using System.Net.Http.Json;
+using Microsoft.EntityFrameworkCore;
+using SalonManagement.Configuration;
+using SalonManagement.Models;
+using SalonManagement.Models.Checkout;
+using SalonManagement.Repositories;
+using SalonManagement.Repositories.Checkout;
+using SalonManagement.Services;
+using SalonManagement.Services.Checkout;
+using SalonManagement.Services.Interfaces;
+using SalonManagement.Services.Onboarding;
+using SalonManagement.ViewModels;
+
+namespace SalonManagement.Tests;
+
+// Checkout through the module's services, built as CheckoutModule registers them, on a seeded
+// database with the cloud on the stand-in. CommissionEngine and CheckoutAnalytics (CheckoutServices.cs
+// waits for App.xaml.cs) and TechnicianDaySyncService (not yet in the build) are the Null<T> double.
+[Collection("LocalAppData")]
+public class CheckoutTests : IClassFixture<CloudStubFixture>, IDisposable
+{
+    private readonly CloudStubFixture _stub;
+    private readonly string? _savedXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly string _dir = Directory.CreateTempSubdirectory("salon-checkout-").FullName;
+
+    public CheckoutTests(CloudStubFixture stub)
+    {
+        _stub = stub;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _savedXdg);
+        Directory.Delete(_dir, true);
+    }
+
+    private sealed record Salon(TestDb T, CheckoutSessionService Session, CheckoutTicketAdapter Tickets, RefundEngine Refunds,
+        GiftCardService Gifts, MobileCheckoutImportService Mobile, DeskCheckoutAuditService Audit, DualTicketViewModel Dual,
+        ISalonCheckinApiClient Api, Employee Amy, Employee Brian, Employee Desk, Service Manicure) : IDisposable
+    {
+        public void Dispose() => T.Dispose();
+
+        /// <summary>A checked-in ticket of Amy's, as it stands when service has started.</summary>
+        public async Task<CheckoutTicketSnapshot> TicketAsync(string customer = "Jane", decimal price = 40m)
+        {
+            var turn = new Turn { EmployeeId = Amy.Id, ServiceId = Manicure.Id, Price = price, CustomerName = customer,
+                Status = TicketStatus.CheckedIn, TicketNumber = $"T-{Guid.NewGuid():N}"[..8], CheckInTime = DateTime.Now.AddMinutes(-30) };
+            T.Db.Turns.Add(turn);
+            await T.Db.SaveChangesAsync();
+            return (await Tickets.LoadAsync(turn.Id, Desk.Id))!;
+        }
+
+        /// <summary>The draft the checkout window builds: the tip goes to the ticket's technician.</summary>
+        public Task<TicketScanResult> PayAsync(CheckoutTicketSnapshot ticket, decimal tip, bool redeemLoyalty, params CheckoutPaymentLine[] payments)
+        {
+            var draft = new CheckoutDraft { Ticket = ticket, TipTotal = tip, RedeemLoyalty = redeemLoyalty };
+            draft.Payments.AddRange(payments);
+            draft.TipShares.Add(new CheckoutTipShare { EmployeeId = ticket.EmployeeId, EmployeeName = ticket.TechnicianName, Amount = tip, Percent = 100m });
+            return Session.CompleteAsync(draft, Desk.Id);
+        }
+
+        public Task<CheckoutTransaction> TransactionAsync(int turnId) =>
+            T.Db.CheckoutTransactions.AsNoTracking().Include(x => x.Payments).Include(x => x.TipAllocations).SingleAsync(x => x.TurnId == turnId);
+    }
+
+    private static CheckoutPaymentLine Pay(decimal amount, CheckoutPaymentMethod method = CheckoutPaymentMethod.Cash, string? gift = null) =>
+        new() { Method = method, Amount = amount, GiftCardCode = gift };
+
+    private async Task<Salon> OpenAsync(string salonId)
+    {
+        var t = await TestDb.CreateAsync();
+        var (db, gate) = (t.Db, t.Gate);
+        var manicure = new Service { Name = "Manicure", Price = 40m, DurationMinutes = 30 };
+        db.Services.Add(manicure);
+        var amy = new Employee { FullName = "Amy", Role = EmployeeRole.Technician, IsActive = true };
+        var brian = new Employee { FullName = "Brian", Role = EmployeeRole.Technician, IsActive = true };
+        var desk = new Employee { FullName = "Rita", Role = EmployeeRole.Receptionist, IsActive = true };
+        db.Employees.AddRange(amy, brian, desk);
+        await db.SaveChangesAsync();
+
+        var employees = new EmployeeRepository(db, gate);
+        var services = new ServiceRepository(db, gate);
+        var settings = new SalonSettingsRepository(db, gate);
+        var audit = new AuditService(db);
+        var loc = new LanguageService();
+        var api = _stub.Desk(salonId, new CloudSessionStore()).Api;
+        var engine = new TurnEngine(db, settings, employees, services, audit);
+        var notify = new StaffNotifyService(employees, api, loc);
+        var day = new EmployeeDayService(db, employees, audit, Null<IAppointmentService>.Create(), engine, new TechnicianStatsService(db), api,
+            services, loc, notify, new KioskLanClient(settings, new SalonCheckinApiOptions()),
+            Null<ITimeClockService>.Create(), Null<IPayrollLaborService>.Create(), settings, gate);
+        var floor = new TechnicianFloorService(db, gate, settings, engine, loc, day,
+            new OvertimeWorkingClearService(db, settings, employees, day, notify, loc));
+
+        var options = new CheckoutOptions { Enabled = true };
+        var repo = new CheckoutRepository(db);
+        var calc = new CheckoutCalculator();
+        var analytics = Null<ICheckoutAnalytics>.Create();
+        var daySync = Null<ITechnicianDaySyncService>.Create();
+        var gifts = new GiftCardService(new GiftCardRepository(db, gate), new QrCodeService(), audit, api);
+        var receipts = new CheckoutReceiptService(repo, settings);
+        var session = new CheckoutSessionService(day, repo, calc, new LoyaltyEngine(repo, options), new MembershipEngine(repo, options),
+            Null<ICommissionEngine>.Create(), analytics, gifts, receipts, options, audit, employees, daySync);
+        var mobile = new MobileCheckoutImportService(api, db, gate, employees, services, session, calc, repo, receipts, settings, options,
+            day, floor, audit, daySync);
+        var linked = new LinkedTicketRepository(db);
+        var allocation = new RevenueAllocationService();
+        var dual = new DualTicketViewModel(employees, services, allocation, new DualTicketService(linked, allocation, db),
+            new DualTicketReportService(linked));
+        return new Salon(t, session, new CheckoutTicketAdapter(db, employees), new RefundEngine(repo, analytics, options), gifts, mobile,
+            new DeskCheckoutAuditService(db, audit), dual, api, amy, brian, desk, manicure);
+    }
+
+    [Fact]
+    public async Task Completing_a_sale_closes_the_ticket_with_its_tip_and_records_the_money_but_not_with_a_balance_due()
+    {
+        using var s = await OpenAsync("salon-co-sale");
+        var ticket = await s.TicketAsync();
+
+        var unpaid = await s.PayAsync(ticket, 8m, false, Pay(30m));
+        Assert.Equal((false, $"Balance due is {18m:C}."), (unpaid.Ok, unpaid.Message));
+        Assert.False(await s.T.Db.CheckoutTransactions.AnyAsync());
+
+        var paid = await s.PayAsync(ticket, 8m, false, Pay(30m), Pay(18m, CheckoutPaymentMethod.CreditCard));
+
+        Assert.True(paid.Ok, paid.Message);
+        var turn = await s.T.Db.Turns.AsNoTracking().Include(x => x.Tips).SingleAsync(x => x.Id == ticket.TurnId);
+        Assert.Equal((TicketStatus.Completed, 8m), (turn.Status, turn.Tips.Sum(x => x.Amount)));
+        var tx = await s.TransactionAsync(ticket.TurnId);
+        Assert.Equal((paid.TransactionId, CheckoutStatus.Completed, 48m, 48m, 8m, true),
+            (tx.Id, tx.Status, tx.GrandTotal, tx.AmountPaid, tx.TipTotal, tx.IsDeskCheckout));
+        Assert.Equal([30m, 18m], tx.Payments.OrderBy(p => p.Id).Select(p => p.Amount));
+        Assert.Equal(8m, Assert.Single(tx.TipAllocations).Amount);
+    }
+
+    [Fact]
+    public async Task Desk_audit_lists_the_days_desk_checkouts()
+    {
+        using var s = await OpenAsync("salon-co-audit");
+        var ticket = await s.TicketAsync("Lee");
+        await s.PayAsync(ticket, 0m, false, Pay(40m));
+
+        var rows = await s.Audit.GetRecentAsync(DateTime.Today, DateTime.Today.AddDays(1));
+
+        var row = Assert.Single(rows);
+        Assert.Equal((ticket.TicketNumber, "Lee", "Amy", "Rita", $"{40m:C}", $"Cash {40m:C}"),
+            (row.TicketNumber, row.CustomerName, row.TechniciansText, row.CashierName, row.AmountText, row.PaymentsText));
+        Assert.Contains("cashier Rita", Assert.Single(await s.Audit.GetAuditLogsAsync()).Details);
+    }
+
+    [Fact]
+    public async Task Gift_card_tender_lowers_the_cards_balance()
+    {
+        using var s = await OpenAsync("salon-co-gift");
+        var card = await s.Gifts.SellAsync(new GiftCardSaleRequest { Amount = 50m, PurchaserName = "Lan", PaymentMethod = "Cash" });
+        var ticket = await s.TicketAsync();
+
+        var result = await s.PayAsync(ticket, 0m, false, Pay(40m, CheckoutPaymentMethod.GiftCard, card.Code));
+
+        Assert.True(result.Ok, result.Message);
+        Assert.Equal(10m, (await s.Gifts.LookupAnywhereAsync(card.Code))!.CurrentBalance);
+    }
+
+    [Fact]
+    public async Task Loyalty_points_earned_on_one_visit_are_redeemed_on_the_next()
+    {
+        using var s = await OpenAsync("salon-co-loyalty");
+        var first = await s.TicketAsync("Mai Le", 120m);
+        await s.PayAsync(first, 0m, false, Pay(120m));
+        Assert.Equal(120m, (await s.T.Db.CheckoutLoyaltyAccounts.AsNoTracking().SingleAsync()).CurrentPoints);
+
+        var second = await s.TicketAsync("Mai Le", 40m);
+        var result = await s.PayAsync(second, 0m, true, Pay(35m));
+
+        Assert.True(result.Ok, result.Message);
+        var tx = await s.TransactionAsync(second.TurnId);
+        Assert.Equal((35m, 5m), (tx.GrandTotal, tx.LoyaltyRedeemed));
+        Assert.Equal(120m - 100m + 35m, (await s.T.Db.CheckoutLoyaltyAccounts.AsNoTracking().SingleAsync()).CurrentPoints);
+    }
+
+    [Fact]
+    public async Task Refund_and_void_need_the_manager_code()
+    {
+        using var s = await OpenAsync("salon-co-refund");
+        var ticket = await s.TicketAsync();
+        var txId = (await s.PayAsync(ticket, 0m, false, Pay(40m))).TransactionId;
+
+        Assert.Equal("Manager approval code is incorrect.", await s.Refunds.ProcessAsync(txId, 10m, false, "chipped", "1111", s.Desk.Id));
+        Assert.Null(await s.Refunds.ProcessAsync(txId, 10m, false, "chipped", "2468", s.Desk.Id));
+        Assert.Equal(CheckoutStatus.PartiallyRefunded, (await s.TransactionAsync(ticket.TurnId)).Status);
+        Assert.Null(await s.Refunds.ProcessAsync(txId, 0m, true, "wrong ticket", "2468", s.Desk.Id));
+
+        Assert.Equal(CheckoutStatus.Voided, (await s.TransactionAsync(ticket.TurnId)).Status);
+        var refunds = await s.T.Db.RefundTransactions.OrderBy(r => r.Id).ToListAsync();
+        Assert.Equal([(10m, true, false), (40m, false, true)], refunds.Select(r => (r.Amount, r.IsPartial, r.IsVoid)));
+    }
+
+    [Fact]
+    public async Task Dual_ticket_splits_revenue_and_tip_between_two_technicians()
+    {
+        using var s = await OpenAsync("salon-co-dual");
+        var ticket = await s.TicketAsync();
+        await s.Dual.PrepareAsync(ticket, 10m, s.Desk.Id);
+        s.Dual.PickTechnicianCommand.Execute(s.Dual.Technicians.Single(e => e.Id == s.Brian.Id));
+        s.Dual.ApplyEqualTipsCommand.Execute(null);
+        Assert.True(s.Dual.IsActive);
+
+        // As the checkout window completes a split sale: partner and tip shares from the panel.
+        var draft = new CheckoutDraft { Ticket = ticket, TipTotal = 10m, PartnerEmployeeId = s.Dual.ResolvePartnerEmployeeId() };
+        draft.Payments.Add(Pay(50m));
+        foreach (var (id, name, amount, pct) in s.Dual.BuildTipShares())
+            draft.TipShares.Add(new CheckoutTipShare { EmployeeId = id, EmployeeName = name, Amount = amount, Percent = pct });
+        Assert.True((await s.Session.CompleteAsync(draft, s.Desk.Id)).Ok);
+        Assert.Null(await s.Dual.PersistAsync());
+
+        var tx = await s.TransactionAsync(ticket.TurnId);
+        Assert.Equal((true, s.Brian.Id), (tx.IsDual, tx.PartnerEmployeeId));
+        var lines = await s.T.Db.TechnicianRevenueAllocations.OrderBy(a => a.TechnicianId).ToListAsync();
+        Assert.Equal([(s.Amy.Id, 20m, 5m, (int?)tx.Id), (s.Brian.Id, 20m, 5m, tx.Id)],
+            lines.Select(l => (l.TechnicianId, l.ServiceRevenue, l.TipRevenue, l.CheckoutTransactionId)));
+        var tips = await s.T.Db.Tips.Where(x => x.TurnId == ticket.TurnId).OrderBy(x => x.EmployeeId).ToListAsync();
+        Assert.Equal([(s.Amy.Id, 5m), (s.Brian.Id, 5m)], tips.Select(x => (x.EmployeeId, x.Amount)));
+    }
+
+    [Fact]
+    public async Task Pending_mobile_checkout_is_imported_closes_its_ticket_and_is_acked()
+    {
+        using var s = await OpenAsync("salon-co-mobile");
+        (await _stub.Http.PostAsJsonAsync("test/salon-co-mobile/mobile-checkouts", new
+        {
+            ticketId = "M-77", technicianName = "Amy", clientName = "Lee", serviceTotal = 45m, tipTotal = 9m,
+            paymentMethod = "Card", receiptDelivery = "None", services = new[] { new { name = "Manicure", price = 45m } },
+        })).EnsureSuccessStatusCode();
+
+        Assert.Equal(1, await s.Mobile.ImportPendingAsync());
+
+        var turn = await s.T.Db.Turns.AsNoTracking().SingleAsync(x => x.TicketNumber == "M-77");
+        Assert.Equal((TicketStatus.Completed, s.Amy.Id, "Lee"), (turn.Status, turn.EmployeeId, turn.CustomerName));
+        var tx = await s.TransactionAsync(turn.Id);
+        Assert.Equal((54m, 9m, "MobileCheckout", CheckoutPaymentMethod.CreditCard),
+            (tx.GrandTotal, tx.TipTotal, tx.Notes, Assert.Single(tx.Payments).Method));
+        Assert.Empty((await s.Api.GetPendingMobileCheckoutsAsync())!);
+    }
+}
