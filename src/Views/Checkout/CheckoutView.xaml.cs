@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using SalonManagement.Services.Catalog;
 using SalonManagement.Views.Controls;
 using SalonManagement.ViewModels.Checkout;
 
