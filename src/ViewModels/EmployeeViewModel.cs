@@ -381,7 +381,7 @@ public partial class EmployeeViewModel : ViewModelBase
         }
 
         // Plan gating runs before validation, so a blocked workspace never reaches the database.
-        if (!Services.Subscription.SubscriptionUiGate.EnsureMutation("Employees"))
+        if (!SalonManagement.Services.Subscription.SubscriptionUiGate.EnsureMutation("Employees"))
             return;
 
         if (SelectedEmployee is null)

@@ -165,7 +165,7 @@ public partial class TurnQueueViewModel : ViewModelBase
             && _auth.CurrentEmployee is not null
             && turn.Status == TicketStatus.CheckedIn)
         {
-            var checkedOut = await _checkout.TryCheckOutAsync(turn.Id, _auth.CurrentEmployee.Id)
+            var checkedOut = await _checkout.TryCheckOutAsync(turn.Id, _auth.CurrentEmployee.Id, null, false)
                 .ConfigureAwait(true);
             StatusMessage = checkedOut
                 ? $"Checkout complete · {turn.TicketNumber}"
