@@ -65,6 +65,8 @@ public partial class App : System.Windows.Application
         var dbPath = Path.Combine(dataDir, "SalonManagement.db");
 
         _host = Host.CreateDefaultBuilder()
+            // appsettings.json is copied next to the exe; read it from there whatever the working folder.
+            .UseContentRoot(AppContext.BaseDirectory)
             .ConfigureServices((_, services) =>
             {
                 // The context itself is a singleton while its options are scoped, so all code
@@ -333,6 +335,10 @@ public partial class App : System.Windows.Application
         var window = _host.Services.GetRequiredService<SalonManagement.MainWindow>();
         window.Icon = LoadAppIcon();
         window.Show();
+        // App.xaml starts with OnExplicitShutdown so a dialog shown before this point cannot end the
+        // program; from here on, closing the main window ends it.
+        MainWindow = window;
+        ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose;
 
         // Banner reflects what the start-up sync left behind.
         main.RefreshSubscriptionBanner();
