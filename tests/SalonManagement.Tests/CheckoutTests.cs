@@ -1,10 +1,14 @@
 using System.Net.Http.Json;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using SalonManagement.Configuration;
 using SalonManagement.Models;
 using SalonManagement.Models.Checkout;
+using SalonManagement.Modules.Checkout;
 using SalonManagement.Repositories;
 using SalonManagement.Repositories.Checkout;
+using SalonManagement.Repositories.Interfaces;
 using SalonManagement.Services;
 using SalonManagement.Services.Checkout;
 using SalonManagement.Services.Interfaces;
@@ -13,9 +17,11 @@ using SalonManagement.ViewModels;
 
 namespace SalonManagement.Tests;
 
-// Checkout through the module's services, built as CheckoutModule registers them, on a seeded
-// database with the cloud on the stand-in. CommissionEngine and CheckoutAnalytics (CheckoutServices.cs
-// waits for App.xaml.cs) and TechnicianDaySyncService (not yet in the build) are the Null<T> double.
+// Checkout through the services CheckoutModule.AddCheckoutModule registers, resolved from a ServiceCollection
+// that holds the rest as App.xaml.cs registers it, on a seeded database with the cloud on the stand-in.
+// Null<T> doubles: TechnicianDaySyncService (QueuePublish starts a 1.2 s debounced publish on a pool thread
+// that reads the day board after the test), and the appointment and time clock services EmployeeDayService takes
+// (not the module's; a sale of a walk-in ticket never calls them).
 [Collection("LocalAppData")]
 public class CheckoutTests : IClassFixture<CloudStubFixture>, IDisposable
 {
@@ -35,11 +41,15 @@ public class CheckoutTests : IClassFixture<CloudStubFixture>, IDisposable
         Directory.Delete(_dir, true);
     }
 
-    private sealed record Salon(TestDb T, CheckoutSessionService Session, CheckoutTicketAdapter Tickets, RefundEngine Refunds,
-        GiftCardService Gifts, MobileCheckoutImportService Mobile, DeskCheckoutAuditService Audit, DualTicketViewModel Dual,
-        ISalonCheckinApiClient Api, Employee Amy, Employee Brian, Employee Desk, Service Manicure) : IDisposable
+    private sealed record Salon(TestDb T, ServiceProvider Sp, ICheckoutSessionService Session, ICheckoutTicketAdapter Tickets,
+        IRefundEngine Refunds, IGiftCardService Gifts, IMobileCheckoutImportService Mobile, IDeskCheckoutAuditService Audit,
+        DualTicketViewModel Dual, ISalonCheckinApiClient Api, Employee Amy, Employee Brian, Employee Desk, Service Manicure) : IDisposable
     {
-        public void Dispose() => T.Dispose();
+        public void Dispose()
+        {
+            Sp.Dispose();
+            T.Dispose();
+        }
 
         /// <summary>A checked-in ticket of Amy's, as it stands when service has started.</summary>
         public async Task<CheckoutTicketSnapshot> TicketAsync(string customer = "Jane", decimal price = 40m)
@@ -73,43 +83,40 @@ public class CheckoutTests : IClassFixture<CloudStubFixture>, IDisposable
         var (db, gate) = (t.Db, t.Gate);
         var manicure = new Service { Name = "Manicure", Price = 40m, DurationMinutes = 30 };
         db.Services.Add(manicure);
-        var amy = new Employee { FullName = "Amy", Role = EmployeeRole.Technician, IsActive = true };
+        var amy = new Employee { FullName = "Amy", Role = EmployeeRole.Technician, IsActive = true, CommissionPercent = 40m };
         var brian = new Employee { FullName = "Brian", Role = EmployeeRole.Technician, IsActive = true };
         var desk = new Employee { FullName = "Rita", Role = EmployeeRole.Receptionist, IsActive = true };
         db.Employees.AddRange(amy, brian, desk);
         await db.SaveChangesAsync();
 
-        var employees = new EmployeeRepository(db, gate);
-        var services = new ServiceRepository(db, gate);
-        var settings = new SalonSettingsRepository(db, gate);
-        var audit = new AuditService(db);
-        var loc = new LanguageService();
-        var api = _stub.Desk(salonId, new CloudSessionStore()).Api;
-        var engine = new TurnEngine(db, settings, employees, services, audit);
-        var notify = new StaffNotifyService(employees, api, loc);
-        var day = new EmployeeDayService(db, employees, audit, Null<IAppointmentService>.Create(), engine, new TechnicianStatsService(db), api,
-            services, loc, notify, new KioskLanClient(settings, new SalonCheckinApiOptions()),
-            Null<ITimeClockService>.Create(), Null<IPayrollLaborService>.Create(), settings, gate);
-        var floor = new TechnicianFloorService(db, gate, settings, engine, loc, day,
-            new OvertimeWorkingClearService(db, settings, employees, day, notify, loc));
-
-        var options = new CheckoutOptions { Enabled = true };
-        var repo = new CheckoutRepository(db);
-        var calc = new CheckoutCalculator();
-        var analytics = Null<ICheckoutAnalytics>.Create();
-        var daySync = Null<ITechnicianDaySyncService>.Create();
-        var gifts = new GiftCardService(new GiftCardRepository(db, gate), new QrCodeService(), audit, api);
-        var receipts = new CheckoutReceiptService(repo, settings);
-        var session = new CheckoutSessionService(day, repo, calc, new LoyaltyEngine(repo, options), new MembershipEngine(repo, options),
-            Null<ICommissionEngine>.Create(), analytics, gifts, receipts, options, audit, employees, daySync);
-        var mobile = new MobileCheckoutImportService(api, db, gate, employees, services, session, calc, repo, receipts, settings, options,
-            day, floor, audit, daySync);
-        var linked = new LinkedTicketRepository(db);
-        var allocation = new RevenueAllocationService();
-        var dual = new DualTicketViewModel(employees, services, allocation, new DualTicketService(linked, allocation, db),
-            new DualTicketReportService(linked));
-        return new Salon(t, session, new CheckoutTicketAdapter(db, employees), new RefundEngine(repo, analytics, options), gifts, mobile,
-            new DeskCheckoutAuditService(db, audit), dual, api, amy, brian, desk, manicure);
+        var sc = new ServiceCollection()
+            .AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection([new("Checkout:Enabled", "true")]).Build())
+            .AddSingleton(db).AddSingleton(gate).AddSingleton(new SalonCheckinApiOptions())
+            .AddSingleton<ISalonCheckinApiClient>(_stub.Desk(salonId, new CloudSessionStore()).Api)
+            .AddSingleton<ILanguageService, LanguageService>()
+            .AddSingleton<IQrCodeService, QrCodeService>()
+            .AddSingleton<IEmployeeRepository, EmployeeRepository>()
+            .AddSingleton<IGiftCardRepository, GiftCardRepository>()
+            .AddSingleton<IServiceRepository, ServiceRepository>()
+            .AddSingleton<IKioskLanClient, KioskLanClient>()
+            .AddSingleton<ISalonSettingsRepository, SalonSettingsRepository>()
+            .AddSingleton<IAuditService, AuditService>()
+            .AddSingleton<ITurnEngine, TurnEngine>()
+            .AddSingleton<IGiftCardService, GiftCardService>()
+            .AddSingleton<IStaffNotifyService, StaffNotifyService>()
+            .AddSingleton<ITechnicianStatsService, TechnicianStatsService>()
+            .AddSingleton<IPayrollLaborService, PayrollLaborService>()
+            .AddSingleton<ITechnicianFloorService, TechnicianFloorService>()
+            .AddSingleton<IOvertimeWorkingClearService, OvertimeWorkingClearService>()
+            .AddSingleton(Null<IAppointmentService>.Create())
+            .AddSingleton(Null<ITimeClockService>.Create())
+            .AddCheckoutModule()
+            .AddSingleton(Null<ITechnicianDaySyncService>.Create());
+        var sp = sc.BuildServiceProvider();
+        T Get<T>() where T : notnull => sp.GetRequiredService<T>();
+        return new Salon(t, sp, Get<ICheckoutSessionService>(), Get<ICheckoutTicketAdapter>(), Get<IRefundEngine>(), Get<IGiftCardService>(),
+            Get<IMobileCheckoutImportService>(), Get<IDeskCheckoutAuditService>(), Get<DualTicketViewModel>(), Get<ISalonCheckinApiClient>(),
+            amy, brian, desk, manicure);
     }
 
     [Fact]
@@ -221,6 +228,9 @@ public class CheckoutTests : IClassFixture<CloudStubFixture>, IDisposable
             lines.Select(l => (l.TechnicianId, l.ServiceRevenue, l.TipRevenue, l.CheckoutTransactionId)));
         var tips = await s.T.Db.Tips.Where(x => x.TurnId == ticket.TurnId).OrderBy(x => x.EmployeeId).ToListAsync();
         Assert.Equal([(s.Amy.Id, 5m), (s.Brian.Id, 5m)], tips.Select(x => (x.EmployeeId, x.Amount)));
+        var commissions = await s.T.Db.CheckoutCommissions.OrderBy(c => c.EmployeeId).ToListAsync();
+        Assert.Equal([(s.Amy.Id, 20m, 8m, 5m), (s.Brian.Id, 20m, 0m, 5m)],
+            commissions.Select(c => (c.EmployeeId, c.ServiceRevenue, c.CommissionAmount, c.TipAmount)));
     }
 
     [Fact]
