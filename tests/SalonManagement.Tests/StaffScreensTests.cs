@@ -1,6 +1,8 @@
 using System.Reflection;
 using Microsoft.EntityFrameworkCore;
+using LiveChartsCore.SkiaSharpView;
 using SalonManagement.Configuration;
+using SalonManagement.Helpers;
 using SalonManagement.Models;
 using SalonManagement.Repositories;
 using SalonManagement.Services;
@@ -12,8 +14,12 @@ using SalonManagement.ViewModels;
 namespace SalonManagement.Tests;
 
 // The staff screens' view models over the real staff day, built as App.xaml.cs builds them, with the
-// cloud on the stand-in. Services not yet in the build (appointments, time clock, payroll labour,
-// checkout) are the do-nothing Null<T> double; the signed-in person is SignedIn.
+// cloud on the stand-in. Navigation, the service provider, the checkout launcher and the kiosk dialogs,
+// which the tested paths never reach, are the do-nothing Null<T> double, and so are appointments: the
+// clock publishes their online schedule unawaited, which on the UI thread takes turns with the clock's
+// reads but here would run beside them on the one context. The signed-in person is SignedIn. A path
+// that passes SubscriptionUiGate reads App.WorkspaceSubscription (App is a WPF Application) and cannot
+// run here.
 [Collection("LocalAppData")]
 public class StaffScreensTests : IClassFixture<CloudStubFixture>, IDisposable
 {
@@ -34,7 +40,8 @@ public class StaffScreensTests : IClassFixture<CloudStubFixture>, IDisposable
     }
 
     private sealed record Salon(TestDb T, EmployeeDayService Day, TurnQueueService Queue, EmployeeRepository Employees,
-        ServiceRepository Services, SalonSettingsRepository Settings, Service Manicure) : IDisposable
+        ServiceRepository Services, SalonSettingsRepository Settings, Service Manicure, TimeClockService Clock,
+        TechnicianFloorService Floor, IAppointmentService Appointments, ISalonCheckinApiClient Api) : IDisposable
     {
         public void Dispose() => T.Dispose();
 
@@ -73,13 +80,33 @@ public class StaffScreensTests : IClassFixture<CloudStubFixture>, IDisposable
         var api = _stub.Desk(salonId, new CloudSessionStore()).Api;
         var engine = new TurnEngine(db, settings, employees, services, audit);
         var notify = new StaffNotifyService(employees, api, loc);
+        var qr = new QrCodeService();
         var appointments = Null<IAppointmentService>.Create();
+        var labor = new PayrollLaborService(db);
+        var clock = new TimeClockService(employees, settings, new ShiftAutoCloseService(db, audit, loc, labor), labor, engine, audit,
+            qr, loc, appointments);
         var day = new EmployeeDayService(db, employees, audit, appointments, engine, new TechnicianStatsService(db), api,
-            services, loc, notify, new KioskLanClient(settings, new SalonCheckinApiOptions()),
-            Null<ITimeClockService>.Create(), Null<IPayrollLaborService>.Create(), settings, gate);
+            services, loc, notify, new KioskLanClient(settings, new SalonCheckinApiOptions()), clock, labor, settings, gate);
         var queue = new TurnQueueService(new TurnRepository(db, gate), employees, services, settings, audit, engine, db,
             gate, notify, appointments, api);
-        return new Salon(t, day, queue, employees, services, settings, manicure);
+        var floor = new TechnicianFloorService(db, gate, settings, engine, loc, day,
+            new OvertimeWorkingClearService(db, settings, employees, day, notify, loc));
+        return new Salon(t, day, queue, employees, services, settings, manicure, clock, floor, appointments, api);
+    }
+
+    /// <summary>The camera and face enrolment as App.xaml.cs builds them; with no camera on this machine they report none.</summary>
+    private static (BarcodeCameraService Camera, FaceRecognitionService Face) Devices(EmployeeRepository employees)
+    {
+        var (options, monitor) = (new MotionOptions(), new MotionMonitorService());
+        var motion = new MotionService(options, monitor);
+        var camera = new BarcodeCameraService(motion, options);
+        return (camera, new FaceRecognitionService(employees, camera, motion, monitor));
+    }
+
+    /// <summary>Waits for what a view model's constructor starts and does not await.</summary>
+    private static async Task UntilAsync(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(25);
     }
 
     [Fact]
@@ -113,7 +140,7 @@ public class StaffScreensTests : IClassFixture<CloudStubFixture>, IDisposable
         await s.Day.StartServiceAsync(turn.Id, amy.Id);
         await s.Day.FinishServiceAsync(turn.Id, amy.Id);
         var vm = new MyDayViewModel(SignedIn.As(amy), s.Day, s.Queue, s.Services, s.Employees,
-            Null<ITimeClockService>.Create(), Null<IKioskConfirmService>.Create(), new LanguageService());
+            s.Clock, Null<IKioskConfirmService>.Create(), new LanguageService());
         await vm.RefreshCommand.ExecuteAsync(null);
 
         var row = Assert.Single(vm.Tickets);
@@ -155,6 +182,135 @@ public class StaffScreensTests : IClassFixture<CloudStubFixture>, IDisposable
         var team = await ReportAsync(owner);
         Assert.Equal((110m, 3), (team.TotalAmount, team.MatchCount));
         Assert.Equal([("Brian", 60m, 1), ("Amy", 50m, 2)], team.Leaderboard.Select(r => (r.Name, r.Total, r.Rank)));
+    }
+
+    [Fact]
+    public async Task Floor_refresh_shows_the_snapshot_with_the_signed_in_technician_marked()
+    {
+        using var s = await OpenAsync("salon-floorvm");
+        var amy = await s.TechAsync("Amy");
+        var brian = await s.TechAsync("Brian");
+        var turn = await s.Queue.AddWalkInAsync("Jane", s.Manicure.Id, amy.Id);
+        await s.Day.StartServiceAsync(turn.Id, amy.Id);
+        var vm = new TechnicianFloorViewModel(s.Floor, s.Employees, SignedIn.As(amy), Null<INavigationService>.Create(),
+            Null<IServiceProvider>.Create(), new LanguageService());
+        await UntilAsync(() => vm.WorkingTechnicians.Count > 0);
+
+        var card = Assert.Single(vm.WorkingTechnicians);
+        Assert.Equal((amy.Id, true, turn.TicketNumber), (card.EmployeeId, card.IsMe, card.CurrentTicketNumber));
+        Assert.Equal([(brian.Id, false)], vm.ReadyTechnicians.Select(c => (c.EmployeeId, c.IsMe)));
+        Assert.Equal(("Brian", "1 available · 1 working · Next: Brian"), (vm.NextUpName, vm.SummaryText));
+
+        await s.Day.FinishServiceAsync(turn.Id, amy.Id);
+        await vm.RefreshCommand.ExecuteAsync(null);
+        Assert.Empty(vm.WorkingTechnicians);
+        Assert.Equal((2, 0, false), (vm.AvailableCount, vm.WorkingCount, vm.HasWorking));
+    }
+
+    [Fact]
+    public async Task Ticket_scan_shows_a_queued_ticket_for_check_in_and_reports_an_unknown_code()
+    {
+        // Starting and finishing from this screen pass SubscriptionUiGate (TicketScanViewModel.StartThenReturnAsync and
+        // CheckoutThenReturnAsync), so only the scan's lookup runs here.
+        using var s = await OpenAsync("salon-scanvm");
+        var amy = await s.TechAsync("Amy");
+        var turn = await s.Queue.AddWalkInAsync("Jane", s.Manicure.Id, amy.Id);
+        var vm = new TicketScanViewModel(s.Day, Null<INavigationService>.Create(), new LanguageService(), SignedIn.As(amy),
+            Devices(s.Employees).Camera, Null<IServiceProvider>.Create(), s.Services,
+            new CategoryServiceAdapter(s.T.Db, s.T.Gate), new CatalogSyncService(s.Api, s.T.Db, s.T.Gate, s.Settings, s.Employees),
+            new TicketSlipPrintService(), s.Settings, Null<IKioskConfirmService>.Create(), s.Queue);
+        vm.Prepare(amy, justClockedIn: false, message: "");
+        await UntilAsync(() => vm.CatalogCategories.Count > 0);
+        Assert.Equal([turn.TicketNumber], vm.WaitingTickets.Select(t => t.TicketNumber));
+
+        vm.ScanCode = "T-0000-999";
+        await vm.ScanCommand.ExecuteAsync(null);
+        Assert.Equal(("Ticket not found: “T-0000-999”.", false), (vm.ErrorMessage, vm.HasResult));
+
+        vm.ScanCode = turn.TicketNumber;
+        await vm.ScanCommand.ExecuteAsync(null);
+        Assert.Equal((turn.Id, true, false), (vm.LastTicket!.TurnId, vm.ShowCheckInSection, vm.ShowCheckoutSection));
+        Assert.Equal("Manicure", vm.SelectedService?.Name);
+    }
+
+    [Fact]
+    public async Task Time_clock_kiosk_identifies_by_pin_and_clocks_in_and_out()
+    {
+        using var s = await OpenAsync("salon-kiosk");
+        var amy = new Employee { FullName = "Amy", Role = EmployeeRole.Technician, IsActive = true, PasscodeHash = PasscodeHelper.Hash("2468") };
+        s.T.Db.Employees.Add(amy);
+        await s.T.Db.SaveChangesAsync();
+        var loc = new LanguageService();
+        var vm = new TimeClockKioskViewModel(s.Clock, loc, Devices(s.Employees).Camera, new QrCodeService());
+
+        vm.LookupValue = "2468";
+        await vm.IdentifyCommand.ExecuteAsync(null);
+        Assert.Equal(("Amy", true), (vm.EmployeeName, vm.HasEmployee));
+        Assert.Contains(loc.T("TimeClockOffClock"), vm.HoursText);
+
+        await vm.ClockInCommand.ExecuteAsync(null);
+        Assert.Contains(loc.T("TimeClockOnClock"), vm.HoursText);
+        var status = await s.T.Db.EmployeeDailyStatuses.AsNoTracking().SingleAsync(d => d.EmployeeId == amy.Id);
+        Assert.Equal((true, false), (status.LoginTime.HasValue, status.LogoutTime.HasValue));
+
+        await vm.ClockOutCommand.ExecuteAsync(null);
+        Assert.Contains(loc.T("TimeClockOffClock"), vm.HoursText);
+        status = await s.T.Db.EmployeeDailyStatuses.AsNoTracking().SingleAsync(d => d.EmployeeId == amy.Id);
+        Assert.True(status.LogoutTime.HasValue);
+    }
+
+    [Fact]
+    public async Task Adding_an_employee_suggests_a_pin_no_one_uses()
+    {
+        // Saving passes SubscriptionUiGate and App.WorkspaceSubscription (EmployeeViewModel.SaveAsync), so the refusal of a
+        // taken PIN cannot run here; its rule, PasscodeHelper.IsTaken, is checked in SharedRulesTests.
+        using var s = await OpenAsync("salon-emp");
+        var amy = await s.TechAsync("Amy");
+        amy.PasscodeHash = PasscodeHelper.Hash("1001");
+        await s.T.Db.SaveChangesAsync();
+        var owner = await s.T.Db.Employees.SingleAsync(e => e.Role == EmployeeRole.Owner);
+        var (camera, face) = Devices(s.Employees);
+        var vm = new EmployeeViewModel(s.Employees, camera, face, new AuditService(s.T.Db), SignedIn.As(owner), s.Appointments,
+            new CatalogSyncService(s.Api, s.T.Db, s.T.Gate, s.Settings, s.Employees), new LanguageService(),
+            new TechnicianSkillService(s.T.Db), s.Settings, s.Api);
+        await UntilAsync(() => vm.FilteredEmployees.Count > 0);
+
+        vm.BeginAddCommand.Execute(null);
+        Assert.Equal(("1002", true), (vm.EditPasscode, vm.IsAdding));
+    }
+
+    [Fact]
+    public async Task Dashboard_shows_the_days_revenue_tips_turns_appointments_and_returning_clients()
+    {
+        using var s = await OpenAsync("salon-dash");
+        var amy = await s.TechAsync("Amy");
+        var brian = await s.TechAsync("Brian");
+        async Task<Turn> DoneAsync(Employee e, string client, decimal price, DateTime at)
+        {
+            var t = new Turn { EmployeeId = e.Id, ServiceId = s.Manicure.Id, CustomerName = client, Price = price, Timestamp = at,
+                IsCompleted = true, Status = TicketStatus.Completed, TicketNumber = $"X-{at:MMddHH}-{e.Id}" };
+            s.T.Db.Turns.Add(t);
+            await s.T.Db.SaveChangesAsync();
+            return t;
+        }
+        await DoneAsync(amy, "Jane", 30m, DateTime.Today.AddDays(-3).AddHours(11));
+        var jane = await DoneAsync(amy, "jane", 30m, DateTime.Today.AddHours(10));
+        await DoneAsync(amy, "Kim", 45m, DateTime.Today.AddHours(14));
+        await DoneAsync(brian, "Lee", 25m, DateTime.Today.AddHours(14));
+        s.T.Db.Tips.Add(new Tip { TurnId = jane.Id, EmployeeId = amy.Id, Amount = 6m, CreatedAt = DateTime.Today.AddHours(10) });
+        s.T.Db.Appointments.Add(new Appointment { CustomerName = "May", CustomerPhone = "5551234567", ServiceId = s.Manicure.Id,
+            AppointmentTime = DateTime.Today.AddHours(16), CheckInQrCode = "APT-1" });
+        await s.T.Db.SaveChangesAsync();
+        var owner = await s.T.Db.Employees.SingleAsync(e => e.Role == EmployeeRole.Owner);
+
+        var vm = new DashboardViewModel(new DashboardService(s.T.Db, new TechnicianStatsService(s.T.Db)), SignedIn.As(owner),
+            Null<INavigationService>.Create(), new AuditService(s.T.Db));
+        await UntilAsync(() => vm.RevenueSeries.Length > 0);
+
+        Assert.Equal((100m, 6m, 3, 1, 33.3), (vm.RevenueToday, vm.TipsToday, vm.TurnsCompleted, vm.AppointmentsToday, vm.ReturnRate));
+        Assert.Equal(["Amy: 2 turns", "Brian: 1 turns"], vm.TopTechs);
+        var byHour = ((ColumnSeries<double>)vm.RevenueSeries[0]).Values!.ToArray();
+        Assert.Equal((12, 30d, 70d, 100d), (byHour.Length, byHour[1], byHour[5], byHour.Sum()));
     }
 }
 
