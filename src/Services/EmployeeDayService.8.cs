@@ -13,17 +13,13 @@ public partial class EmployeeDayService : IEmployeeDayService
 {
     // ── Smart clock-in (auto-triggered by first ticket start) ──────
 
-    /// <summary>Puts the technician on the clock before a ticket starts; AutoClockedIn is true on a fresh clock-in.</summary>
-    private Task<(bool Ok, bool AutoClockedIn, bool AutoEndedBreak, string ScanTime, string Detail)>
-        EnsureOnClockForTicketStartAsync(int employeeId) => TryClockInForTicketAsync(employeeId);
-
     /// <summary>
-    /// Idempotent. Returns (clockedIn, alreadyClockedIn, breakWasEnded, clockInDisplayTime, endingBreakName).
+    /// Idempotent. Returns (Ok, AutoClockedIn, AutoEndedBreak, ScanTime, Detail); AutoClockedIn is true on a fresh clock-in.
     /// If already clocked in, the call is a no-op except it'll clear IsOnBreak
     /// — performing a service means the tech is back at the floor by definition.
     /// </summary>
-    public async Task<(bool clockedIn, bool alreadyClockedIn, bool breakWasEnded, string clockInDisplayTime, string endingBreakName)>
-        TryClockInForTicketAsync(int employeeId)
+    public async Task<(bool Ok, bool AutoClockedIn, bool AutoEndedBreak, string ScanTime, string Detail)>
+        EnsureOnClockForTicketStartAsync(int employeeId)
     {
         // Status rows are keyed by employee and calendar day, so a shift past midnight looks up a
         // new row.
