@@ -1,5 +1,4 @@
 using SalonManagement.Models;
-using SalonManagement.Services.Interfaces;
 
 namespace SalonManagement.Services;
 
@@ -28,35 +27,4 @@ public static class TicketDisplay
     /// <summary>Revenue per hour worked, "$42.50/h", or a dash when there is none.</summary>
     public static string ProductivityText(decimal revenuePerHour)
         => revenuePerHour > 0 ? $"{revenuePerHour:C}/h" : "—";
-
-    /// <summary>A board row from the primary technician's side (a completed flag wins over a stale status).</summary>
-    public static DayTicketRow ToRow(Turn t)
-    {
-        var status = t.IsCompleted ? TicketStatus.Completed : t.Status;
-        return new DayTicketRow
-        {
-            TurnId = t.Id,
-            TicketNumber = TicketLabel(t.TicketNumber, t.Id),
-            CustomerName = t.CustomerName,
-            ServiceName = t.Service?.Name ?? "Service",
-            ServiceId = t.ServiceId,
-            Amount = t.IsDualTicket ? Math.Round(t.Price / 2m, 2) : t.Price,
-            TicketPrice = t.Price,
-            TipAmount = t.Tips.Where(x => x.EmployeeId == t.EmployeeId).Sum(x => x.Amount),
-            TurnCredit = t.TurnCredit,
-            Status = status,
-            StatusText = StatusText(status, t.EmployeeId),
-            CheckInText = t.CheckInTime?.ToString("t") ?? "—",
-            CheckOutText = t.CheckOutTime?.ToString("t") ?? "—",
-            TurnTypeText = t.TurnType.ToString(),
-            IsDual = t.IsDualTicket,
-            DualPartnerName = t.PartnerEmployee?.FullName ?? string.Empty,
-            QueuePosition = t.QueuePosition,
-            CanCheckIn = status == TicketStatus.Waiting,
-            CanCheckOut = status is TicketStatus.Waiting or TicketStatus.CheckedIn,
-            TechnicianName = t.Employee?.FullName ?? "Tech",
-            PrimaryEmployeeId = t.EmployeeId,
-            ActivityTime = t.Timestamp
-        };
-    }
 }

@@ -80,7 +80,6 @@ public sealed class CloudMarketingClientDto
     public string Name { get; set; } = string.Empty;
     public int? BirthdayMonth { get; set; }
     public int? BirthdayDay { get; set; }
-    public DateTime? NextBirthday { get; set; }
 }
 
 /// <summary>A text the cloud sent (review, birthday or promo) and how it went.</summary>
