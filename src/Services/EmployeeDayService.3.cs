@@ -59,14 +59,7 @@ public partial class EmployeeDayService : IEmployeeDayService
         if (turnIds.Count == 0)
             return;
 
-        var mobileTurnIds = (await _db.CheckoutTransactions.AsNoTracking()
-                .Include(tx => tx.Payments)
-                .Where(tx => turnIds.Contains(tx.TurnId) && tx.Status == CheckoutStatus.Completed)
-                .ToListAsync())
-            .Where(tx => MobileCheckoutMarkers.IsMobileNotes(tx.Notes)
-                         || tx.Payments.Any(p => MobileCheckoutMarkers.IsMobileReference(p.ReferenceNumber)))
-            .Select(tx => tx.TurnId)
-            .ToHashSet();
+        var mobileTurnIds = await MobileCheckoutTurnIdsAsync(turnIds);
 
         if (mobileTurnIds.Count == 0)
             return;
@@ -80,6 +73,17 @@ public partial class EmployeeDayService : IEmployeeDayService
             row.MobileCheckoutLabel = label;
         }
     }
+
+    /// <summary>Of the given tickets, those whose completed checkout was taken on the staff phone.</summary>
+    internal async Task<HashSet<int>> MobileCheckoutTurnIdsAsync(List<int> turnIds) =>
+        (await _db.CheckoutTransactions.AsNoTracking()
+                .Include(tx => tx.Payments)
+                .Where(tx => turnIds.Contains(tx.TurnId) && tx.Status == CheckoutStatus.Completed)
+                .ToListAsync())
+            .Where(tx => MobileCheckoutMarkers.IsMobileNotes(tx.Notes)
+                         || tx.Payments.Any(p => MobileCheckoutMarkers.IsMobileReference(p.ReferenceNumber)))
+            .Select(tx => tx.TurnId)
+            .ToHashSet();
 
     private static void ApplyServices(DayTicketRow row, IReadOnlyList<Service> services)
     {

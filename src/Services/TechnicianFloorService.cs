@@ -3,7 +3,6 @@ using SalonManagement.Data;
 using SalonManagement.Models;
 using SalonManagement.Models.Checkout;
 using SalonManagement.Repositories.Interfaces;
-using SalonManagement.Services.Checkout;
 using SalonManagement.Services.Interfaces;
 
 namespace SalonManagement.Services;
@@ -49,12 +48,7 @@ public sealed class TechnicianFloorService : ITechnicianFloorService
             .Where(t => t.Status != TicketStatus.Cancelled
                         && (t.Timestamp >= today || (!t.IsCompleted && t.Status == TicketStatus.CheckedIn)))
             .ToListAsync();
-        var doneIds = turns.Where(t => t.IsCompleted).Select(t => t.Id).ToList();
-        var mobileIds = (await _db.CheckoutTransactions.AsNoTracking().Include(tx => tx.Payments)
-                .Where(tx => doneIds.Contains(tx.TurnId) && tx.Status == CheckoutStatus.Completed).ToListAsync())
-            .Where(tx => MobileCheckoutMarkers.IsMobileNotes(tx.Notes)
-                         || tx.Payments.Any(p => MobileCheckoutMarkers.IsMobileReference(p.ReferenceNumber)))
-            .Select(tx => tx.TurnId).ToHashSet();
+        var mobileIds = await _day.MobileCheckoutTurnIdsAsync(turns.Where(t => t.IsCompleted).Select(t => t.Id).ToList());
 
         var scores = (await _engine.ScoreAvailableTechniciansAsync()).ToDictionary(s => s.EmployeeId);
         // Ready technicians in the order the rotation hands out the next walk-in.
