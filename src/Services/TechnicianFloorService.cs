@@ -4,6 +4,7 @@ using SalonManagement.Models;
 using SalonManagement.Models.Checkout;
 using SalonManagement.Repositories.Interfaces;
 using SalonManagement.Services.Interfaces;
+using SalonManagement.Views.Appointments;
 
 namespace SalonManagement.Services;
 
@@ -124,7 +125,7 @@ public sealed class TechnicianFloorService : ITechnicianFloorService
             EmployeeId = emp.Id,
             FullName = emp.FullName,
             Position = emp.Position,
-            Initials = Initials(emp.FullName),
+            Initials = AppointmentTimelinePresenter.InitialsOf(emp.FullName),
             AvatarImagePath = emp.AvatarImagePath,
             HasAvatar = File.Exists(emp.AvatarImagePath),
             Status = status,
@@ -180,12 +181,6 @@ public sealed class TechnicianFloorService : ITechnicianFloorService
             SkillLevel = emp.SkillLevel,
             FairnessScore = score?.TurnScore ?? 0,
         };
-    }
-
-    private static string Initials(string name)
-    {
-        var parts = (name ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        return parts.Length == 0 ? "?" : string.Concat(parts.Take(2).Select(p => char.ToUpperInvariant(p[0])));
     }
 
     /// <summary>
