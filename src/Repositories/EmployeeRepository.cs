@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using SalonManagement.Data;
 using SalonManagement.Models;
 using SalonManagement.Repositories.Interfaces;
+using SalonManagement.Services;
 
 namespace SalonManagement.Repositories;
 
@@ -80,10 +81,12 @@ public class EmployeeRepository : Repository<Employee>, IEmployeeRepository
                 .Where(s => s.EmployeeId == employeeId && s.Date < start && s.LoginTime != null && s.LogoutTime == null)
                 .ToListAsync();
             if (open.Count == 0) return;
-            var close = (await Context.SalonSettings.AsNoTracking().FirstOrDefaultAsync())?.CloseTime ?? TimeSpan.FromHours(19);
+            var settings = await Context.SalonSettings.AsNoTracking().FirstOrDefaultAsync() ?? new SalonSettings { CloseTime = TimeSpan.FromHours(19) };
+            var schedule = BusinessHoursSchedule.FromSettings(settings);
             foreach (var s in open)
             {
-                var end = s.Date.Date + close;
+                var day = schedule.Resolve(s.Date, settings.OpenTime, settings.CloseTime);
+                var end = BusinessHoursSchedule.CloseInstant(s.Date, day.Open, day.Close);
                 s.LogoutTime = end > s.LoginTime ? end : s.LoginTime;
                 s.IsOnBreak = false;
             }

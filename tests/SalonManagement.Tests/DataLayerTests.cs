@@ -53,6 +53,9 @@ public class DataLayerTests
         var repo = new EmployeeRepository(t.Db, t.Gate);
         var owner = (await repo.GetActiveAsync()).Single();
         var today = DateTime.Today;
+        // Yesterday's own hours close at 17:00; the salon-wide close stays 19:00.
+        (await t.Db.SalonSettings.SingleAsync()).BusinessHoursJson = $"[{{\"Day\":{(int)today.AddDays(-1).DayOfWeek},\"Close\":\"17:00\"}}]";
+        await t.Db.SaveChangesAsync();
         await repo.UpsertDailyStatusAsync(new EmployeeDailyStatus { EmployeeId = owner.Id, Date = today.AddDays(-1), LoginTime = today.AddDays(-1).AddHours(10) });
         var now = await repo.UpsertDailyStatusAsync(new EmployeeDailyStatus { EmployeeId = owner.Id, Date = today, LoginTime = today.AddHours(9) });
         now.BreakMinutes = 15;
@@ -60,7 +63,7 @@ public class DataLayerTests
 
         await repo.CloseOpenShiftsBeforeAsync(owner.Id, today);
 
-        Assert.Equal(today.AddDays(-1).AddHours(19), (await repo.GetDailyStatusAsync(owner.Id, today.AddDays(-1)))!.LogoutTime);
+        Assert.Equal(today.AddDays(-1).AddHours(17), (await repo.GetDailyStatusAsync(owner.Id, today.AddDays(-1)))!.LogoutTime);
         var current = (await repo.GetDailyStatusAsync(owner.Id, today.AddHours(14)))!;
         Assert.Null(current.LogoutTime);
         Assert.Equal(15, current.BreakMinutes);
