@@ -13,11 +13,7 @@ public sealed class WorkspaceSubscriptionAccess
     /// <summary>Unrestricted start, used until the host replaces it with the real instance.</summary>
     public static WorkspaceSubscriptionAccess Bootstrap { get; } = new(null) { _unrestricted = true, Mode = FeatureAccessMode.Full };
 
-    public WorkspaceSubscriptionAccess(SubscriptionStateStore? store)
-    {
-        _store = store;
-        if (store is not null) Refresh(null);
-    }
+    public WorkspaceSubscriptionAccess(SubscriptionStateStore? store) => _store = store;
 
     public event EventHandler? AccessChanged;
 
