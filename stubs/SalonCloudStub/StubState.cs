@@ -122,8 +122,6 @@ public sealed class GiftCard
     public string? Message { get; set; }
     public DateTime UpdatedUtc { get; set; }
     public DateTime CreatedUtc { get; set; }
-    public decimal CurrentBalance => Balance;
-    public decimal InitialValue => Amount;
     [JsonIgnore] public List<Redeem> Redeems { get; } = new();
 }
 
@@ -138,7 +136,6 @@ public sealed class Redeem
 public sealed class Appointment
 {
     public string Id { get; set; } = string.Empty;
-    public string AppointmentId => Id;
     public string? LocalId { get; set; }
     public string SalonId { get; set; } = string.Empty;
     public string? ClientName { get; set; }
