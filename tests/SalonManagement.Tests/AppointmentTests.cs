@@ -15,24 +15,12 @@ namespace SalonManagement.Tests;
 // Appointments, the services catalogue and the client directory, built as App.xaml.cs builds them,
 // with the cloud on the stand-in.
 [Collection("LocalAppData")]
-public class AppointmentTests : IClassFixture<CloudStubFixture>, IDisposable
+public class AppointmentTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
 {
     private readonly CloudStubFixture _stub;
-    private readonly string? _savedXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly string _dir = Directory.CreateTempSubdirectory("salon-appt-").FullName;
     private static readonly DateTime Tomorrow10 = DateTime.Today.AddDays(1).AddHours(10);
 
-    public AppointmentTests(CloudStubFixture stub)
-    {
-        _stub = stub;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _savedXdg);
-        Directory.Delete(_dir, true);
-    }
+    public AppointmentTests(CloudStubFixture stub) => _stub = stub;
 
     private sealed record Salon(TestDb T, AppointmentService Book, SalonCheckinApiClient Api, CloudSessionStore Session,
         SalonSettingsRepository Settings, EmployeeRepository Employees, Employee Amy, Service Manicure) : IDisposable

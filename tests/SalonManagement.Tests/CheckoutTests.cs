@@ -23,23 +23,11 @@ namespace SalonManagement.Tests;
 // that reads the day board after the test), and the appointment and time clock services EmployeeDayService takes
 // (not the module's; a sale of a walk-in ticket never calls them).
 [Collection("LocalAppData")]
-public class CheckoutTests : IClassFixture<CloudStubFixture>, IDisposable
+public class CheckoutTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
 {
     private readonly CloudStubFixture _stub;
-    private readonly string? _savedXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly string _dir = Directory.CreateTempSubdirectory("salon-checkout-").FullName;
 
-    public CheckoutTests(CloudStubFixture stub)
-    {
-        _stub = stub;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _savedXdg);
-        Directory.Delete(_dir, true);
-    }
+    public CheckoutTests(CloudStubFixture stub) => _stub = stub;
 
     private sealed record Salon(TestDb T, ServiceProvider Sp, ICheckoutSessionService Session, ICheckoutTicketAdapter Tickets,
         IRefundEngine Refunds, IGiftCardService Gifts, IMobileCheckoutImportService Mobile, IDeskCheckoutAuditService Audit,

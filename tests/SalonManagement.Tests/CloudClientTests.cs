@@ -10,23 +10,11 @@ namespace SalonManagement.Tests;
 // The cloud client against the stand-in cloud. The session store writes under LocalApplicationData,
 // pointed at a temp folder (XDG_DATA_HOME) as in SubscriptionTests.
 [Collection("LocalAppData")]
-public class CloudClientTests : IClassFixture<CloudStubFixture>, IDisposable
+public class CloudClientTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
 {
     private readonly CloudStubFixture _stub;
-    private readonly string? _savedXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly string _dir = Directory.CreateTempSubdirectory("salon-cloud-").FullName;
 
-    public CloudClientTests(CloudStubFixture stub)
-    {
-        _stub = stub;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _savedXdg);
-        Directory.Delete(_dir, true);
-    }
+    public CloudClientTests(CloudStubFixture stub) => _stub = stub;
 
     private SalonCheckinApiClient Api(string salonId) => _stub.Desk(salonId, new CloudSessionStore()).Api;
 

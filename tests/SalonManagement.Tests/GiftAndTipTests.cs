@@ -10,24 +10,17 @@ namespace SalonManagement.Tests;
 // Gift services through GiftCardService + GiftCardRepository on a seeded database, with the wallet
 // on the stand-in cloud (each test its own salon id); tips through TipService.
 [Collection("LocalAppData")]
-public class GiftAndTipTests : IClassFixture<CloudStubFixture>, IDisposable
+public class GiftAndTipTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
 {
     private readonly CloudStubFixture _stub;
-    private readonly string? _savedXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly string _dir = Directory.CreateTempSubdirectory("salon-gift-").FullName;
     private readonly List<TestDb> _dbs = new();
 
-    public GiftAndTipTests(CloudStubFixture stub)
-    {
-        _stub = stub;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
-    }
+    public GiftAndTipTests(CloudStubFixture stub) => _stub = stub;
 
-    public void Dispose()
+    public override void Dispose()
     {
         foreach (var db in _dbs) db.Dispose();
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _savedXdg);
-        Directory.Delete(_dir, true);
+        base.Dispose();
     }
 
     private async Task<(GiftCardService Gifts, TestDb Db, ISalonCheckinApiClient Api)> DeskAsync(string salonId)

@@ -12,23 +12,11 @@ namespace SalonManagement.Tests;
 // Registration, marketing and sample data against the stand-in cloud and a seeded temp database.
 // The session store writes under LocalApplicationData, pointed at a temp folder (XDG_DATA_HOME).
 [Collection("LocalAppData")]
-public class OnboardingTests : IClassFixture<CloudStubFixture>, IDisposable
+public class OnboardingTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
 {
     private readonly CloudStubFixture _stub;
-    private readonly string? _savedXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly string _dir = Directory.CreateTempSubdirectory("salon-onboard-").FullName;
 
-    public OnboardingTests(CloudStubFixture stub)
-    {
-        _stub = stub;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _savedXdg);
-        Directory.Delete(_dir, true);
-    }
+    public OnboardingTests(CloudStubFixture stub) => _stub = stub;
 
     private CloudRegistrationApiClient Registration() => new(new HttpClient(), new SalonCheckinApiOptions { BaseUrl = _stub.BaseUrl });
 

@@ -26,7 +26,7 @@ namespace SalonManagement.Tests;
 // (MainViewModel.cs:305, a DispatcherTimer). Presence and toast are the Null<T> double; the first two
 // name WPF types in their interfaces too, so they are null.
 [Collection("LocalAppData")]
-public class ShellTests : IClassFixture<CloudStubFixture>, IDisposable
+public class ShellTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
 {
     private static readonly (Type Service, Type Class)[] Singletons =
     {
@@ -58,22 +58,15 @@ public class ShellTests : IClassFixture<CloudStubFixture>, IDisposable
     };
 
     private readonly CloudStubFixture _stub;
-    private readonly string? _savedXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly string _dir = Directory.CreateTempSubdirectory("salon-shell-").FullName;
     // Registration saves the salon id into the appsettings.json next to the running program.
     private readonly string _appSettings = File.ReadAllText(SalonCheckinApiOptionsStore.AppSettingsPath);
 
-    public ShellTests(CloudStubFixture stub)
-    {
-        _stub = stub;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
-    }
+    public ShellTests(CloudStubFixture stub) => _stub = stub;
 
-    public void Dispose()
+    public override void Dispose()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _savedXdg);
         File.WriteAllText(SalonCheckinApiOptionsStore.AppSettingsPath, _appSettings);
-        Directory.Delete(_dir, true);
+        base.Dispose();
     }
 
     private ServiceProvider Build(TestDb t)

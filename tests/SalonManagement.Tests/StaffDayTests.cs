@@ -12,23 +12,11 @@ namespace SalonManagement.Tests;
 // cloud on the stand-in. Services not yet in the build (appointments, time clock, payroll labour)
 // are the do-nothing Null<T> double; technicians are clocked in by their daily status row.
 [Collection("LocalAppData")]
-public class StaffDayTests : IClassFixture<CloudStubFixture>, IDisposable
+public class StaffDayTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
 {
     private readonly CloudStubFixture _stub;
-    private readonly string? _savedXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly string _dir = Directory.CreateTempSubdirectory("salon-staff-").FullName;
 
-    public StaffDayTests(CloudStubFixture stub)
-    {
-        _stub = stub;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _savedXdg);
-        Directory.Delete(_dir, true);
-    }
+    public StaffDayTests(CloudStubFixture stub) => _stub = stub;
 
     private sealed record Salon(TestDb T, EmployeeDayService Day, TurnQueueService Queue, TechnicianFloorService Floor,
         ISalonCheckinApiClient Api, Service Manicure) : IDisposable

@@ -21,23 +21,11 @@ namespace SalonManagement.Tests;
 // that passes SubscriptionUiGate reads App.WorkspaceSubscription (App is a WPF Application) and cannot
 // run here.
 [Collection("LocalAppData")]
-public class StaffScreensTests : IClassFixture<CloudStubFixture>, IDisposable
+public class StaffScreensTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
 {
     private readonly CloudStubFixture _stub;
-    private readonly string? _savedXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly string _dir = Directory.CreateTempSubdirectory("salon-screens-").FullName;
 
-    public StaffScreensTests(CloudStubFixture stub)
-    {
-        _stub = stub;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _savedXdg);
-        Directory.Delete(_dir, true);
-    }
+    public StaffScreensTests(CloudStubFixture stub) => _stub = stub;
 
     private sealed record Salon(TestDb T, EmployeeDayService Day, TurnQueueService Queue, EmployeeRepository Employees,
         ServiceRepository Services, SalonSettingsRepository Settings, Service Manicure, TimeClockService Clock,

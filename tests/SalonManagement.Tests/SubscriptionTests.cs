@@ -10,19 +10,8 @@ public class LocalAppDataCollection { }
 // The stores write under LocalApplicationData, which on Linux follows XDG_DATA_HOME: each test points
 // it at a fresh temp folder.
 [Collection("LocalAppData")]
-public class SubscriptionTests : IDisposable
+public class SubscriptionTests : LocalAppDataTest
 {
-    private readonly string? _savedXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly string _dir = Directory.CreateTempSubdirectory("salon-subs-").FullName;
-
-    public SubscriptionTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _savedXdg);
-        Directory.Delete(_dir, true);
-    }
-
     [Fact]
     public void Unpaid_profile_makes_the_workspace_read_only_and_a_paid_one_allows_it()
     {

@@ -35,3 +35,21 @@ public sealed class TestDb : IDisposable
         Directory.Delete(_folder, true);
     }
 }
+
+/// <summary>
+/// A test class of the "LocalAppData" collection: for each test, LocalApplicationData (on Linux it follows
+/// XDG_DATA_HOME) is a fresh temp folder, and the variable is put back afterwards.
+/// </summary>
+public abstract class LocalAppDataTest : IDisposable
+{
+    private readonly string? _savedXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly string _dir = Directory.CreateTempSubdirectory("salon-appdata-").FullName;
+
+    protected LocalAppDataTest() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+
+    public virtual void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _savedXdg);
+        Directory.Delete(_dir, true);
+    }
+}
