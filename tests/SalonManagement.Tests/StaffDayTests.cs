@@ -1,16 +1,10 @@
 using Microsoft.EntityFrameworkCore;
-using SalonManagement.Configuration;
 using SalonManagement.Models;
-using SalonManagement.Repositories;
-using SalonManagement.Services;
-using SalonManagement.Services.Interfaces;
-using SalonManagement.Services.Onboarding;
 
 namespace SalonManagement.Tests;
 
-// The staff day: queue, rotation, tickets and the floor, built as App.xaml.cs builds them, with the
-// cloud on the stand-in. Services not yet in the build (appointments, time clock, payroll labour)
-// are the do-nothing Null<T> double; technicians are clocked in by their daily status row.
+// The staff day: queue, rotation, tickets and the floor, on the StaffSalon; technicians are clocked in
+// by their daily status row.
 [Collection("LocalAppData")]
 public class StaffDayTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
 {
@@ -18,59 +12,7 @@ public class StaffDayTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
 
     public StaffDayTests(CloudStubFixture stub) => _stub = stub;
 
-    private sealed record Salon(TestDb T, EmployeeDayService Day, TurnQueueService Queue, TechnicianFloorService Floor,
-        ISalonCheckinApiClient Api, Service Manicure) : IDisposable
-    {
-        public void Dispose() => T.Dispose();
-
-        public async Task<Employee> TechAsync(string name, int clockedInHour = 9, decimal turns = 0)
-        {
-            var e = new Employee { FullName = name, Role = EmployeeRole.Technician, IsActive = true, SkillLevel = 3 };
-            T.Db.Employees.Add(e);
-            await T.Db.SaveChangesAsync();
-            if (clockedInHour > 0)
-                T.Db.EmployeeDailyStatuses.Add(new EmployeeDailyStatus
-                    { EmployeeId = e.Id, Date = DateTime.Today, LoginTime = DateTime.Today.AddHours(clockedInHour), TotalTurns = turns });
-            await T.Db.SaveChangesAsync();
-            return e;
-        }
-
-        public async Task DoneTurnAsync(Employee e, decimal price)
-        {
-            T.Db.Turns.Add(new Turn { EmployeeId = e.Id, ServiceId = Manicure.Id, Price = price, Timestamp = DateTime.Today.AddHours(9),
-                IsCompleted = true, Status = TicketStatus.Completed, TicketNumber = $"X-{e.Id}-{price}" });
-            await T.Db.SaveChangesAsync();
-        }
-
-        public Task<Turn> TurnAsync(int id) => T.Db.Turns.AsNoTracking().SingleAsync(t => t.Id == id);
-    }
-
-    private async Task<Salon> OpenAsync(string salonId)
-    {
-        var t = await TestDb.CreateAsync();
-        var (db, gate) = (t.Db, t.Gate);
-        var manicure = new Service { Name = "Manicure", Price = 30m, DurationMinutes = 30 };
-        db.Services.Add(manicure);
-        await db.SaveChangesAsync();
-
-        var employees = new EmployeeRepository(db, gate);
-        var services = new ServiceRepository(db, gate);
-        var settings = new SalonSettingsRepository(db, gate);
-        var audit = new AuditService(db);
-        var loc = new LanguageService();
-        var api = _stub.Desk(salonId, new CloudSessionStore()).Api;
-        var engine = new TurnEngine(db, settings, employees, services, audit);
-        var notify = new StaffNotifyService(employees, api, loc);
-        var appointments = Null<IAppointmentService>.Create();
-        var day = new EmployeeDayService(db, employees, audit, appointments, engine, new TechnicianStatsService(db), api,
-            services, loc, notify, new KioskLanClient(settings, new SalonCheckinApiOptions()),
-            Null<ITimeClockService>.Create(), Null<IPayrollLaborService>.Create(), settings, gate);
-        var queue = new TurnQueueService(new TurnRepository(db, gate), employees, services, settings, audit, engine, db,
-            gate, notify, appointments, api);
-        var floor = new TechnicianFloorService(db, gate, settings, engine, loc, day,
-            new OvertimeWorkingClearService(db, settings, employees, day, notify, loc));
-        return new Salon(t, day, queue, floor, api, manicure);
-    }
+    private Task<StaffSalon> OpenAsync(string salonId) => StaffSalon.OpenAsync(_stub, salonId);
 
     [Fact]
     public async Task Walk_in_goes_to_the_technician_the_salon_turn_rule_ranks_first()

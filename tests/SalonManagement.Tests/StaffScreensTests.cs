@@ -8,16 +8,13 @@ using SalonManagement.Repositories;
 using SalonManagement.Services;
 using SalonManagement.Services.Checkout;
 using SalonManagement.Services.Interfaces;
-using SalonManagement.Services.Onboarding;
 using SalonManagement.ViewModels;
 
 namespace SalonManagement.Tests;
 
-// The staff screens' view models over the real staff day, built as App.xaml.cs builds them, with the
-// cloud on the stand-in. Navigation, the service provider, the checkout launcher and the kiosk dialogs,
-// which the tested paths never reach, are the do-nothing Null<T> double, and so are appointments: the
-// clock publishes their online schedule unawaited, which on the UI thread takes turns with the clock's
-// reads but here would run beside them on the one context. The signed-in person is SignedIn. A path
+// The staff screens' view models over the real staff day (StaffSalon). Navigation, the service provider,
+// the checkout launcher and the kiosk dialogs, which the tested paths never reach, are the do-nothing
+// Null<T> double. The signed-in person is SignedIn. A path
 // that passes SubscriptionUiGate reads App.WorkspaceSubscription (App is a WPF Application) and cannot
 // run here.
 [Collection("LocalAppData")]
@@ -27,60 +24,7 @@ public class StaffScreensTests : LocalAppDataTest, IClassFixture<CloudStubFixtur
 
     public StaffScreensTests(CloudStubFixture stub) => _stub = stub;
 
-    private sealed record Salon(TestDb T, EmployeeDayService Day, TurnQueueService Queue, EmployeeRepository Employees,
-        ServiceRepository Services, SalonSettingsRepository Settings, Service Manicure, TimeClockService Clock,
-        TechnicianFloorService Floor, IAppointmentService Appointments, ISalonCheckinApiClient Api) : IDisposable
-    {
-        public void Dispose() => T.Dispose();
-
-        public async Task<Employee> TechAsync(string name)
-        {
-            var e = new Employee { FullName = name, Role = EmployeeRole.Technician, IsActive = true };
-            T.Db.Employees.Add(e);
-            await T.Db.SaveChangesAsync();
-            T.Db.EmployeeDailyStatuses.Add(new EmployeeDailyStatus { EmployeeId = e.Id, Date = DateTime.Today, LoginTime = DateTime.Today.AddHours(9) });
-            await T.Db.SaveChangesAsync();
-            return e;
-        }
-
-        public async Task DoneTurnAsync(Employee e, decimal price, int daysAgo)
-        {
-            T.Db.Turns.Add(new Turn { EmployeeId = e.Id, ServiceId = Manicure.Id, Price = price, TurnCredit = 1,
-                Timestamp = DateTime.Today.AddDays(-daysAgo).AddHours(10), IsCompleted = true, Status = TicketStatus.Completed,
-                TicketNumber = $"X-{e.Id}-{daysAgo}" });
-            await T.Db.SaveChangesAsync();
-        }
-    }
-
-    private async Task<Salon> OpenAsync(string salonId)
-    {
-        var t = await TestDb.CreateAsync();
-        var (db, gate) = (t.Db, t.Gate);
-        var manicure = new Service { Name = "Manicure", Price = 30m, DurationMinutes = 30 };
-        db.Services.Add(manicure);
-        await db.SaveChangesAsync();
-
-        var employees = new EmployeeRepository(db, gate);
-        var services = new ServiceRepository(db, gate);
-        var settings = new SalonSettingsRepository(db, gate);
-        var audit = new AuditService(db);
-        var loc = new LanguageService();
-        var api = _stub.Desk(salonId, new CloudSessionStore()).Api;
-        var engine = new TurnEngine(db, settings, employees, services, audit);
-        var notify = new StaffNotifyService(employees, api, loc);
-        var qr = new QrCodeService();
-        var appointments = Null<IAppointmentService>.Create();
-        var labor = new PayrollLaborService(db);
-        var clock = new TimeClockService(employees, settings, new ShiftAutoCloseService(db, audit, loc, labor), labor, engine, audit,
-            qr, loc, appointments);
-        var day = new EmployeeDayService(db, employees, audit, appointments, engine, new TechnicianStatsService(db), api,
-            services, loc, notify, new KioskLanClient(settings, new SalonCheckinApiOptions()), clock, labor, settings, gate);
-        var queue = new TurnQueueService(new TurnRepository(db, gate), employees, services, settings, audit, engine, db,
-            gate, notify, appointments, api);
-        var floor = new TechnicianFloorService(db, gate, settings, engine, loc, day,
-            new OvertimeWorkingClearService(db, settings, employees, day, notify, loc));
-        return new Salon(t, day, queue, employees, services, settings, manicure, clock, floor, appointments, api);
-    }
+    private Task<StaffSalon> OpenAsync(string salonId) => StaffSalon.OpenAsync(_stub, salonId);
 
     /// <summary>The camera and face enrolment as App.xaml.cs builds them; with no camera on this machine they report none.</summary>
     private static (BarcodeCameraService Camera, FaceRecognitionService Face) Devices(EmployeeRepository employees)
