@@ -6,8 +6,7 @@ using ZXing.Common;
 namespace SalonManagement.Tests;
 
 // Bitmaps (System.Drawing) do not run on Linux, so frames are fed as byte arrays to the entry
-// points that take them. KioskPresenceService is not in the build yet (it names view models that
-// are not), and its watchdog is a WPF DispatcherTimer.
+// points that take them. KioskPresenceService's watchdog is a WPF DispatcherTimer, so it cannot run here.
 public class DeviceTests
 {
     private static byte[] RenderBgr(BarcodeFormat format, string text, int width, int height)

@@ -12,8 +12,9 @@ using SalonManagement.Services.Onboarding;
 namespace SalonManagement.Tests;
 
 // The time clock, the shift watchdog and phone punches, built as App.xaml.cs builds them, on a seeded
-// database and the stand-in cloud. Appointments (not in the build) and the technician-day publisher
-// (it publishes on a timer, after the test) are the Null<T> double.
+// database and the stand-in cloud. Appointments (the clock publishes their online schedule unawaited,
+// as StaffSalon tells) and the technician-day publisher (it publishes on a timer, after the test) are
+// the Null<T> double.
 public class TimeClockTests : IClassFixture<CloudStubFixture>
 {
     private readonly CloudStubFixture _stub;
@@ -124,7 +125,7 @@ public class TimeClockTests : IClassFixture<CloudStubFixture>
     }
 }
 
-/// <summary>A stand-in for a service not in the build: every call returns a default and is recorded.</summary>
+/// <summary>A do-nothing double for a service a test does not reach or cannot run here: every call returns a default and is recorded.</summary>
 public class Null<T> : DispatchProxy where T : class
 {
     private readonly List<string> _calls = new();
