@@ -233,7 +233,7 @@ public sealed class CheckoutLauncher : ICheckoutLauncher
     public Task<SalonManagement.Services.Interfaces.TicketScanResult?> TryFinishAsync(int turnId, int employeeId, decimal? tipHint) =>
         ShowAsync(turnId, employeeId, tipHint);
 
-    public async Task<bool> TryCheckOutAsync(int turnId, int employeeId, decimal? tipHint = null, bool splitTip = false)
+    public async Task<bool> TryCheckOutAsync(int turnId, int employeeId, decimal? tipHint, bool splitTip)
     {
         var result = await ShowAsync(turnId, employeeId, tipHint);
         return result is not null && result.Ok;

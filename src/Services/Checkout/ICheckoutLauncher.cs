@@ -11,5 +11,5 @@ public interface ICheckoutLauncher
     /// <summary>
     /// Unlike TryFinishAsync this returns only a bool and takes a splitTip flag.
     /// </summary>
-    Task<bool> TryCheckOutAsync(int turnId, int employeeId, decimal? tipHint = null, bool splitTip = false);
+    Task<bool> TryCheckOutAsync(int turnId, int employeeId, decimal? tipHint, bool splitTip);
 }
