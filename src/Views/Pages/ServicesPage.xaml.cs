@@ -34,7 +34,6 @@ public partial class ServicesPage : UserControl
         if (e.NewFocus is TextBox tb2 && KioskTimeKeyboard.Supports(tb2))
         {
             NameKeyboard.HidePad();
-            // The number pad is attached to the box without being raised.
             NumberKeyboard.ShowFor(tb2, dockToParent: false);
             return;
         }
