@@ -9,9 +9,12 @@ public static class WeekCalendar
 
     /// <summary>From the first day of the current week to today.</summary>
     public static (DateTime From, DateTime To) CurrentWeekThroughToday(string? weekStartsOn)
+        => (StartOf(DateTime.Today, weekStartsOn), DateTime.Today);
+
+    /// <summary>The first day of the payroll week that holds the given day.</summary>
+    public static DateTime StartOf(DateTime day, string? weekStartsOn)
     {
-        var today = DateTime.Today;
         var first = Normalize(weekStartsOn) == "Monday" ? DayOfWeek.Monday : DayOfWeek.Sunday;
-        return (today.AddDays(-(((int)today.DayOfWeek - (int)first + 7) % 7)), today);
+        return day.Date.AddDays(-(((int)day.DayOfWeek - (int)first + 7) % 7));
     }
 }

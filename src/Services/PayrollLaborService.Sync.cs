@@ -66,8 +66,7 @@ public sealed partial class PayrollLaborService
                 _db.PayrollLaborRecords.Add(record);
             }
 
-            var first = WeekCalendar.Normalize(settings.WeekStartsOn) == "Monday" ? DayOfWeek.Monday : DayOfWeek.Sunday;
-            var weekStart = day.AddDays(-(((int)day.DayOfWeek - (int)first + 7) % 7));
+            var weekStart = WeekCalendar.StartOf(day, settings.WeekStartsOn);
             var earlier = await _db.PayrollLaborRecords.AsNoTracking()
                 .Where(r => r.EmployeeId == employeeId && r.BusinessDate >= weekStart && r.BusinessDate < day)
                 .ToListAsync();
