@@ -468,8 +468,8 @@ namespace SalonManagement.ViewModels
                     return;
                 }
 
-                ErrorMessage = result.Message;
                 Passcode = string.Empty;
+                ErrorMessage = result.Message;
                 return;
             }
 
