@@ -65,6 +65,9 @@ public class SalonDbContext : DbContext
         b.Entity<TurnHistory>().HasOne(h => h.Technician).WithMany().HasForeignKey(h => h.TechnicianId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<TurnHistory>().HasOne(h => h.Service).WithMany().HasForeignKey(h => h.ServiceId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<TurnHistory>().HasOne<Turn>().WithMany().HasForeignKey(h => h.TurnId).OnDelete(DeleteBehavior.SetNull);
+        // My profile stores a blank phone or address as null.
+        b.Entity<Employee>().Property(e => e.Phone).IsRequired(false);
+        b.Entity<Employee>().Property(e => e.Address).IsRequired(false);
         b.Entity<TechnicianServiceProfile>().HasOne<Employee>().WithMany().HasForeignKey(p => p.EmployeeId);
 
         // SeedData inserts the one cursor row with Id 1 itself.

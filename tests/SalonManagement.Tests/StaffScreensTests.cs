@@ -212,6 +212,24 @@ public class StaffScreensTests : LocalAppDataTest, IClassFixture<CloudStubFixtur
     }
 
     [Fact]
+    public async Task My_profile_saves_a_pin_change_with_a_blank_address()
+    {
+        using var s = await OpenAsync("salon-me");
+        var amy = await s.TechAsync("Amy");
+        amy.PasscodeHash = PasscodeHelper.Hash("2468");
+        await s.T.Db.SaveChangesAsync();
+        var vm = new EmployeeProfileViewModel(s.Employees, SignedIn.As(amy), new AuditService(s.T.Db), s.Clock, s.Appointments,
+            new CatalogSyncService(s.Api, s.T.Db, s.T.Gate, s.Settings, s.Employees), new LanguageService());
+        await UntilAsync(() => vm.FullName == "Amy");
+
+        (vm.ChangePasscode, vm.CurrentPasscode, vm.NewPasscode, vm.ConfirmPasscode) = (true, "2468", "1357", "1357");
+        await vm.SaveProfileCommand.ExecuteAsync(null);
+        Assert.Equal("Profile saved.", vm.StatusMessage);
+        var saved = await s.T.Db.Employees.AsNoTracking().SingleAsync(e => e.Id == amy.Id);
+        Assert.Equal((null, PasscodeHelper.Hash("1357")), (saved.Address, saved.PasscodeHash));
+    }
+
+    [Fact]
     public async Task Dashboard_shows_the_days_revenue_tips_turns_appointments_and_returning_clients()
     {
         using var s = await OpenAsync("salon-dash");
