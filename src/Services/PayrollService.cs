@@ -211,7 +211,7 @@ public class PayrollService : IPayrollService
         return true;
     }
 
-    public async Task<int> MarkAllPaidAsync(DateTime fromDate, DateTime toDate)
+    public async Task<int> MarkAllUnpaidAsync(DateTime fromDate, DateTime toDate)
     {
         PayrollBoard board = await GetBoardAsync(fromDate, toDate);
         // People with zero gross are skipped here, so they stay Unpaid; MarkPaidAsync still pays
@@ -236,7 +236,8 @@ public class PayrollService : IPayrollService
         {
             EmployeeId = row.EmployeeId,
             PeriodStart = from,
-            PeriodEnd = to,
+            // The period the board looked up: a reversed range is the start day alone.
+            PeriodEnd = to < from ? from : to,
             Hours = row.Hours,
             RegularPay = row.RegularPay,
             OvertimePay = row.OvertimePay,

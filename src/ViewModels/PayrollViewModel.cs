@@ -140,7 +140,7 @@ public partial class PayrollViewModel : ViewModelBase
     private async Task MarkAllPaidAsync()
     {
         if (!SubscriptionUiGate.EnsureMutation("Payroll")) return;
-        await _payroll.MarkAllPaidAsync(FromDate, ToDate);
+        await _payroll.MarkAllUnpaidAsync(FromDate, ToDate);
         await LoadAsync();
     }
 

@@ -69,14 +69,15 @@ public class PayrollTests
         var day = PayrollDay.Today;
         Assert.Equal("Unpaid", (await payroll.GetBoardAsync(day, day)).Employees.Single(e => e.EmployeeId == d.Tech.Id).PaidText);
 
-        Assert.True(await payroll.MarkPaidAsync(d.Tech.Id, day, day));
-        Assert.False(await payroll.MarkPaidAsync(d.Tech.Id, day, day));
+        // A reversed period is the start day alone, as the board shows it.
+        Assert.True(await payroll.MarkPaidAsync(d.Tech.Id, day, day.AddDays(-1)));
+        Assert.False(await payroll.MarkPaidAsync(d.Tech.Id, day, day.AddDays(-1)));
         var board = await payroll.GetBoardAsync(day, day);
         var tech = board.Employees.Single(e => e.EmployeeId == d.Tech.Id);
         Assert.Equal((true, "Paid"), (tech.IsPaid, tech.PaidText));
         Assert.False(board.Employees.Single(e => e.EmployeeId == d.Manager.Id).IsPaid);
 
-        Assert.True(await payroll.MarkAllPaidAsync(day, day) >= 1);
+        Assert.True(await payroll.MarkAllUnpaidAsync(day, day.AddDays(-1)) >= 1);
         Assert.True((await payroll.GetBoardAsync(day, day)).Employees.Single(e => e.EmployeeId == d.Manager.Id).IsPaid);
     }
 
