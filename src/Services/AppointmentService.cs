@@ -337,7 +337,7 @@ public class AppointmentService : IAppointmentService
     {
         var actor = string.IsNullOrWhiteSpace(actorName) ? "Desk" : actorName.Trim();
         // Uses local time in short month/day and time form, for example "3/7 2:05 PM".
-        var line = $"{DateTime.Now:M/d t} {actor}: {action}";
+        var line = $"{DateTime.Now:M/d h:mm tt} {actor}: {action}";
         appointment.ChangeLog = string.IsNullOrWhiteSpace(appointment.ChangeLog)
             ? line
             : appointment.ChangeLog.Trim() + "\n" + line;
@@ -1081,6 +1081,8 @@ public class AppointmentService : IAppointmentService
             {
                 AppointmentId = tracked.Id,
                 ServiceId = service.Id,
+                // The context's own copy, so the cloud write's service names come from the new lines.
+                Service = await _db.Services.FindAsync(service.Id),
                 SortOrder = order++,
                 DurationMinutes = service.DurationMinutes > 0 ? service.DurationMinutes : 30
             });

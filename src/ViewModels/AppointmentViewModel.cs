@@ -1879,7 +1879,7 @@ public partial class AppointmentViewModel : ViewModelBase
                 AppointmentsToday = new ObservableCollection<Appointment>(found);
             }
 
-            StatusMessage = _loc.T("ApptPhoneFound", found.Count, next.AppointmentTime.ToString("ddd M/d t"));
+            StatusMessage = _loc.T("ApptPhoneFound", found.Count, next.AppointmentTime.ToString("ddd M/d h:mm tt"));
             OnPropertyChanged(nameof(HasNoSearchMatches));
             OnPropertyChanged(nameof(IsTodaySelected));
             BuildDayLanes();

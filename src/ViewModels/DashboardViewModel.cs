@@ -144,8 +144,8 @@ public partial class DashboardViewModel : ViewModelBase
                 // Rows with no employee, or a blank name, drop the name segment instead of showing
                 // an empty "·  ·" gap.
                 return string.IsNullOrWhiteSpace(who)
-                    ? $"{local:M/d t} · {label}: {a.Details}"
-                    : $"{local:M/d t} · {who} · {label}: {a.Details}";
+                    ? $"{local:M/d h:mm tt} · {label}: {a.Details}"
+                    : $"{local:M/d h:mm tt} · {who} · {label}: {a.Details}";
             }));
             // Set after the collection is replaced, so the flag always matches the list just
             // shown.

@@ -83,6 +83,22 @@ public class AppointmentTests : LocalAppDataTest, IClassFixture<CloudStubFixture
     }
 
     [Fact]
+    public async Task An_edited_booking_sends_its_new_services_to_the_cloud_and_its_history_shows_the_time()
+    {
+        using var s = await OpenAsync("salon-edit");
+        var pedicure = new Service { Name = "Pedicure", Category = "Nails", Price = 40m, DurationMinutes = 45 };
+        s.T.Db.Services.Add(pedicure);
+        await s.T.Db.SaveChangesAsync();
+        var booked = await s.BookAsync("Jane", Tomorrow10);
+
+        var edited = await s.Book.UpdateDetailsAsync(booked, new[] { s.Manicure.Id, pedicure.Id }, autoAssign: false, actorName: "Owner");
+
+        var cloud = Assert.Single((await s.Api.GetAppointmentsAsync(Tomorrow10.Date, Tomorrow10.Date))!);
+        Assert.Equal(("Manicure · Pedicure", 75), (cloud.ResolvedService, cloud.DurationMinutes));
+        Assert.Matches(@"^\d+/\d+ \d+:\d\d [AP]M Owner: Updated from the desk$", edited.ChangeLog!.Split('\n')[^1]);
+    }
+
+    [Fact]
     public async Task Cancel_and_no_show_keep_the_rows_and_cancel_them_on_the_public_book()
     {
         using var s = await OpenAsync("salon-cancel");
