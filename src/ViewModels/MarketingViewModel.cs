@@ -346,7 +346,7 @@ public partial class MarketingViewModel : ViewModelBase
     [RelayCommand]
     private async Task PullClientsAsync()
     {
-        var result = await _clients.PullAsync(background: true).ConfigureAwait(true);
+        var result = await _clients.PullAsync(background: false).ConfigureAwait(true);
         await LoadClientsAsync().ConfigureAwait(true);
         // Patterns are tested top-down: a failed cloud read with nothing found comes before plain
         // empty, and two-source results before single-source ones.
