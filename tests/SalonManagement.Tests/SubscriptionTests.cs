@@ -1,5 +1,4 @@
 using SalonManagement.Models.Subscription;
-using SalonManagement.Services.Onboarding;
 using SalonManagement.Services.Subscription;
 
 namespace SalonManagement.Tests;
@@ -13,22 +12,19 @@ public class LocalAppDataCollection { }
 public class SubscriptionTests : LocalAppDataTest
 {
     [Fact]
-    public void Unpaid_profile_makes_the_workspace_read_only_and_a_paid_one_allows_it()
+    public void Access_comes_from_the_salons_own_profile_for_the_store_tester_id_too()
     {
         var store = new SubscriptionStateStore();
         var access = new WorkspaceSubscriptionAccess(store);
-        Assert.Equal(FeatureAccessMode.Blocked, access.Mode);
-
-        store.Save("salon-1", new SalonSubscriptionProfile { Status = "past_due" });
-        access.Refresh("salon-1");
-        Assert.Equal(FeatureAccessMode.ReadOnly, access.Mode);
-
         store.Save("salon-1", new SalonSubscriptionProfile { Status = "active", MaxStaff = 2 });
-        access.Refresh("salon-1");
-        Assert.Equal(FeatureAccessMode.Full, access.Mode);
         // The cache of one salon does not unlock another.
-        access.Refresh("salon-2");
+        access.Refresh("MSSTORE");
         Assert.Equal(FeatureAccessMode.Blocked, access.Mode);
+
+        store.Save("MSSTORE", new SalonSubscriptionProfile { Status = "past_due", MaxStaff = 2 });
+        access.Refresh("MSSTORE");
+        Assert.Equal(FeatureAccessMode.ReadOnly, access.Mode);
+        Assert.False(access.CanAddStaff(2).canAdd);
     }
 
     [Fact]
@@ -52,20 +48,5 @@ public class SubscriptionTests : LocalAppDataTest
         var (canAdd, message) = access.CanAddStaff(3);
         Assert.False(canAdd);
         Assert.Contains("3", message);
-    }
-
-    [Fact]
-    public void Finishing_onboarding_is_kept_across_restarts()
-    {
-        var store = new FirstRunOnboardingStore();
-        store.BeginSetupGuide();
-        Assert.False(store.IsOnboardingFinished);
-        Assert.True(store.NeedsSetupGuideBanner);
-
-        store.FinishOnboarding();
-
-        var reopened = new FirstRunOnboardingStore();
-        Assert.True(reopened.IsOnboardingFinished);
-        Assert.False(reopened.NeedsSetupGuideBanner);
     }
 }

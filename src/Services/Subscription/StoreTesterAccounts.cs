@@ -2,8 +2,8 @@ namespace SalonManagement.Services.Subscription;
 
 /// <summary>
 /// The Microsoft Store certification account: Salon ID MSSTORE, user "storetester", phone 5550001234,
-/// PIN and SMS code 2468 (the defaults CloudRegisterViewModel fills in). It links without the cloud and
-/// has full access with no billing.
+/// PIN and SMS code 2468 (the defaults CloudRegisterViewModel fills in). It links without the cloud;
+/// its access comes from its cached subscription profile, as any salon's does.
 /// </summary>
 public static class StoreTesterAccounts
 {

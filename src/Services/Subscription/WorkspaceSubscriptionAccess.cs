@@ -26,9 +26,7 @@ public sealed class WorkspaceSubscriptionAccess
     {
         if (_store is null) return;
         Profile = _store.Load(salonId) ?? new SalonSubscriptionProfile();
-        // The Store certification salon has full access with no billing.
-        _unrestricted = StoreTesterAccounts.IsTesterStore(salonId);
-        Mode = _unrestricted ? FeatureAccessMode.Full : SubscriptionAccessRules.ResolveMode(Profile);
+        Mode = SubscriptionAccessRules.ResolveMode(Profile);
         AccessChanged?.Invoke(this, EventArgs.Empty);
     }
 
