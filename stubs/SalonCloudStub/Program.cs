@@ -108,12 +108,15 @@ app.MapPost("/api/sms/send", (HttpRequest r, SmsBody b) => Program.Locked(s, () 
 app.MapPost("/api/ai/chat", (JsonObject body) => Program.Locked(s, () =>
 {
     s.Record("ai", body);
-    return Results.Ok(new { reply = "{hi} treat yourself this week at {salon}: 15% off any service. Reply STOP to opt out." });
+    // The draft is the owner's own idea, with the ending the system prompt asks for.
+    var ending = System.Text.RegularExpressions.Regex.Match((string?)body["systemPrompt"] ?? "", "End with \"([^\"]+)\"").Groups[1].Value;
+    return Results.Ok(new { reply = $"{{hi}} {((string?)body["message"] ?? "").Trim().TrimEnd('.')} at {{salon}}. {ending}".Trim() });
 }));
 app.MapPost("/api/marketing/generate-template", (JsonObject body) => Program.Locked(s, () =>
 {
     s.Record("ai", body);
-    return Results.Ok(new { text = "{hi} we miss you at {salon}! Book this week for 10% off. Reply STOP to opt out.", fromAi = false });
+    var offer = string.Join(": ", new[] { (string?)body["occasion"], (string?)body["prompt"] }.Where(t => !string.IsNullOrWhiteSpace(t)));
+    return Results.Ok(new { text = $"{{hi}} {offer.Trim().TrimEnd('.')} at {{salon}}. Reply STOP to opt out.", fromAi = false });
 }));
 app.MapPost("/api/email/send", (JsonObject body) => Program.Locked(s, () =>
 {

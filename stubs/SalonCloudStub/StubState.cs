@@ -38,7 +38,7 @@ public sealed class StubState
     public Wallet WalletFor(string storeId)
     {
         if (!Wallets.TryGetValue(storeId, out var wallet))
-            Wallets[storeId] = wallet = new Wallet { StoreId = storeId, CreditsRemaining = 100, TotalPurchased = 100 };
+            Wallets[storeId] = wallet = new Wallet { StoreId = storeId };
         return wallet;
     }
 
