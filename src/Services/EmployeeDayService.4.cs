@@ -395,10 +395,10 @@ public partial class EmployeeDayService : IEmployeeDayService
     {
         var cloud = await _api.GetTicketAsync(code).ConfigureAwait(false);
         // A ticket from another salon stops the lookup before the local network service is tried.
-        if (cloud?.Kind == CloudTicketLookupKind.OtherSalon)
+        if (cloud.Kind == CloudTicketLookupKind.OtherSalon)
             return (null, "This ticket belongs to another salon.");
 
-        if (cloud?.Kind == CloudTicketLookupKind.Found && cloud.Ticket is { } cloudTicket)
+        if (cloud.Kind == CloudTicketLookupKind.Found && cloud.Ticket is { } cloudTicket)
         {
             await ImportCloudTicketAsync(cloudTicket, employee).ConfigureAwait(false);
             // The turn is looked up again after import, first by the cloud ticket id and then by

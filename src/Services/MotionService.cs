@@ -32,7 +32,6 @@ public sealed class MotionService : IMotionService, IDisposable
     private bool _isEnabled = true;
     private double _lastApproachOccupancy;
     private int _approachStreak;
-    private int _detectorStarting;
 
     public event EventHandler? MotionDetected;
     public event EventHandler? MotionStopped;
@@ -214,10 +213,6 @@ public sealed class MotionService : IMotionService, IDisposable
     {
         if (!_settings.MotionDetectionEnabled)
             return;
-        // One start at a time (Start then RearmAfterSession queues twice): two would each make a
-        // detector, and the one overwritten would keep the camera.
-        if (Interlocked.Exchange(ref _detectorStarting, 1) == 1)
-            return;
 
         _ = Task.Run(() =>
         {
@@ -228,10 +223,6 @@ public sealed class MotionService : IMotionService, IDisposable
             catch
             {
                 SetStatus("Camera unavailable — tap to wake.");
-            }
-            finally
-            {
-                Volatile.Write(ref _detectorStarting, 0);
             }
         });
     }
