@@ -8,7 +8,7 @@ public static class SalonSqlite
 {
     /// <summary>
     /// True while this desk holds the local write role; cloud passes then stay off the database.
-    /// Nothing in the program takes that role yet, so it stays false.
+    /// Nothing in the program takes that role, so it stays false.
     /// </summary>
     public static bool HasDeskWrite { get; private set; }
 

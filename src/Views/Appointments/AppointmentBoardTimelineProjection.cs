@@ -1,4 +1,3 @@
-
 namespace SalonManagement.Views.Appointments;
 
 public sealed record BoardTimeTick(TimeSpan Time, string Label);

@@ -34,7 +34,7 @@ public partial class ServicesPage : UserControl
         if (e.NewFocus is TextBox tb2 && KioskTimeKeyboard.Supports(tb2))
         {
             NameKeyboard.HidePad();
-            NumberKeyboard.ShowFor(tb2, dockToParent: false);
+            NumberKeyboard.ShowFor(tb2);
             return;
         }
         // Focus landing on a pad key keeps both pads as they are, so typing does not dismiss them.
