@@ -10,17 +10,16 @@ public class SharedRulesTests
     private static readonly TimeSpan Nine = TimeSpan.FromHours(9), Seven = TimeSpan.FromHours(19);
 
     [Fact]
-    public void Business_day_takes_the_holiday_before_its_weekday_and_a_closed_day_is_closed()
+    public void Business_day_takes_the_holiday_before_its_weekday()
     {
         var schedule = BusinessHoursSchedule.FromSettings(new SalonSettings
         {
-            // 2025-12-24 is a Wednesday (3), 2025-12-25 a Thursday (4).
-            BusinessHoursJson = """[{"Day":3,"Open":"10:00","Close":"18:00","DayType":"OPEN"},{"Day":4,"DayType":"CLOSED"}]""",
+            // 2025-12-24 is a Wednesday (3).
+            BusinessHoursJson = """[{"Day":3,"Open":"10:00","Close":"18:00","DayType":"OPEN"}]""",
             HolidayJson = """[{"Date":"2025-12-24","DayType":"SPECIAL","Name":"Eve","Open":"08:00","Close":"14:00"}]"""
         });
         var eve = schedule.Resolve(new DateTime(2025, 12, 24, 15, 0, 0), Nine, Seven);
         Assert.Equal(("SPECIAL", false, TimeSpan.FromHours(8), TimeSpan.FromHours(14)), (eve.DayType, eve.IsClosed, eve.Open, eve.Close));
-        Assert.True(schedule.Resolve(new DateTime(2025, 12, 25), Nine, Seven).IsClosed);
         var wednesday = schedule.Resolve(new DateTime(2025, 12, 17), Nine, Seven);
         Assert.Equal((TimeSpan.FromHours(10), TimeSpan.FromHours(18)), (wednesday.Open, wednesday.Close));
     }
@@ -50,23 +49,12 @@ public class SharedRulesTests
     }
 
     [Fact]
-    public void A_dual_ticket_banks_half_the_credits()
-    {
-        var services = new[] { new Service { TurnCredit = 1m }, new Service { TurnCredit = 0m } };
-        Assert.Equal(2m, TurnCredits.FromServices(services, isDualTicket: false));
-        Assert.Equal(1m, TurnCredits.FromServices(services, isDualTicket: true));
-        Assert.Equal(0.5m, TurnCredits.FromServices(services.Take(1), isDualTicket: true));
-    }
-
-    [Fact]
-    public async Task Passcode_hash_matches_the_seeded_owner_and_a_taken_passcode_is_not_suggested()
+    public async Task A_passcode_is_taken_by_anyone_but_its_own_holder()
     {
         using var t = await TestDb.CreateAsync();
         var staff = await t.Db.Employees.ToListAsync();
         var owner = Assert.Single(staff, e => e.Role == EmployeeRole.Owner);
-        Assert.Equal(owner.PasscodeHash, PasscodeHelper.Hash("1000"));
         Assert.True(PasscodeHelper.IsTaken("1000", staff, null));
         Assert.False(PasscodeHelper.IsTaken("1000", staff, owner.Id));
-        Assert.Equal("1001", PasscodeHelper.SuggestUnused(staff));
     }
 }

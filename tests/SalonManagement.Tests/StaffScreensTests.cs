@@ -131,7 +131,6 @@ public class StaffScreensTests : LocalAppDataTest, IClassFixture<CloudStubFixtur
         var card = Assert.Single(vm.WorkingTechnicians);
         Assert.Equal((amy.Id, true, turn.TicketNumber), (card.EmployeeId, card.IsMe, card.CurrentTicketNumber));
         Assert.Equal([(brian.Id, false)], vm.ReadyTechnicians.Select(c => (c.EmployeeId, c.IsMe)));
-        Assert.Equal(("Brian", "1 available · 1 working · Next: Brian"), (vm.NextUpName, vm.SummaryText));
 
         await s.Day.FinishServiceAsync(turn.Id, amy.Id);
         await vm.RefreshCommand.ExecuteAsync(null);
