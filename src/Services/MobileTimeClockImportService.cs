@@ -1,3 +1,4 @@
+using SalonManagement.Data;
 using SalonManagement.Models;
 using SalonManagement.Repositories.Interfaces;
 using SalonManagement.Services.Interfaces;
@@ -13,6 +14,7 @@ namespace SalonManagement.Services;
 public sealed class MobileTimeClockImportService : IMobileTimeClockImportService
 {
     private readonly ISalonCheckinApiClient _api;
+    private readonly SalonDbGate _dbGate;
     private readonly IEmployeeRepository _employees;
     private readonly ITimeClockService _clock;
     private readonly ITechnicianDaySyncService _techDay;
@@ -20,12 +22,14 @@ public sealed class MobileTimeClockImportService : IMobileTimeClockImportService
 
     public MobileTimeClockImportService(
         ISalonCheckinApiClient api,
+        SalonDbGate dbGate,
         IEmployeeRepository employees,
         ITimeClockService clock,
         ITechnicianDaySyncService techDay,
         IAuditService audit)
     {
         _api = api;
+        _dbGate = dbGate;
         _employees = employees;
         _clock = clock;
         _techDay = techDay;
@@ -42,43 +46,54 @@ public sealed class MobileTimeClockImportService : IMobileTimeClockImportService
         var staff = await _employees.GetActiveAsync().ConfigureAwait(false);
         var imported = 0;
         var touched = new HashSet<int>();
+        // A punch that failed stays pending, so that person's later punches wait for it to go first.
+        var held = new HashSet<int>();
 
         foreach (var row in pending)
         {
+            var employee = MatchStaff(staff, row.Phone, row.TechnicianName);
+            if (employee is not null && held.Contains(employee.Id))
+                continue;
             try
             {
-                var employee = MatchStaff(staff, row.Phone, row.TechnicianName);
-                if (employee is null)
+                // Each punch runs inside the DB gate, as a mobile checkout does, so it is serialized
+                // with other gated work on the shared context.
+                await _dbGate.RunAsync(async () =>
                 {
-                    await _api.AckMobileTimeClockAsync(row.Id, "No matching desk employee", cancellationToken)
+                    if (employee is null)
+                    {
+                        await _api.AckMobileTimeClockAsync(row.Id, "No matching desk employee", cancellationToken)
+                            .ConfigureAwait(false);
+                        await _audit.LogAsync("MobileTimeClockSkipped",
+                            $"{row.PunchType} · no match for {row.Phone}/{row.TechnicianName}").ConfigureAwait(false);
+                        return;
+                    }
+
+                    var result = await _clock.ApplyRemotePunchAsync(
+                            employee.Id, row.PunchType, row.PunchedAtLocal)
                         .ConfigureAwait(false);
-                    await _audit.LogAsync("MobileTimeClockSkipped",
-                        $"{row.PunchType} · no match for {row.Phone}/{row.TechnicianName}").ConfigureAwait(false);
-                    continue;
-                }
 
-                var result = await _clock.ApplyRemotePunchAsync(
-                        employee.Id, row.PunchType, row.PunchedAtLocal)
-                    .ConfigureAwait(false);
+                    var securityNote = FormatSecurityNote(row);
+                    var ackStatus = result.Ok
+                        ? "Imported · " + employee.FullName
+                        : "Applied with note: " + result.Message;
+                    if (!string.IsNullOrWhiteSpace(securityNote))
+                        ackStatus += " · " + securityNote;
 
-                var securityNote = FormatSecurityNote(row);
-                var ackStatus = result.Ok
-                    ? "Imported · " + employee.FullName
-                    : "Applied with note: " + result.Message;
-                if (!string.IsNullOrWhiteSpace(securityNote))
-                    ackStatus += " · " + securityNote;
+                    await _api.AckMobileTimeClockAsync(row.Id, ackStatus, cancellationToken)
+                        .ConfigureAwait(false);
+                    await _audit.LogAsync("MobileTimeClockImported",
+                        $"{employee.FullName} · {row.PunchType} · {securityNote ?? row.VerificationStatus ?? "no-geo"}")
+                        .ConfigureAwait(false);
 
-                await _api.AckMobileTimeClockAsync(row.Id, ackStatus, cancellationToken)
-                    .ConfigureAwait(false);
-                await _audit.LogAsync("MobileTimeClockImported",
-                    $"{employee.FullName} · {row.PunchType} · {securityNote ?? row.VerificationStatus ?? "no-geo"}")
-                    .ConfigureAwait(false);
-
-                touched.Add(employee.Id);
-                imported++;
+                    touched.Add(employee.Id);
+                    imported++;
+                }, cancellationToken).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
+                if (employee is not null)
+                    held.Add(employee.Id);
                 await _audit.LogAsync("MobileTimeClockImportFailed", $"{row.Id}: {ex.Message}")
                     .ConfigureAwait(false);
             }

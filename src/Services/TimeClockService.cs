@@ -269,7 +269,7 @@ public sealed class TimeClockService : ITimeClockService
                 $"{employee.FullName} mobile in at {when:t}", employee.Id);
             await _labor.SyncEmployeeDayAsync(employee.Id, day);
             if (day == DateTime.Today)
-                _appointments.PublishOnlineScheduleAsync();
+                await _appointments.PublishOnlineScheduleAsync();
             return await Done(employee, _loc.T("TimeClockInOk", employee.FullName, when.ToString("t")));
         }
 
@@ -302,7 +302,7 @@ public sealed class TimeClockService : ITimeClockService
                 $"{employee.FullName} mobile out at {when:t} — {hours:0.##}h", employee.Id);
             await _labor.SyncEmployeeDayAsync(employee.Id, day);
             if (day == DateTime.Today)
-                _appointments.PublishOnlineScheduleAsync();
+                await _appointments.PublishOnlineScheduleAsync();
             return await Done(employee, _loc.T("TimeClockOutOk", employee.FullName, when.ToString("t"), hours));
         }
 

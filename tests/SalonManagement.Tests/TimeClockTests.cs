@@ -12,9 +12,9 @@ using SalonManagement.Services.Onboarding;
 namespace SalonManagement.Tests;
 
 // The time clock, the shift watchdog and phone punches, built as App.xaml.cs builds them, on a seeded
-// database and the stand-in cloud. Appointments (the clock publishes their online schedule unawaited,
-// as StaffSalon tells) and the technician-day publisher (it publishes on a timer, after the test) are
-// the Null<T> double.
+// database and the stand-in cloud. Appointments (the desk clock publishes their online schedule unawaited,
+// as StaffSalon tells; the punch import test has the real ones) and the technician-day publisher (it
+// publishes on a timer, after the test) are the Null<T> double.
 public class TimeClockTests : IClassFixture<CloudStubFixture>
 {
     private readonly CloudStubFixture _stub;
@@ -27,7 +27,7 @@ public class TimeClockTests : IClassFixture<CloudStubFixture>
             T.Db.EmployeeDailyStatuses.AsNoTracking().SingleAsync(s => s.EmployeeId == Amy.Id && s.Date == day);
     }
 
-    private static async Task<Desk> OpenAsync()
+    private static async Task<Desk> OpenAsync(SalonCheckinApiClient? api = null)
     {
         var t = await TestDb.CreateAsync();
         var (db, gate) = (t.Db, t.Gate);
@@ -40,9 +40,12 @@ public class TimeClockTests : IClassFixture<CloudStubFixture>
         var loc = new LanguageService();
         var labor = new PayrollLaborService(db);
         var watchdog = new ShiftAutoCloseService(db, audit, loc, labor);
-        var engine = new TurnEngine(db, settings, employees, new ServiceRepository(db, gate), audit);
-        var clock = new TimeClockService(employees, settings, watchdog, labor, engine, audit, new QrCodeService(), loc,
-            Null<IAppointmentService>.Create());
+        var services = new ServiceRepository(db, gate);
+        var engine = new TurnEngine(db, settings, employees, services, audit);
+        var book = api is null ? Null<IAppointmentService>.Create() : new AppointmentService(new AppointmentRepository(db, gate), employees,
+            services, new TurnRepository(db, gate), settings, new QrCodeService(), audit, engine, db, api, new AppointmentScheduleService(loc),
+            new StaffNotifyService(employees, api, loc), new TechnicianSkillService(db), gate);
+        var clock = new TimeClockService(employees, settings, watchdog, labor, engine, audit, new QrCodeService(), loc, book);
         return new Desk(t, clock, watchdog, amy);
     }
 
@@ -113,7 +116,7 @@ public class TimeClockTests : IClassFixture<CloudStubFixture>
         await _stub.Http.PostAsJsonAsync("test/salon-tc/time-clock", new JsonObject
             { ["phone"] = "+1 555 123 4567", ["technicianName"] = "Amy", ["punchType"] = "ClockIn", ["punchedAtLocal"] = at.ToString("s") });
         var techDay = Null<ITechnicianDaySyncService>.Create();
-        var import = new MobileTimeClockImportService(api, new EmployeeRepository(d.T.Db, d.T.Gate), d.Clock, techDay, new AuditService(d.T.Db));
+        var import = new MobileTimeClockImportService(api, d.T.Gate, new EmployeeRepository(d.T.Db, d.T.Gate), d.Clock, techDay, new AuditService(d.T.Db));
 
         Assert.Equal(1, await import.ImportPendingAsync());
 
@@ -122,6 +125,37 @@ public class TimeClockTests : IClassFixture<CloudStubFixture>
         var punch = (await _stub.Http.GetFromJsonAsync<JsonArray>("api/saloncheckin/salon-tc/time-clock"))!.Single()!;
         Assert.Equal("Imported · Amy Nguyen", (string?)punch["ack"]!["note"]);
         Assert.Contains(nameof(ITechnicianDaySyncService.QueuePublish), Null<ITechnicianDaySyncService>.Calls(techDay));
+    }
+
+    [Fact]
+    public async Task Phone_punches_imported_beside_a_desk_reader_give_the_whole_day_every_time()
+    {
+        var api = _stub.Desk("salon-tc-race", new CloudSessionStore()).Api;
+        using var d = await OpenAsync(api);
+        var (db, day) = (d.T.Db, DateTime.Today);
+        var employees = new EmployeeRepository(db, d.T.Gate);
+        var import = new MobileTimeClockImportService(api, d.T.Gate, employees, d.Clock, Null<ITechnicianDaySyncService>.Create(), new AuditService(db));
+        for (int i = 0; i < 20; i++)
+        {
+            var tech = new Employee { FullName = $"Tech {i}", Phone = $"555-010-{i:D4}", Role = EmployeeRole.Technician, IsActive = true };
+            db.Employees.Add(tech);
+            await db.SaveChangesAsync();
+            foreach (var (type, minute) in new[] { ("ClockIn", 545), ("BreakStart", 720), ("BreakEnd", 750), ("ClockOut", 1020) })
+                await _stub.Http.PostAsJsonAsync("test/salon-tc-race/time-clock", new JsonObject
+                    { ["phone"] = tech.Phone, ["technicianName"] = tech.FullName, ["punchType"] = type, ["punchedAtLocal"] = day.AddMinutes(minute).ToString("s") });
+
+            // The kiosk reads the staff through the gate while the sync loop imports.
+            using var stop = new CancellationTokenSource();
+            var reader = Task.Run(async () => { while (!stop.IsCancellationRequested) await employees.GetActiveAsync(); });
+            await import.ImportPendingAsync();
+            stop.Cancel();
+            await reader;
+
+            var s = await db.EmployeeDailyStatuses.AsNoTracking().SingleAsync(x => x.EmployeeId == tech.Id);
+            Assert.Equal((day.AddMinutes(545), day.AddMinutes(1020), 30, false), (s.LoginTime, s.LogoutTime, s.BreakMinutes, s.IsOnBreak));
+        }
+        var acks = (await _stub.Http.GetFromJsonAsync<JsonArray>("api/saloncheckin/salon-tc-race/time-clock"))!;
+        Assert.All(acks, p => Assert.StartsWith("Imported · Tech", (string?)p!["ack"]?["note"]));
     }
 }
 
