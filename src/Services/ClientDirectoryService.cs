@@ -33,7 +33,7 @@ public sealed class ClientDirectoryService : IClientDirectoryService
     /// Serialises pulls and local reads over the one DbContext, which does not allow concurrent
     /// operations.
     /// </summary>
-    private readonly SemaphoreSlim _gate = new(1, 1);
+    private readonly SalonDbGate _gate;
 
     private DateTime _nextCloudUtc = DateTime.MinValue;
 
@@ -45,12 +45,14 @@ public sealed class ClientDirectoryService : IClientDirectoryService
         SalonDbContext db,
         ISalonCheckinApiClient api,
         ISalonSettingsRepository settings,
-        SalonCheckinApiOptions apiOptions)
+        SalonCheckinApiOptions apiOptions,
+        SalonDbGate gate)
     {
         _db = db;
         _api = api;
         _settings = settings;
         _apiOptions = apiOptions;
+        _gate = gate;
     }
 
     public Task<IReadOnlyList<SalonClientProfile>> ListLocalAsync()
@@ -71,16 +73,8 @@ public sealed class ClientDirectoryService : IClientDirectoryService
 
     public async Task<ClientPullResult> PullAsync(CancellationToken cancellationToken = default, bool background = false)
     {
-        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        ClientPullResult result;
-        try
-        {
-            result = await PullCoreAsync(background, cancellationToken).ConfigureAwait(false);
-        }
-        finally
-        {
-            _gate.Release();
-        }
+        var result = await _gate.RunAsync(() => PullCoreAsync(background, cancellationToken), cancellationToken)
+            .ConfigureAwait(false);
 
         // Raised after the gate is released, so handlers may call ListLocalAsync without
         // deadlocking.
@@ -88,18 +82,8 @@ public sealed class ClientDirectoryService : IClientDirectoryService
         return result;
     }
 
-    private async Task<T> WithDbAsync<T>(Func<Task<T>> work, CancellationToken cancellationToken = default)
-    {
-        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            return await work().ConfigureAwait(false);
-        }
-        finally
-        {
-            _gate.Release();
-        }
-    }
+    private Task<T> WithDbAsync<T>(Func<Task<T>> work, CancellationToken cancellationToken = default)
+        => _gate.RunAsync(work, cancellationToken);
 
     private async Task<ClientPullResult> PullCoreAsync(bool background, CancellationToken cancellationToken)
     {

@@ -223,7 +223,7 @@ public class AppointmentTests : LocalAppDataTest, IClassFixture<CloudStubFixture
         var settings = await s.T.Db.SalonSettings.SingleAsync();
         (settings.KioskLanUrl, settings.KioskLanPin) = (_stub.BaseUrl, "1234");
         await s.T.Db.SaveChangesAsync();
-        var directory = new ClientDirectoryService(s.T.Db, s.Api, s.Settings, new SalonCheckinApiOptions { SalonId = "salon-dir" });
+        var directory = new ClientDirectoryService(s.T.Db, s.Api, s.Settings, new SalonCheckinApiOptions { SalonId = "salon-dir" }, s.T.Gate);
         var pulled = new TaskCompletionSource<ClientPullResult>();
         directory.Pulled += (_, r) => pulled.TrySetResult(r);
         var puller = new ClientDirectoryPullService(directory);
@@ -235,6 +235,28 @@ public class AppointmentTests : LocalAppDataTest, IClassFixture<CloudStubFixture
         Assert.Equal((2, true, true), (result.Count, result.FromCloud, result.FromLan));
         var local = await directory.ListLocalAsync();
         Assert.Equal(new[] { ("Ann Le", "5552223333"), ("Bao Ho", "5554445555") }, local.Select(c => (c.Name, c.Phone)).Order().ToArray());
+    }
+
+    [Fact]
+    public async Task Client_directory_pull_beside_the_appointment_page_reload_finishes_without_an_error()
+    {
+        using var s = await OpenAsync("salon-dir-race");
+        var directory = new ClientDirectoryService(s.T.Db, s.Api, s.Settings, new SalonCheckinApiOptions { SalonId = "salon-dir-race" }, s.T.Gate);
+        for (int i = 0; i < 20; i++)
+        {
+            (await _stub.Http.PostAsJsonAsync("api/marketing/clients", new { salonId = "salon-dir-race", name = $"Client {i}", phone = $"55530{i:D5}" }))
+                .EnsureSuccessStatusCode();
+            var pull = directory.PullAsync();
+            // The page's reload inside the gate, as AppointmentViewModel.ReloadAgendaAsync runs it: the day, its hours, the month.
+            while (!pull.IsCompleted)
+                await s.T.Gate.RunAsync(async () =>
+                {
+                    await s.Book.GetForDateAsync(DateTime.Today);
+                    await s.Settings.GetAsync();
+                    await s.Book.GetForMonthAsync(DateTime.Today);
+                });
+            Assert.Equal(i + 1, (await pull).Count);
+        }
     }
 
     /// <summary>The signed-in owner: every flag the services page asks is true.</summary>

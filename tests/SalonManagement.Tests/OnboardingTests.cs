@@ -76,7 +76,7 @@ public class OnboardingTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
             return vm;
         }
 
-        var first = await OpenAsync(new ClientDirectoryService(db.Db, api, settings, options));
+        var first = await OpenAsync(new ClientDirectoryService(db.Db, api, settings, options, db.Gate));
         first.GoogleReviewUrl = "https://g.page/r/salon-mkt";
         first.ReviewSmsEnabled = true;
         await first.SaveCommand.ExecuteAsync(null);
@@ -88,7 +88,7 @@ public class OnboardingTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
         Assert.Equal("Mia Tran", Assert.Single(first.UpcomingBirthdays).Name);
 
         // The client directory pull (as the background pull does) brings the client to this desk.
-        var directory = new ClientDirectoryService(db.Db, api, settings, options);
+        var directory = new ClientDirectoryService(db.Db, api, settings, options, db.Gate);
         Assert.Equal(1, (await directory.PullAsync()).Count);
         var second = await OpenAsync(directory);
         Assert.Equal(("https://g.page/r/salon-mkt", true), (second.GoogleReviewUrl, second.ReviewSmsEnabled));
