@@ -10,6 +10,7 @@ public class SyncService : ISyncService, IDisposable
     public static readonly TimeSpan CatalogPublishInterval = TimeSpan.FromMinutes(2);
 
     private readonly IAuditService _audit;
+    private readonly SalonDbGate _dbGate;
     private readonly ICatalogSyncService _catalog;
     private readonly IAppointmentService _appointments;
     private readonly IGiftCardService _giftCards;
@@ -32,9 +33,11 @@ public class SyncService : ISyncService, IDisposable
         IAppointmentService appointments,
         IGiftCardService giftCards,
         IMobileCheckoutImportService mobileCheckouts,
-        IMobileTimeClockImportService mobileTimeClock)
+        IMobileTimeClockImportService mobileTimeClock,
+        SalonDbGate dbGate)
     {
         _audit = audit;
+        _dbGate = dbGate;
         _catalog = catalog;
         _appointments = appointments;
         _giftCards = giftCards;
@@ -161,7 +164,7 @@ public class SyncService : ISyncService, IDisposable
                 ? $"Synced {LastSyncUtc:HH:mm:ss}"
                 : $"Calendar synced {LastSyncUtc:HH:mm:ss} · catalog local";
             if (!quiet)
-                await _audit.LogAsync("Sync", StatusMessage);
+                await _dbGate.RunAsync(() => _audit.LogAsync("Sync", StatusMessage));
         }
         catch (OperationCanceledException)
         {
@@ -176,7 +179,7 @@ public class SyncService : ISyncService, IDisposable
             StatusMessage = "Cloud offline — desk booking still works";
             // LAN/cloud outages on the background loop repeat every tick; do not spam the audit log.
             if (!quiet || !string.Equals(_lastAuditedStatus, StatusMessage, StringComparison.Ordinal))
-                await _audit.LogAsync("SyncFailed", ex.Message);
+                await _dbGate.RunAsync(() => _audit.LogAsync("SyncFailed", ex.Message));
             _lastAuditedStatus = StatusMessage;
         }
         finally
@@ -195,7 +198,7 @@ public class SyncService : ISyncService, IDisposable
         {
             var imported = await _mobileCheckouts.ImportPendingAsync(cancellationToken).ConfigureAwait(false);
             if (imported > 0 && !quiet)
-                await _audit.LogAsync("Sync", $"Imported {imported} mobile checkout(s)");
+                await _dbGate.RunAsync(() => _audit.LogAsync("Sync", $"Imported {imported} mobile checkout(s)"));
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -208,7 +211,7 @@ public class SyncService : ISyncService, IDisposable
         {
             var imported = await _mobileTimeClock.ImportPendingAsync(cancellationToken).ConfigureAwait(false);
             if (imported > 0 && !quiet)
-                await _audit.LogAsync("Sync", $"Imported {imported} mobile time-clock punch(es)");
+                await _dbGate.RunAsync(() => _audit.LogAsync("Sync", $"Imported {imported} mobile time-clock punch(es)"));
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

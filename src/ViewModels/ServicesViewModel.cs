@@ -250,8 +250,11 @@ namespace SalonManagement.ViewModels
                     SortOrder = Categories.Count + 1,
                     IsActive = true
                 };
-                _db.ServiceCategories.Add(cat);
-                await _db.SaveChangesAsync().ConfigureAwait(true);
+                await WithDbAsync(async () =>
+                {
+                    _db.ServiceCategories.Add(cat);
+                    await _db.SaveChangesAsync().ConfigureAwait(true);
+                }).ConfigureAwait(true);
                 await LoadAsync().ConfigureAwait(true);
                 SelectedCategory = Categories.FirstOrDefault(c => c.Id == cat.Id);
                 StatusMessage = _lang.T("CatAdded");
@@ -302,8 +305,11 @@ namespace SalonManagement.ViewModels
                 SortOrder = ServiceUpsells.Count + 1
             };
 
-            _db.ServiceUpsells.Add(extra);
-            await _db.SaveChangesAsync().ConfigureAwait(true);
+            await WithDbAsync(async () =>
+            {
+                _db.ServiceUpsells.Add(extra);
+                await _db.SaveChangesAsync().ConfigureAwait(true);
+            }).ConfigureAwait(true);
             await LoadServiceUpsellsAsync(SelectedService.Id, extra.Id).ConfigureAwait(true);
             StatusMessage = _lang.T("UpsellAdded");
             await PublishAsync().ConfigureAwait(true);
@@ -327,25 +333,30 @@ namespace SalonManagement.ViewModels
 
                 // Categories are loaded with AsNoTracking, so the row is fetched again here to get
                 // a tracked entity that SaveChanges will write.
-                var tracked = await _db.ServiceCategories.FirstOrDefaultAsync(c => c.Id == SelectedCategory.Id).ConfigureAwait(true);
-                if (tracked == null) return;
-
-                var oldName = tracked.Name;
-                tracked.Name = name;
-                await _db.SaveChangesAsync().ConfigureAwait(true);
-
-                // Services are moved to the new name only when the name differs other than by
-                // letter case. A case-only rename updates the category row but leaves service
-                // names with the old casing. The search on oldName is exact, so services stored
-                // with different casing or spacing are not moved.
-                if (!string.Equals(oldName, name, StringComparison.OrdinalIgnoreCase))
+                ServiceCategory? tracked = null;
+                await WithDbAsync(async () =>
                 {
-                    var affected = await _db.Services.Where(s => s.Category == oldName).ToListAsync().ConfigureAwait(true);
-                    foreach (var s in affected)
-                        s.Category = name;
-                    if (affected.Count > 0)
-                        await _db.SaveChangesAsync().ConfigureAwait(true);
-                }
+                    tracked = await _db.ServiceCategories.FirstOrDefaultAsync(c => c.Id == SelectedCategory.Id).ConfigureAwait(true);
+                    if (tracked == null) return;
+
+                    var oldName = tracked.Name;
+                    tracked.Name = name;
+                    await _db.SaveChangesAsync().ConfigureAwait(true);
+
+                    // Services are moved to the new name only when the name differs other than by
+                    // letter case. A case-only rename updates the category row but leaves service
+                    // names with the old casing. The search on oldName is exact, so services stored
+                    // with different casing or spacing are not moved.
+                    if (!string.Equals(oldName, name, StringComparison.OrdinalIgnoreCase))
+                    {
+                        var affected = await _db.Services.Where(s => s.Category == oldName).ToListAsync().ConfigureAwait(true);
+                        foreach (var s in affected)
+                            s.Category = name;
+                        if (affected.Count > 0)
+                            await _db.SaveChangesAsync().ConfigureAwait(true);
+                    }
+                }).ConfigureAwait(true);
+                if (tracked == null) return;
 
                 var keepId = tracked.Id;
                 await LoadAsync().ConfigureAwait(true);
@@ -404,17 +415,20 @@ namespace SalonManagement.ViewModels
                 if (!int.TryParse(EditUpsellMinutes, out var extraMins) || extraMins < 0)
                     extraMins = SelectedServiceUpsell.ExtraMinutes;
 
-                var tracked = await _db.ServiceUpsells.FirstOrDefaultAsync(u => u.Id == SelectedServiceUpsell.Id).ConfigureAwait(true);
-                if (tracked != null)
+                await WithDbAsync(async () =>
                 {
-                    tracked.Name = upName;
-                    tracked.Description = string.IsNullOrWhiteSpace(EditUpsellDescription) ? null : EditUpsellDescription.Trim();
-                    tracked.Price = upPrice;
-                    tracked.ExtraMinutes = extraMins;
-                    tracked.Category = SelectedService.Category;
-                    tracked.ServiceId = SelectedService.Id;
-                    await _db.SaveChangesAsync().ConfigureAwait(true);
-                }
+                    var tracked = await _db.ServiceUpsells.FirstOrDefaultAsync(u => u.Id == SelectedServiceUpsell.Id).ConfigureAwait(true);
+                    if (tracked != null)
+                    {
+                        tracked.Name = upName;
+                        tracked.Description = string.IsNullOrWhiteSpace(EditUpsellDescription) ? null : EditUpsellDescription.Trim();
+                        tracked.Price = upPrice;
+                        tracked.ExtraMinutes = extraMins;
+                        tracked.Category = SelectedService.Category;
+                        tracked.ServiceId = SelectedService.Id;
+                        await _db.SaveChangesAsync().ConfigureAwait(true);
+                    }
+                }).ConfigureAwait(true);
             }
 
             // The Ids are captured before LoadAsync, because LoadAsync clears both selections.
@@ -440,11 +454,16 @@ namespace SalonManagement.ViewModels
             {
                 if (SelectedCategory == null) return;
 
-                var tracked = await _db.ServiceCategories.FirstOrDefaultAsync(c => c.Id == SelectedCategory.Id).ConfigureAwait(true);
-                if (tracked == null) return;
+                ServiceCategory? tracked = null;
+                await WithDbAsync(async () =>
+                {
+                    tracked = await _db.ServiceCategories.FirstOrDefaultAsync(c => c.Id == SelectedCategory.Id).ConfigureAwait(true);
+                    if (tracked == null) return;
 
-                tracked.IsActive = !tracked.IsActive;
-                await _db.SaveChangesAsync().ConfigureAwait(true);
+                    tracked.IsActive = !tracked.IsActive;
+                    await _db.SaveChangesAsync().ConfigureAwait(true);
+                }).ConfigureAwait(true);
+                if (tracked == null) return;
 
                 var keepId = tracked.Id;
                 await LoadAsync().ConfigureAwait(true);
@@ -470,11 +489,16 @@ namespace SalonManagement.ViewModels
             if (!_auth.IsOwnerOrManager || SelectedService == null || SelectedServiceUpsell == null)
                 return;
 
-            var trackedUp = await _db.ServiceUpsells.FirstOrDefaultAsync(u => u.Id == SelectedServiceUpsell.Id).ConfigureAwait(true);
-            if (trackedUp == null) return;
+            ServiceUpsell? trackedUp = null;
+            await WithDbAsync(async () =>
+            {
+                trackedUp = await _db.ServiceUpsells.FirstOrDefaultAsync(u => u.Id == SelectedServiceUpsell.Id).ConfigureAwait(true);
+                if (trackedUp == null) return;
 
-            trackedUp.IsActive = !trackedUp.IsActive;
-            await _db.SaveChangesAsync().ConfigureAwait(true);
+                trackedUp.IsActive = !trackedUp.IsActive;
+                await _db.SaveChangesAsync().ConfigureAwait(true);
+            }).ConfigureAwait(true);
+            if (trackedUp == null) return;
             await LoadServiceUpsellsAsync(SelectedService.Id, trackedUp.Id).ConfigureAwait(true);
             await PublishAsync().ConfigureAwait(true);
         }
@@ -492,23 +516,28 @@ namespace SalonManagement.ViewModels
                 // The check for whether a category is in use compares names exactly. A category
                 // that is still referenced is only switched off, so services never point at a
                 // missing row.
-                var inUse = await _db.Services.AnyAsync(s => s.Category == name).ConfigureAwait(true);
+                ServiceCategory? cat = null;
+                await WithDbAsync(async () =>
+                {
+                    var inUse = await _db.Services.AnyAsync(s => s.Category == name).ConfigureAwait(true);
 
-                var cat = await _db.ServiceCategories.FirstOrDefaultAsync(c => c.Id == SelectedCategory.Id).ConfigureAwait(true);
+                    cat = await _db.ServiceCategories.FirstOrDefaultAsync(c => c.Id == SelectedCategory.Id).ConfigureAwait(true);
+                    if (cat == null) return;
+
+                    if (inUse)
+                    {
+                        cat.IsActive = false;
+                        await _db.SaveChangesAsync().ConfigureAwait(true);
+                        StatusMessage = _lang.T("CatDeactivated");
+                    }
+                    else
+                    {
+                        _db.ServiceCategories.Remove(cat);
+                        await _db.SaveChangesAsync().ConfigureAwait(true);
+                        StatusMessage = _lang.T("SvcDeleted");
+                    }
+                }).ConfigureAwait(true);
                 if (cat == null) return;
-
-                if (inUse)
-                {
-                    cat.IsActive = false;
-                    await _db.SaveChangesAsync().ConfigureAwait(true);
-                    StatusMessage = _lang.T("CatDeactivated");
-                }
-                else
-                {
-                    _db.ServiceCategories.Remove(cat);
-                    await _db.SaveChangesAsync().ConfigureAwait(true);
-                    StatusMessage = _lang.T("SvcDeleted");
-                }
 
                 await LoadAsync().ConfigureAwait(true);
                 await PublishAsync().ConfigureAwait(true);
@@ -521,28 +550,31 @@ namespace SalonManagement.ViewModels
             // The || chain stops at the first table that shows a link, so later queries are
             // skipped. A service referenced by history or bookings is only switched off, so those
             // records keep a valid ServiceId.
-            var linked = await _db.Turns.AnyAsync(t => t.ServiceId == id).ConfigureAwait(true)
-                || await _db.Appointments.AnyAsync(a => a.ServiceId == id).ConfigureAwait(true)
-                || await _db.AppointmentLines.AnyAsync(a => a.ServiceId == id).ConfigureAwait(true)
-                || await _db.TurnHistories.AnyAsync(t => t.ServiceId == id).ConfigureAwait(true);
+            await WithDbAsync(async () =>
+            {
+                var linked = await _db.Turns.AnyAsync(t => t.ServiceId == id).ConfigureAwait(true)
+                    || await _db.Appointments.AnyAsync(a => a.ServiceId == id).ConfigureAwait(true)
+                    || await _db.AppointmentLines.AnyAsync(a => a.ServiceId == id).ConfigureAwait(true)
+                    || await _db.TurnHistories.AnyAsync(t => t.ServiceId == id).ConfigureAwait(true);
 
-            if (linked)
-            {
-                SelectedService.IsActive = false;
-                await _services.UpdateAsync(SelectedService).ConfigureAwait(true);
-                StatusMessage = _lang.T("SvcDeactivated");
-            }
-            else
-            {
-                // Upsells are removed in the same context before the service delete. This relies
-                // on the repository's delete saving that context, which would write the pending
-                // upsell removals with it.
-                var extras = await _db.ServiceUpsells.Where(u => u.ServiceId == id).ToListAsync().ConfigureAwait(true);
-                if (extras.Count > 0)
-                    _db.ServiceUpsells.RemoveRange(extras);
-                await _services.DeleteAsync(SelectedService).ConfigureAwait(true);
-                StatusMessage = _lang.T("SvcDeleted");
-            }
+                if (linked)
+                {
+                    SelectedService.IsActive = false;
+                    await _services.UpdateAsync(SelectedService).ConfigureAwait(true);
+                    StatusMessage = _lang.T("SvcDeactivated");
+                }
+                else
+                {
+                    // Upsells are removed in the same context before the service delete. This relies
+                    // on the repository's delete saving that context, which would write the pending
+                    // upsell removals with it.
+                    var extras = await _db.ServiceUpsells.Where(u => u.ServiceId == id).ToListAsync().ConfigureAwait(true);
+                    if (extras.Count > 0)
+                        _db.ServiceUpsells.RemoveRange(extras);
+                    await _services.DeleteAsync(SelectedService).ConfigureAwait(true);
+                    StatusMessage = _lang.T("SvcDeleted");
+                }
+            }).ConfigureAwait(true);
 
             await LoadAsync().ConfigureAwait(true);
             await PublishAsync().ConfigureAwait(true);
@@ -554,11 +586,16 @@ namespace SalonManagement.ViewModels
             if (!_auth.IsOwnerOrManager || SelectedService == null || SelectedServiceUpsell == null)
                 return;
 
-            var trackedUp = await _db.ServiceUpsells.FirstOrDefaultAsync(u => u.Id == SelectedServiceUpsell.Id).ConfigureAwait(true);
-            if (trackedUp == null) return;
+            ServiceUpsell? trackedUp = null;
+            await WithDbAsync(async () =>
+            {
+                trackedUp = await _db.ServiceUpsells.FirstOrDefaultAsync(u => u.Id == SelectedServiceUpsell.Id).ConfigureAwait(true);
+                if (trackedUp == null) return;
 
-            _db.ServiceUpsells.Remove(trackedUp);
-            await _db.SaveChangesAsync().ConfigureAwait(true);
+                _db.ServiceUpsells.Remove(trackedUp);
+                await _db.SaveChangesAsync().ConfigureAwait(true);
+            }).ConfigureAwait(true);
+            if (trackedUp == null) return;
             StatusMessage = _lang.T("SvcDeleted");
             await LoadServiceUpsellsAsync(SelectedService.Id).ConfigureAwait(true);
             await PublishAsync().ConfigureAwait(true);
@@ -587,13 +624,17 @@ namespace SalonManagement.ViewModels
 
                 // Only the two SortOrder values are swapped, on tracked copies. Example: orders 2
                 // and 3 become 3 and 2, and every other row keeps its value.
-                var a = await _db.ServiceCategories.FirstAsync(c => c.Id == list[idx].Id).ConfigureAwait(true);
-                var b = await _db.ServiceCategories.FirstAsync(c => c.Id == list[swap].Id).ConfigureAwait(true);
+                ServiceCategory a = null!;
+                await WithDbAsync(async () =>
+                {
+                    a = await _db.ServiceCategories.FirstAsync(c => c.Id == list[idx].Id).ConfigureAwait(true);
+                    var b = await _db.ServiceCategories.FirstAsync(c => c.Id == list[swap].Id).ConfigureAwait(true);
 
-                var sortA = a.SortOrder;
-                a.SortOrder = b.SortOrder;
-                b.SortOrder = sortA;
-                await _db.SaveChangesAsync().ConfigureAwait(true);
+                    var sortA = a.SortOrder;
+                    a.SortOrder = b.SortOrder;
+                    b.SortOrder = sortA;
+                    await _db.SaveChangesAsync().ConfigureAwait(true);
+                }).ConfigureAwait(true);
 
                 var keepId = a.Id;
                 await LoadAsync().ConfigureAwait(true);

@@ -259,6 +259,27 @@ public class AppointmentTests : LocalAppDataTest, IClassFixture<CloudStubFixture
         }
     }
 
+    [Fact]
+    public async Task Saving_a_category_beside_a_sync_pass_finishes_without_an_error_and_the_sync_stays_online()
+    {
+        using var s = await OpenAsync("salon-cat-race");
+        var catalog = new CatalogSyncService(s.Api, s.T.Db, s.T.Gate, s.Settings, s.Employees);
+        var vm = new ServicesViewModel(new ServiceRepository(s.T.Db, s.T.Gate), s.T.Db, s.T.Gate, catalog, new LanguageService(),
+            DispatchProxy.Create<IAuthService, Owner>());
+        for (int i = 0; i < 200 && vm.EditCategory is null; i++) await Task.Delay(50);
+        var sync = new SyncService(new AuditService(s.T.Db), catalog, s.Book, Null<IGiftCardService>.Create(),
+            Null<IMobileCheckoutImportService>.Create(), Null<IMobileTimeClockImportService>.Create(), s.T.Gate);
+        vm.ShowCategoriesCommand.Execute(null);
+        for (int i = 0; i < 10; i++)
+        {
+            vm.SelectedCategory = vm.Categories.Single();
+            vm.EditName = $"Nails {i}";
+            await Task.WhenAll(sync.SyncNowAsync(), vm.SaveSelectedCommand.ExecuteAsync(null));
+            Assert.True(sync.IsOnline, sync.StatusMessage);
+        }
+        Assert.Equal("Nails 9", (await s.T.Db.ServiceCategories.AsNoTracking().SingleAsync()).Name);
+    }
+
     /// <summary>The signed-in owner: every flag the services page asks is true.</summary>
     public class Owner : DispatchProxy
     {
