@@ -239,7 +239,7 @@ public class AppointmentTests : LocalAppDataTest, IClassFixture<CloudStubFixture
         var settings = await s.T.Db.SalonSettings.SingleAsync();
         (settings.KioskLanUrl, settings.KioskLanPin) = (_stub.BaseUrl, "1234");
         await s.T.Db.SaveChangesAsync();
-        var directory = new ClientDirectoryService(s.T.Db, s.Api, s.Settings, new SalonCheckinApiOptions { SalonId = "salon-dir" });
+        var directory = new ClientDirectoryService(s.T.Db, s.Api, s.Settings, new SalonCheckinApiOptions { SalonId = "salon-dir" }, s.T.Gate);
         var pulled = new TaskCompletionSource<ClientPullResult>();
         directory.Pulled += (_, r) => pulled.TrySetResult(r);
         var puller = new ClientDirectoryPullService(directory);
@@ -251,6 +251,49 @@ public class AppointmentTests : LocalAppDataTest, IClassFixture<CloudStubFixture
         Assert.Equal((2, true, true), (result.Count, result.FromCloud, result.FromLan));
         var local = await directory.ListLocalAsync();
         Assert.Equal(new[] { ("Ann Le", "5552223333"), ("Bao Ho", "5554445555") }, local.Select(c => (c.Name, c.Phone)).Order().ToArray());
+    }
+
+    [Fact]
+    public async Task Client_directory_pull_beside_the_appointment_page_reload_finishes_without_an_error()
+    {
+        using var s = await OpenAsync("salon-dir-race");
+        var directory = new ClientDirectoryService(s.T.Db, s.Api, s.Settings, new SalonCheckinApiOptions { SalonId = "salon-dir-race" }, s.T.Gate);
+        for (int i = 0; i < 20; i++)
+        {
+            (await _stub.Http.PostAsJsonAsync("api/marketing/clients", new { salonId = "salon-dir-race", name = $"Client {i}", phone = $"55530{i:D5}" }))
+                .EnsureSuccessStatusCode();
+            var pull = directory.PullAsync();
+            // The page's reload inside the gate, as AppointmentViewModel.ReloadAgendaAsync runs it: the day, its hours, the month.
+            while (!pull.IsCompleted)
+                await s.T.Gate.RunAsync(async () =>
+                {
+                    await s.Book.GetForDateAsync(DateTime.Today);
+                    await s.Settings.GetAsync();
+                    await s.Book.GetForMonthAsync(DateTime.Today);
+                });
+            Assert.Equal(i + 1, (await pull).Count);
+        }
+    }
+
+    [Fact]
+    public async Task Saving_a_category_beside_a_sync_pass_finishes_without_an_error_and_the_sync_stays_online()
+    {
+        using var s = await OpenAsync("salon-cat-race");
+        var catalog = new CatalogSyncService(s.Api, s.T.Db, s.T.Gate, s.Settings, s.Employees);
+        var vm = new ServicesViewModel(new ServiceRepository(s.T.Db, s.T.Gate), s.T.Db, s.T.Gate, catalog, new LanguageService(),
+            DispatchProxy.Create<IAuthService, Owner>());
+        for (int i = 0; i < 200 && vm.EditCategory is null; i++) await Task.Delay(50);
+        var sync = new SyncService(new AuditService(s.T.Db), catalog, s.Book, Null<IGiftCardService>.Create(),
+            Null<IMobileCheckoutImportService>.Create(), Null<IMobileTimeClockImportService>.Create(), s.T.Gate);
+        vm.ShowCategoriesCommand.Execute(null);
+        for (int i = 0; i < 10; i++)
+        {
+            vm.SelectedCategory = vm.Categories.Single();
+            vm.EditName = $"Nails {i}";
+            await Task.WhenAll(sync.SyncNowAsync(), vm.SaveSelectedCommand.ExecuteAsync(null));
+            Assert.True(sync.IsOnline, sync.StatusMessage);
+        }
+        Assert.Equal("Nails 9", (await s.T.Db.ServiceCategories.AsNoTracking().SingleAsync()).Name);
     }
 
     /// <summary>The signed-in owner: every flag the services page asks is true.</summary>
