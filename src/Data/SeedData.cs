@@ -30,7 +30,8 @@ public static class SeedData
             await db.Database.ExecuteSqlRawAsync("SELECT TicketNumber, Status, CheckInTime, CheckOutTime, PartnerEmployeeId, IsDualTicket, TurnCredit FROM Turns LIMIT 1");
             await db.Database.ExecuteSqlRawAsync("SELECT TotalTurns FROM EmployeeDailyStatuses LIMIT 1");
         }
-        catch
+        catch (Exception ex) when (ex.Message.Contains("no such column", StringComparison.OrdinalIgnoreCase)
+            || ex.Message.Contains("no such table", StringComparison.OrdinalIgnoreCase))
         {
             // The whole database file is dropped, including all its data, so that
             // EnsureCreatedAsync below builds it again from the current model.
@@ -77,11 +78,16 @@ public static class SeedData
             // Migrate back-office roles.
             foreach (var employee in await db.Employees.ToListAsync())
             {
-                // The checks run in this order and the first match wins. A full name or position
-                // containing "Owner" is checked first, so that match comes before a position
+                // The checks run in this order and the first match wins. Only employees still
+                // holding the default role are migrated. A full name or position
+                // containing "Owner" is checked next, so that match comes before a position
                 // containing "Manager". An employee whose text matches none of these keeps the
                 // role they already have.
-                if (employee.FullName.Contains("Owner", StringComparison.OrdinalIgnoreCase)
+                if (employee.Role != default(EmployeeRole))
+                {
+                    // A role that is already set is kept.
+                }
+                else if (employee.FullName.Contains("Owner", StringComparison.OrdinalIgnoreCase)
                     || employee.Position.Contains("Owner", StringComparison.OrdinalIgnoreCase))
                     employee.Role = EmployeeRole.Owner;
                 else if (employee.Position.Contains("Manager", StringComparison.OrdinalIgnoreCase))
