@@ -39,7 +39,7 @@ public class GiftCardRepository : Repository<GiftCard>, IGiftCardRepository
         }
 
         // "GIFT-" labelled input holding exactly 7 digits: match on those digits.
-        if (upper.StartsWith("GIFT-", StringComparison.Ordinal) && upper.Length >= 13)
+        if (upper.StartsWith("GIFT-", StringComparison.Ordinal) && upper.Length >= 12)
         {
             var giftDigits = new string(upper.Where(char.IsAsciiDigit).ToArray());
             if (giftDigits.Length == 7)
