@@ -453,7 +453,7 @@ public class AppointmentService : IAppointmentService
                     continue;
                 // Rows already checked in or finished locally are never reverted by a cloud
                 // cancel, so the floor state wins.
-                if (existing.Status is AppointmentStatus.Cancelled or AppointmentStatus.Completed or AppointmentStatus.CheckedIn or AppointmentStatus.NoShow)
+                if (existing.Status is AppointmentStatus.Cancelled or AppointmentStatus.Completed or AppointmentStatus.CheckedIn or AppointmentStatus.InProgress or AppointmentStatus.NoShow)
                     continue;
                 // Reuses the instance the context already tracks, so an update never attaches a
                 // second copy with the same key.
@@ -835,7 +835,7 @@ public class AppointmentService : IAppointmentService
 
         var apt = await _appointments.GetByQrCodeAsync(payload);
         if (apt == null) return null;
-        if (apt.Status is AppointmentStatus.Cancelled or AppointmentStatus.NoShow)
+        if (apt.Status is AppointmentStatus.Cancelled or AppointmentStatus.NoShow or AppointmentStatus.Completed)
             return null;
 
         // Scanning again after check-in still returns the same ticket, because EnsureWaiting
