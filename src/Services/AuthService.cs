@@ -481,7 +481,8 @@ public class AuthService : IAuthService
                          LoginTime = DateTime.Now
                      };
 
-        status.LoginTime ??= DateTime.Now;
+        if (status.LoginTime == null || status.LogoutTime != null)
+            status.LoginTime = DateTime.Now;
         status.LogoutTime = null;
         CurrentDailyStatus = await _employees.UpsertDailyStatusAsync(status);
 
