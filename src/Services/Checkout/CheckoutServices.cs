@@ -54,11 +54,11 @@ public sealed class CommissionEngine : ICommissionEngine
         // for example a tipped helper who is not the partner.
         var isDual = tx.IsDual || participants.Count > 1;
         var weights = participants
-            .Select(id => tipByEmp.TryGetValue(id, out var t) && t > 0 ? t : isDual ? 1m : id == tx.EmployeeId ? 1m : 0m)
+            .Select(id => tipByEmp.TryGetValue(id, out var t) && t > 0 ? t : 0m)
             .ToList();
-        // If every weight is zero, this falls back to the primary tech, plus equal weights for
-        // everyone else on a dual ticket.
-        if (weights.Sum() <= 0)
+        // If any participant has no tip, this falls back to the primary tech, plus equal weights
+        // for everyone else on a dual ticket.
+        if (weights.Any(w => w <= 0))
             weights = participants.Select((_, i) => i == 0 ? 1m : isDual ? 1m : 0m).ToList();
         if (weights.Sum() <= 0)
             weights = new List<decimal> { 1m };
