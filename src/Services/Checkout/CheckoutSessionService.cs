@@ -74,8 +74,10 @@ public sealed class CheckoutSessionService : ICheckoutSessionService
         if (tipErr is not null) return TicketScanResult.Fail(tipErr);
 
         // Gift cards are redeemed only after payments and tip splits are validated, so a failed
-        // check never consumes a card balance; a missing code still aborts, possibly after earlier
-        // cards were redeemed.
+        // check never consumes a card balance; a missing code aborts before any card is redeemed.
+        if (!draft.SkipGiftCardRedeem && draft.Payments.Any(p =>
+                p.Method == CheckoutPaymentMethod.GiftCard && string.IsNullOrWhiteSpace(p.GiftCardCode)))
+            return TicketScanResult.Fail("Enter a gift card code.");
         foreach (var gift in draft.Payments.Where(p => p.Method == CheckoutPaymentMethod.GiftCard))
         {
             if (draft.SkipGiftCardRedeem) continue;
