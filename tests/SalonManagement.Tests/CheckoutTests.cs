@@ -187,8 +187,9 @@ public class CheckoutTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
         Assert.Null(await s.Refunds.ProcessAsync(txId, 0m, true, "wrong ticket", "2468", s.Desk.Id));
 
         Assert.Equal(CheckoutStatus.Voided, (await s.TransactionAsync(ticket.TurnId)).Status);
+        Assert.Equal("This checkout has already been refunded or voided.", await s.Refunds.ProcessAsync(txId, 5m, false, "again", "2468", s.Desk.Id));
         var refunds = await s.T.Db.RefundTransactions.OrderBy(r => r.Id).ToListAsync();
-        Assert.Equal([(10m, true, false), (40m, false, true)], refunds.Select(r => (r.Amount, r.IsPartial, r.IsVoid)));
+        Assert.Equal([(10m, true, false), (30m, false, true)], refunds.Select(r => (r.Amount, r.IsPartial, r.IsVoid)));
     }
 
     [Fact]

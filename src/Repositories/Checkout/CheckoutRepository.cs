@@ -63,6 +63,15 @@ public sealed class CheckoutRepository : ICheckoutRepository
         await _db.SaveChangesAsync(cancellationToken);
     }
 
+    /// <summary>
+    /// Summed in memory, as SQLite cannot sum decimals.
+    /// </summary>
+    public async Task<decimal> GetRefundedAsync(int transactionId, CancellationToken cancellationToken = default) =>
+        (await _db.RefundTransactions
+            .Where(r => r.CheckoutTransactionId == transactionId)
+            .Select(r => r.Amount)
+            .ToListAsync(cancellationToken)).Sum();
+
     public async Task AddReceiptAsync(ReceiptRecord receipt, CancellationToken cancellationToken = default)
     {
         _db.ReceiptRecords.Add(receipt);

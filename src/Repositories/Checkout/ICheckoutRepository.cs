@@ -15,6 +15,8 @@ public interface ICheckoutRepository
 
     Task AddPaymentAsync(CheckoutPayment payment, CancellationToken cancellationToken = default);
     Task AddRefundAsync(RefundTransaction refund, CancellationToken cancellationToken = default);
+    /// <summary>The sum of the refunds and voids already recorded against a transaction.</summary>
+    Task<decimal> GetRefundedAsync(int transactionId, CancellationToken cancellationToken = default);
     Task AddReceiptAsync(ReceiptRecord receipt, CancellationToken cancellationToken = default);
     Task AddSignatureAsync(CustomerSignature signature, CancellationToken cancellationToken = default);
     Task AddAnalyticsAsync(AnalyticsEvent ev, CancellationToken cancellationToken = default);

@@ -27,10 +27,14 @@ public sealed class RefundEngine : IRefundEngine
 
         var tx = await _repo.GetAsync(transactionId);
         if (tx == null) return "Checkout transaction not found.";
+        if (tx.Status is CheckoutStatus.Voided or CheckoutStatus.Refunded)
+            return "This checkout has already been refunded or voided.";
 
-        // A void always refunds the full grand total and ignores the amount passed in.
-        var refundAmount = isVoid ? tx.GrandTotal : amount;
-        var err = CheckoutValidators.Refund(tx.GrandTotal, refundAmount, isVoid);
+        // Earlier partial refunds count against the grand total, and a void refunds what is left
+        // of it, ignoring the amount passed in.
+        var remaining = tx.GrandTotal - await _repo.GetRefundedAsync(tx.Id);
+        var refundAmount = isVoid ? remaining : amount;
+        var err = CheckoutValidators.Refund(remaining, refundAmount, isVoid);
         if (err != null) return err;
 
         // The refund row is written before the status change; if the update fails, the refund
@@ -40,16 +44,16 @@ public sealed class RefundEngine : IRefundEngine
             CheckoutTransactionId = tx.Id,
             Amount = refundAmount,
             IsVoid = isVoid,
-            IsPartial = !isVoid && refundAmount < tx.GrandTotal,
+            IsPartial = !isVoid && refundAmount < remaining,
             Reason = reason ?? string.Empty,
             ApprovedBy = "Manager",
             RequestedByEmployeeId = employeeId
         });
 
-        // A non-void refund equal to the total marks the checkout Refunded; anything less is
+        // A non-void refund of all that is left marks the checkout Refunded; anything less is
         // PartiallyRefunded.
         tx.Status = isVoid ? CheckoutStatus.Voided
-            : refundAmount >= tx.GrandTotal ? CheckoutStatus.Refunded
+            : refundAmount >= remaining ? CheckoutStatus.Refunded
             : CheckoutStatus.PartiallyRefunded;
         await _repo.UpdateAsync(tx);
 
