@@ -174,36 +174,53 @@ public sealed class ClientDirectoryService : IClientDirectoryService
         var now = DateTime.UtcNow;
         // The whole directory and habit tables are replaced on each changed pull. The deletes are
         // saved before the inserts, so the new rows can reuse the same phone numbers.
-        _db.SalonClientProfiles.RemoveRange(await _db.SalonClientProfiles.ToListAsync(cancellationToken).ConfigureAwait(false));
-        _db.SalonClientHabits.RemoveRange(await _db.SalonClientHabits.ToListAsync(cancellationToken).ConfigureAwait(false));
-        await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-
-        foreach (var client in merged)
+        await using var tx = await _db.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+        try
         {
-            client.PulledUtc = now;
-            _db.SalonClientProfiles.Add(client);
+            _db.SalonClientProfiles.RemoveRange(await _db.SalonClientProfiles.ToListAsync(cancellationToken).ConfigureAwait(false));
+            _db.SalonClientHabits.RemoveRange(await _db.SalonClientHabits.ToListAsync(cancellationToken).ConfigureAwait(false));
+            await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+
+            foreach (var client in merged)
+            {
+                client.PulledUtc = now;
+                _db.SalonClientProfiles.Add(client);
+            }
+
+            var habits = remote?.TopServices is { Count: > 0 }
+                ? remote.TopServices.Select(h => new SalonClientHabit { Kind = "service", Name = h.Name, Count = h.Count })
+                : BuildHabits(merged, "service", r => r.FavoriteService);
+            var techHabits = remote?.TopTechnicians is { Count: > 0 }
+                ? remote.TopTechnicians.Select(h => new SalonClientHabit { Kind = "tech", Name = h.Name, Count = h.Count })
+                : BuildHabits(merged, "tech", r => r.FavoriteTechnician);
+
+            foreach (var h in habits)
+            {
+                _db.SalonClientHabits.Add(h);
+            }
+
+            foreach (var h in techHabits)
+            {
+                _db.SalonClientHabits.Add(h);
+            }
+
+            // If this save fails, _lastFingerprint keeps its old value, so the next pull tries the
+            // write again.
+            await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+            await tx.CommitAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            // The context is shared, so only the directory's own rows are let go: the next pull
+            // starts from what is stored.
+            foreach (var entry in _db.ChangeTracker.Entries()
+                         .Where(e => e.Entity is SalonClientProfile or SalonClientHabit).ToList())
+            {
+                entry.State = EntityState.Detached;
+            }
+            throw;
         }
 
-        var habits = remote?.TopServices is { Count: > 0 }
-            ? remote.TopServices.Select(h => new SalonClientHabit { Kind = "service", Name = h.Name, Count = h.Count })
-            : BuildHabits(merged, "service", r => r.FavoriteService);
-        var techHabits = remote?.TopTechnicians is { Count: > 0 }
-            ? remote.TopTechnicians.Select(h => new SalonClientHabit { Kind = "tech", Name = h.Name, Count = h.Count })
-            : BuildHabits(merged, "tech", r => r.FavoriteTechnician);
-
-        foreach (var h in habits)
-        {
-            _db.SalonClientHabits.Add(h);
-        }
-
-        foreach (var h in techHabits)
-        {
-            _db.SalonClientHabits.Add(h);
-        }
-
-        // If this save fails, _lastFingerprint keeps its old value, so the next pull tries the
-        // write again.
-        await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         _lastFingerprint = fingerprint;
 
         return new ClientPullResult
@@ -321,7 +338,7 @@ public sealed class ClientDirectoryService : IClientDirectoryService
 
         foreach (var remote in remotes)
         {
-            if (remote is null)
+            if (remote?.Clients is null)
             {
                 continue;
             }
