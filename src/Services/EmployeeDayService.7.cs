@@ -41,6 +41,10 @@ public partial class EmployeeDayService : IEmployeeDayService
         var oldTip = turn.Tips.Where(x => x.EmployeeId == employeeId).Sum(x => x.Amount);
         var logParts = new List<string>();
         Models.Service? newSvc = null;
+        if (amount is < 0)
+            return TicketScanResult.Fail("Amount cannot be negative.");
+        if (tipAmount is < 0)
+            return TicketScanResult.Fail("Tip cannot be negative.");
 
         // A service id of zero or less, or the current one, is ignored rather than rejected.
         if (serviceId is > 0 && serviceId != turn.ServiceId)
@@ -59,8 +63,6 @@ public partial class EmployeeDayService : IEmployeeDayService
         if (amount.HasValue)
         {
             var amt = amount.Value;
-            if (amt < 0)
-                return TicketScanResult.Fail("Amount cannot be negative.");
             if (amt != turn.Price)
             {
                 // Logs oldPrice, the value before any service change, so a change from 40 to 55
@@ -73,8 +75,6 @@ public partial class EmployeeDayService : IEmployeeDayService
         if (tipAmount.HasValue)
         {
             var tip = tipAmount.Value;
-            if (tip < 0)
-                return TicketScanResult.Fail("Tip cannot be negative.");
             if (tip != oldTip)
             {
                 // Replaces every existing tip row for this technician with one individual tip. A
