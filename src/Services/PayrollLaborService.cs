@@ -123,9 +123,9 @@ public sealed partial class PayrollLaborService : IPayrollLaborService
         // A closed shift followed by a fresh login gets its own entry
         // instead of reopening the prior one.
         var last = entries.LastOrDefault(e => e.ClockOut == null);
-        // A new open entry is added only when every existing entry is closed and the status still
-        // shows no logout.
-        if (last == null && status.LogoutTime == null)
+        // A new entry is added only when every existing entry is closed and the status either
+        // still shows no logout or shows a login later than the newest entry's clock-in.
+        if (last == null && (status.LogoutTime == null || status.LoginTime > entries[^1].ClockIn))
             entries.Add(NewEntry(employee.Id, technicianId, locationId, day,
                 status.LoginTime.Value, null, 0, clockOutSource, false, false));
         if (status.LogoutTime != null)
