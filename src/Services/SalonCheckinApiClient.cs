@@ -817,7 +817,9 @@ public sealed class SalonCheckinApiClient : ISalonCheckinApiClient
             // The response may be an envelope or a bare array. A bare array is wrapped with the
             // local UTC time as ServerTime and Revision, so the next cursor comes from the desk
             // clock.
-            var envelope = JsonSerializer.Deserialize<CloudAppointmentChangedDto>(body, GiftCardJson);
+            var envelope = body.TrimStart().StartsWith('[')
+                ? null
+                : JsonSerializer.Deserialize<CloudAppointmentChangedDto>(body, GiftCardJson);
             if (envelope is not null) return envelope;
 
             var bare = JsonSerializer.Deserialize<List<CloudAppointmentDto>>(body, GiftCardJson);
