@@ -147,6 +147,14 @@ public sealed class ShiftAutoCloseService : IShiftAutoCloseService, IDisposable
 
             if (status is null || status.LoginTime is null) return null;
 
+            // a later working day means this logout belongs to that day, not the auto-closed one
+            DateTime nextDay = status.Date.Date.AddDays(1);
+            if (await _db.EmployeeDailyStatuses.AnyAsync(
+                    s => s.EmployeeId == employee.Id && s.Date >= nextDay))
+            {
+                return null;
+            }
+
             DateTime logout = actualLogout == default ? DateTime.Now : actualLogout;
 
             // the "actual" logout cannot be before the scheduled close
