@@ -180,6 +180,7 @@ public sealed class SpeechService : ISpeechService, IDisposable
         // The result tells whether SAPI spoke the text. False means no installed voice matched the
         // language.
         var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        System.Speech.Synthesis.Prompt? spokenPrompt = null;
         RunOnUi(() =>
         {
             try
@@ -204,12 +205,15 @@ public sealed class SpeechService : ISpeechService, IDisposable
                 prompt.StartVoice(culture);
                 prompt.AppendText(text);
                 prompt.EndVoice();
-                _windowsSynth.SpeakAsync(prompt);
+                spokenPrompt = new System.Speech.Synthesis.Prompt(prompt);
+                _windowsSynth.SpeakAsync(spokenPrompt);
             }
             catch { tcs.TrySetResult(false); }
         });
         void OnSpeakCompleted(object? sender, SpeakCompletedEventArgs e)
         {
+            // Completions of prompts from earlier calls are ignored.
+            if (!ReferenceEquals(e.Prompt, spokenPrompt)) return;
             _windowsSynth!.SpeakCompleted -= OnSpeakCompleted;
             // A prompt cut off by SpeakAsyncCancelAll, including one cut off by the next
             // SpeakAsync, ends as a cancelled task rather than false.
@@ -270,6 +274,7 @@ public sealed class SpeechService : ISpeechService, IDisposable
 
     private async Task<bool> TryStartAzureListeningAsync(string[] phrases)
     {
+        Microsoft.CognitiveServices.Speech.SpeechRecognizer? reco = null;
         try
         {
             var config = Microsoft.CognitiveServices.Speech.SpeechConfig.FromSubscription(
@@ -278,8 +283,10 @@ public sealed class SpeechService : ISpeechService, IDisposable
             // Auto-detect whichever of English, Vietnamese, or Mexican Spanish is spoken.
             var autoDetect = Microsoft.CognitiveServices.Speech.AutoDetectSourceLanguageConfig.FromLanguages(
                 new[] { "en-US", "vi-VN", "es-MX" });
-            var reco = new Microsoft.CognitiveServices.Speech.SpeechRecognizer(
+            reco = new Microsoft.CognitiveServices.Speech.SpeechRecognizer(
                 config, autoDetect, AudioConfig.FromDefaultMicrophoneInput());
+            // Published at once, so a stop or a later start issued meanwhile finds and stops it.
+            _azureReco = reco;
 
             // Prime the recognizer with the expected phrases.
             var grammar = Microsoft.CognitiveServices.Speech.PhraseListGrammar.FromRecognizer(reco);
@@ -287,14 +294,14 @@ public sealed class SpeechService : ISpeechService, IDisposable
 
             reco.Recognized += OnAzureRecognized;
             await reco.StartContinuousRecognitionAsync().ConfigureAwait(false);
-            // The field is set only after recognition has started, so a failed start leaves it
-            // null.
-            _azureReco = reco;
+            // A stop issued during start has already cleared the field and released this one.
+            if (_azureReco != reco) return true;
             IsListening = true;
             return true;
         }
         catch
         {
+            if (reco != null && _azureReco != reco) return true;
             await StopAzureListeningAsync();
             return false;
         }
