@@ -157,6 +157,7 @@ public class SyncService : ISyncService, IDisposable
                 .ConfigureAwait(false);
 
             IsOnline = true;
+            _lastAuditedStatus = null;
             LastSyncUtc = DateTime.UtcNow;
             // A failed catalog publish still counts as online; only the status text shows the
             // catalog stayed local.
