@@ -87,6 +87,7 @@ public class TechnicianStatsService : ITechnicianStatsService
             .Concat(history.Select(h => h.TechnicianId))
             .Concat(turns.Select(t => t.EmployeeId))
             .Concat(turns.Where(t => t.PartnerEmployeeId.HasValue).Select(t => t.PartnerEmployeeId!.Value))
+            .Where(id => !technicianId.HasValue || id == technicianId.Value)
             .Distinct()
             .ToList();
 
