@@ -100,9 +100,10 @@ internal static partial class TicketCode39Reader
     private static byte[] CenterSlice(byte[] lum)
     {
         var pad = lum.Length / 10;
-        // About 10% is trimmed from each end, but never below 48 samples. For a 48-sample row, pad
-        // is 4 and the copy runs to exactly the end.
+        // About 10% is trimmed from each end, but never below 48 samples. For a short row, pad
+        // shrinks so the copy stays inside the row.
         var len = Math.Max(48, lum.Length - pad * 2);
+        pad = Math.Min(pad, (lum.Length - len) / 2);
         var center = new byte[len];
         Buffer.BlockCopy(lum, pad, center, 0, len);
         return center;
