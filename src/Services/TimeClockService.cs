@@ -175,7 +175,10 @@ public sealed class TimeClockService : ITimeClockService
         if (status?.LoginTime == null || status.LogoutTime != null)
             return ActionFail(_loc.T("TimeClockNotOnClock"));
 
-        status.LogoutTime = DateTime.Now;
+        var now = DateTime.Now;
+        if (status.IsOnBreak && _breakStarted.TryRemove(employeeId, out var started))
+            status.BreakMinutes += Math.Max(1, (int)Math.Round((now - started).TotalMinutes));
+        status.LogoutTime = now;
         status.IsOnBreak = false;
         await _employees.UpsertDailyStatusAsync(status);
         await _engine.ApplyClockOutFlagsAsync(employee.Id);
