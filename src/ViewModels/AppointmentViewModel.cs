@@ -1301,9 +1301,16 @@ public partial class AppointmentViewModel : ViewModelBase
 
         // The status text says the booking is kept, so the removal is reported as a cancellation
         // and not as the loss of the row.
-        await _appointments.DeleteAsync(appointment.Id, DeskActor());
-        StatusMessage = _loc.T("ApptCancelledKept");
-        await LoadAsync();
+        try
+        {
+            await _appointments.DeleteAsync(appointment.Id, DeskActor());
+            StatusMessage = _loc.T("ApptCancelledKept");
+            await LoadAsync();
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = ex.Message;
+        }
     }
 
     [RelayCommand]
