@@ -250,6 +250,7 @@ public partial class CheckoutViewModel : ViewModelBase
 
         CanLaunch = true;
         GuideStep = 1;
+        _signaturePath = null;
         Payments.Clear();
         Upsells.Clear();
         // Clearing the collections does not raise the computed Has* flags, so they are raised by
@@ -1390,7 +1391,13 @@ public partial class CheckoutViewModel : ViewModelBase
     /// IsPaidInFull is computed from BalanceDue, so it is re-announced whenever the balance
     /// changes.
     /// </summary>
-    partial void OnBalanceDueChanged(decimal value) => OnPropertyChanged(nameof(IsPaidInFull));
+    partial void OnBalanceDueChanged(decimal value)
+    {
+        OnPropertyChanged(nameof(IsPaidInFull));
+        // A QR code built with no typed amount carries the balance, so it is rebuilt.
+        if (PaymentAmount <= 0)
+            RefreshQr();
+    }
 
     partial void OnJoinMembershipChanged(bool value) => Recalculate();
 
