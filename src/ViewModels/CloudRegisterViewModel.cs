@@ -292,6 +292,8 @@ public partial class CloudRegisterViewModel : ViewModelBase
         }
 
         ApplyTitles();
+        OnPropertyChanged(nameof(PageTitle));
+        OnPropertyChanged(nameof(PageSubtitle));
         RefreshChecklist();
         OnPropertyChanged(nameof(CanFinishCreate));
         OnPropertyChanged(nameof(CanFinishLink));
@@ -628,6 +630,11 @@ public partial class CloudRegisterViewModel : ViewModelBase
             }
 
             var login = await _api.LoginAsync(storeId, username, pass).ConfigureAwait(true);
+            if (!reg && string.IsNullOrWhiteSpace(login))
+            {
+                StatusMessage = "This Salon ID already exists. Switch to Link account and use the phone on file.";
+                return;
+            }
             var authToken = CloudRegistrationApiClient.ReadJsonString(login, "token", "accessToken")
                             ?? verificationToken;
 
