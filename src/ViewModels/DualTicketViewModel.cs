@@ -416,6 +416,8 @@ public partial class DualTicketViewModel : ViewModelBase
         {
             _refreshing = false;
         }
+
+        RefreshAllocations();
     }
 
     private void AddAssignment(int technicianId, string name, int serviceId, string serviceName, decimal serviceTotal)
