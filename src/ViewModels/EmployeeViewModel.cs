@@ -681,8 +681,11 @@ public partial class EmployeeViewModel : ViewModelBase
         }
 
         // The reload replaces SelectedEmployee's instance in the list, while the edit fields keep
-        // their values.
+        // their values. Category choices are rebuilt, so the current ticks are put back.
+        var selectedCategories = SelectedCategoryNames();
         await LoadAsync();
+        foreach (var choice in CategoryChoices)
+            choice.IsSelected = selectedCategories.Contains(choice.Name, StringComparer.OrdinalIgnoreCase);
     }
 
     [RelayCommand]
