@@ -1339,6 +1339,8 @@ public partial class GiftCardViewModel : ViewModelBase
             return;
         }
 
+        if (IsBalance)
+            return;
         _ = LookupAsync();
     });
 
