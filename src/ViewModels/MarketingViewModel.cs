@@ -387,6 +387,7 @@ public partial class MarketingViewModel : ViewModelBase
         }
 
         var offer = OfferText;
+        var idea = prompt.Length == 0 ? occasion : prompt;
         if (offer.Length > 0)
             prompt = string.IsNullOrWhiteSpace(prompt)
                 ? offer.Trim(' ', '—', '-')
@@ -408,7 +409,7 @@ public partial class MarketingViewModel : ViewModelBase
 
             // AI is unavailable — keep going with a built-in draft instead of
             // leaving the box empty, and say why.
-            PromoMessage = string.IsNullOrWhiteSpace(draft?.Text) ? DraftPromo(prompt.Length == 0 ? occasion : prompt) : draft.Text;
+            PromoMessage = string.IsNullOrWhiteSpace(draft?.Text) ? DraftPromo(idea) : draft.Text;
             StatusMessage = draft?.Error switch
             {
                 "offline" => _loc.T("MktNeedCloud"),
@@ -676,8 +677,9 @@ public partial class MarketingViewModel : ViewModelBase
         // The current culture is tried first, then the invariant one, so "12.5" and "12,5" can
         // both parse. Unparsable, zero or negative amounts, or the "none" kind, give no offer
         // text.
-        if (!decimal.TryParse(DiscountAmount, NumberStyles.Number, CultureInfo.CurrentCulture, out var amount)
-            && !decimal.TryParse(DiscountAmount, NumberStyles.Number, CultureInfo.InvariantCulture, out amount))
+        var styles = NumberStyles.Number & ~NumberStyles.AllowThousands;
+        if (!decimal.TryParse(DiscountAmount, styles, CultureInfo.CurrentCulture, out var amount)
+            && !decimal.TryParse(DiscountAmount?.Replace(',', '.'), styles, CultureInfo.InvariantCulture, out amount))
             return string.Empty;
         if (amount <= 0) return string.Empty;
         // Whole amounts lose their decimals, so 15.00 shows as "15", while 12.50 shows as "12.5"
