@@ -185,10 +185,18 @@ public partial class MyDayViewModel : ViewModelBase
     {
         if (_auth.CurrentEmployee is null) return;
         // The flag is flipped before the queue call so the screen reacts at once. If SetBreakAsync
-        // throws, the flag stays flipped and the reload below does not run.
+        // throws, the flag is flipped back and the reload below still runs.
         IsOnBreak = !IsOnBreak;
-        await _queue.SetBreakAsync(_auth.CurrentEmployee.Id, IsOnBreak);
-        StatusMessage = IsOnBreak ? "You are on break" : "Back on the floor";
+        try
+        {
+            await _queue.SetBreakAsync(_auth.CurrentEmployee.Id, IsOnBreak);
+            StatusMessage = IsOnBreak ? "You are on break" : "Back on the floor";
+        }
+        catch (Exception ex)
+        {
+            IsOnBreak = !IsOnBreak;
+            StatusMessage = ex.Message;
+        }
         await LoadAsync();
     }
 
