@@ -728,7 +728,7 @@ namespace SalonManagement.ViewModels
                 // The current culture's currency format is tried first, so "$5.00" works;
                 // invariant number format is the fallback so "5.50" also parses where the culture
                 // uses a comma. Zero, negative or unparsable text means no tip (null).
-                if (decimal.TryParse(CheckoutTipText, NumberStyles.Currency, CultureInfo.CurrentCulture, out var currencyTip) ||
+                if (decimal.TryParse(CheckoutTipText, NumberStyles.Currency & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var currencyTip) ||
                     decimal.TryParse(CheckoutTipText, NumberStyles.Number, CultureInfo.InvariantCulture, out currencyTip))
                 {
                     tip = currencyTip > 0 ? currencyTip : null;
