@@ -83,14 +83,17 @@ namespace SalonManagement.ViewModels
                     Ambiguous.Clear();
                     foreach (var e in result.Ambiguous) Ambiguous.Add(e);
                     ShowAmbiguous = true;
+                    HasEmployee = false;
+                    _currentId = 0;
                     StatusMessage = result.Message;
                     return;
                 }
-                // A failed lookup hides the employee panel, but _currentId is kept. Clock actions
-                // still apply to the previous selection until ClearStaff runs.
+                // A failed lookup hides the employee panel and clears _currentId. Clock actions
+                // then require a new identification.
                 if (!result.Ok || result.Employee is null)
                 {
                     HasEmployee = false;
+                    _currentId = 0;
                     StatusMessage = result.Message;
                     return;
                 }
