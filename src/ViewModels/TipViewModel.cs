@@ -52,8 +52,17 @@ public partial class TipViewModel : ViewModelBase
     private async Task LoadAsync()
     {
         // Null scope asks the service for every employee's tips; staff are scoped to their own id,
-        // and if no employee is signed in the id is null too, so the request goes out unscoped.
+        // and if no employee is signed in nothing is requested and the view is left empty.
         var scopeId = IsOwnerOrManager ? null : _auth.CurrentEmployee?.Id;
+        if (!IsOwnerOrManager && scopeId == null)
+        {
+            TipsToday = new ObservableCollection<Tip>();
+            EmployeesList = new ObservableCollection<Employee>();
+            SelectedEmployee = null;
+            EodSummary = new ObservableCollection<string> { "No tips recorded yet today." };
+            TotalToday = 0;
+            return;
+        }
         var list = await _tips.GetTipsTodayAsync(scopeId);
         TipsToday = new ObservableCollection<Tip>(list);
 
