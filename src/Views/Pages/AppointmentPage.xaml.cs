@@ -127,7 +127,7 @@ namespace SalonManagement.Views.Pages
                 EasingFunction = ease,
                 FillBehavior = FillBehavior.Stop
             };
-            var fadeAnim = new DoubleAnimation(targetOpacity, TimeSpan.FromMilliseconds(200))
+            var fadeAnim = new DoubleAnimation(AgendaToolsHost.Opacity, targetOpacity, TimeSpan.FromMilliseconds(200))
             {
                 EasingFunction = ease,
                 FillBehavior = FillBehavior.Stop
@@ -136,6 +136,8 @@ namespace SalonManagement.Views.Pages
             // Set before animating so a closing panel stops taking touches at once rather than
             // after the fade.
             AgendaToolsHost.IsHitTestVisible = open;
+            AgendaToolsHost.MaxHeight = targetHeight;
+            AgendaToolsHost.Opacity = targetOpacity;
             AgendaToolsHost.BeginAnimation(FrameworkElement.MaxHeightProperty, heightAnim);
             AgendaToolsHost.BeginAnimation(UIElement.OpacityProperty, fadeAnim);
         }
