@@ -28,6 +28,8 @@ public partial class TicketScanPage : UserControl
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
+        NumberKeyboard.Completed -= OnNumberPadDone;
+        NumberKeyboard.Completed += OnNumberPadDone;
         // Deferred to Input priority so focus lands after layout and template setup finish;
         // focusing directly in Loaded can be lost.
         Dispatcher.BeginInvoke(new Action(() =>
