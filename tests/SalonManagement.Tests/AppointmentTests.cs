@@ -116,7 +116,7 @@ public class AppointmentTests : LocalAppDataTest, IClassFixture<CloudStubFixture
     }
 
     [Fact]
-    public async Task Qr_check_in_queues_a_ticket_and_the_guest_keeps_the_slot()
+    public async Task Qr_check_in_queues_a_ticket_and_the_guest_keeps_the_slot_until_the_visit_is_done()
     {
         using var s = await OpenAsync("salon-qr");
         var booked = await s.BookAsync("Jane", Tomorrow10);
@@ -128,6 +128,14 @@ public class AppointmentTests : LocalAppDataTest, IClassFixture<CloudStubFixture
         Assert.Equal((s.Amy.Id, TicketStatus.Waiting, 1, TurnType.Appointment, arrived!.LinkedTicketNumber),
             (turn.EmployeeId, turn.Status, turn.QueuePosition, turn.TurnType, turn.TicketNumber));
         await Assert.ThrowsAsync<InvalidOperationException>(() => s.BookAsync("Kim", Tomorrow10));
+
+        // Once the visit is done, its code queues no new ticket.
+        var done = await s.T.Db.Turns.SingleAsync(t => t.AppointmentId == booked.Id);
+        (done.Status, done.IsCompleted) = (TicketStatus.Completed, true);
+        await s.T.Db.SaveChangesAsync();
+        await s.Book.MarkCompletedFromTicketAsync(booked.Id);
+        Assert.Null(await s.Book.CheckInByQrAsync("CHECKIN:" + booked.CheckInQrCode));
+        Assert.Equal(1, await s.T.Db.Turns.CountAsync(t => t.AppointmentId == booked.Id));
     }
 
     [Fact]

@@ -145,11 +145,15 @@ public class CheckoutTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
     }
 
     [Fact]
-    public async Task Gift_card_tender_lowers_the_cards_balance()
+    public async Task Gift_card_tender_lowers_the_cards_balance_and_a_blank_second_code_charges_no_card()
     {
         using var s = await OpenAsync("salon-co-gift");
         var card = await s.Gifts.SellAsync(new GiftCardSaleRequest { Amount = 50m, PurchaserName = "Lan", PaymentMethod = "Cash" });
         var ticket = await s.TicketAsync();
+
+        // A second card with no code stops the sale before the first card is charged.
+        var blank = await s.PayAsync(ticket, 0m, false, Pay(20m, CheckoutPaymentMethod.GiftCard, card.Code), Pay(20m, CheckoutPaymentMethod.GiftCard, ""));
+        Assert.Equal((false, 50m), (blank.Ok, (await s.Gifts.LookupAnywhereAsync(card.Code))!.CurrentBalance));
 
         var result = await s.PayAsync(ticket, 0m, false, Pay(40m, CheckoutPaymentMethod.GiftCard, card.Code));
 

@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using SalonManagement.Data;
 using SalonManagement.Models;
@@ -8,14 +9,32 @@ namespace SalonManagement.Tests;
 public class DataLayerTests
 {
     [Fact]
-    public async Task A_second_start_keeps_the_data()
+    public async Task A_second_start_keeps_the_data_and_the_roles_and_a_start_on_a_locked_file_deletes_nothing()
     {
         using var t = await TestDb.CreateAsync();
-        t.Db.Employees.Add(new Employee { FullName = "Amy Nguyen", PasscodeHash = SeedData.HashPasscode("2001") });
+        // A receptionist made a manager by the owner stays a manager.
+        t.Db.Employees.Add(new Employee { FullName = "Amy Nguyen", Position = "Reception", Role = EmployeeRole.Manager, PasscodeHash = SeedData.HashPasscode("2001") });
         await t.Db.SaveChangesAsync();
         await t.ReopenAsync();
         Assert.Equal(2, await t.Db.Employees.CountAsync());
         Assert.Equal(1, await t.Db.SalonSettings.CountAsync());
+        Assert.Equal(EmployeeRole.Manager, (await t.Db.Employees.SingleAsync(e => e.FullName == "Amy Nguyen")).Role);
+
+        // A start that finds the file locked by another program fails and leaves the data alone.
+        await using (var holder = new SqliteConnection(SalonSqlite.ConnectionString(t.Path)))
+        {
+            await holder.OpenAsync();
+            using (var hold = holder.CreateCommand())
+            {
+                hold.CommandText = "PRAGMA locking_mode=EXCLUSIVE; BEGIN EXCLUSIVE;";
+                await hold.ExecuteNonQueryAsync();
+            }
+            await using var locked = new SalonDbContext(new DbContextOptionsBuilder<SalonDbContext>()
+                .UseSqlite(new SqliteConnectionStringBuilder(SalonSqlite.ConnectionString(t.Path)) { DefaultTimeout = 1 }.ToString()).Options);
+            await Assert.ThrowsAsync<SqliteException>(() => SeedData.EnsureSeededAsync(locked));
+        }
+        await t.ReopenAsync();
+        Assert.Equal(2, await t.Db.Employees.CountAsync());
     }
 
     [Fact]

@@ -97,6 +97,8 @@ public class DeviceTests
         var blank = Enumerable.Repeat((byte)235, 320 * 240 * 3).ToArray();
         Assert.Null(CameraBarcodeDecoder.Read(blank, 320, 240, 320 * 3));
         Assert.Null(CameraBarcodeDecoder.ReadQr(blank, 320, 240, 320 * 3));
+        // A frame a little over the 48-pixel minimum keeps its centre slice inside the row.
+        Assert.Null(TicketCode39Reader.TryRead(blank, 50, 24, 50 * 3));
     }
 
     [Fact]

@@ -91,7 +91,7 @@ public class ShellTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
     }
 
     [Fact]
-    public async Task The_owner_pin_opens_the_owner_home_and_a_wrong_pin_is_refused()
+    public async Task The_owner_pin_opens_the_owner_home_a_wrong_pin_is_refused_and_signing_in_again_starts_a_new_shift()
     {
         using var t = await TestDb.CreateAsync();
         var sp = Build(t);
@@ -105,6 +105,16 @@ public class ShellTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
         Assert.True((await auth.ArriveByPasscodeAsync("1000")).Ok);
         Assert.Equal(EmployeeRole.Owner, auth.CurrentRole);
         Assert.IsType<OwnerHomeViewModel>(nav.CurrentView);
+
+        // Clocked out, then signed in again later the same day: the second shift is its own time entry.
+        var clock = sp.GetRequiredService<ITimeClockService>();
+        var owner = auth.CurrentEmployee!.Id;
+        Assert.True((await clock.ClockOutAsync(owner)).Ok);
+        Assert.True((await auth.ArriveByPasscodeAsync("1000")).Ok);
+        Assert.True((await clock.ClockOutAsync(owner)).Ok);
+        var shifts = await t.Db.PayrollTimeEntries.AsNoTracking().Where(e => e.EmployeeId == owner).OrderBy(e => e.ClockIn).ToListAsync();
+        Assert.Equal(2, shifts.Count);
+        Assert.True(shifts[0].ClockOut <= shifts[1].ClockIn);
     }
 
     [Fact]
@@ -150,7 +160,7 @@ public class ShellTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
     }
 
     [Fact]
-    public async Task Registering_a_salon_keeps_its_token_and_id_and_opens_setup_and_finishing_setup_ends_onboarding()
+    public async Task Registering_a_salon_keeps_its_token_and_id_and_opens_setup_and_finishing_setup_ends_onboarding_and_the_id_is_not_taken_twice()
     {
         using var t = await TestDb.CreateAsync();
         var sp = Build(t);
@@ -163,6 +173,15 @@ public class ShellTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
             = (false, "Shell Nails", "salon-shell", "owner", "5550104444", "2468", "2468");
         await vm.SendOtpCommand.ExecuteAsync(null);
         vm.OtpCode = (string)(await _stub.Http.GetFromJsonAsync<JsonArray>("test/sent?kind=otp"))![^1]!["body"]!["code"]!;
+        // A second desk asks for a code for the same Salon ID before the first one registers it.
+        using var t2 = await TestDb.CreateAsync();
+        var sp2 = Build(t2);
+        var other = sp2.GetRequiredService<CloudRegisterViewModel>();
+        for (int i = 0; i < 100 && other.SalonName.Length == 0; i++) await Task.Delay(20);
+        (other.IncludeSampleData, other.StoreId, other.Username, other.Phone, other.Passcode, other.ConfirmPasscode)
+            = (false, "salon-shell", "owner", "5550105555", "1357", "1357");
+        await other.SendOtpCommand.ExecuteAsync(null);
+        other.OtpCode = (string)(await _stub.Http.GetFromJsonAsync<JsonArray>("test/sent?kind=otp"))![^1]!["body"]!["code"]!;
         await vm.CreateAccountCommand.ExecuteAsync(null);
 
         Assert.False(string.IsNullOrEmpty(sp.GetRequiredService<CloudSessionStore>().AuthToken));
@@ -174,6 +193,10 @@ public class ShellTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
         setup.FinishCommand.Execute(null);
         Assert.True(firstRun.IsOnboardingFinished);
         Assert.IsType<OwnerHomeViewModel>(nav.CurrentView);
+
+        // The second desk's passcode does not sign in to the taken Salon ID, so it is not bound to it.
+        await other.CreateAccountCommand.ExecuteAsync(null);
+        Assert.Null((await sp2.GetRequiredService<ISalonSettingsRepository>().GetAsync()).CloudSalonId);
     }
 
     // SubscriptionUiGate.EnsureMutation reads App.WorkspaceSubscription (App is a WPF Application, so

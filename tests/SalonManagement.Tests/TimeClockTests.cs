@@ -50,7 +50,7 @@ public class TimeClockTests : IClassFixture<CloudStubFixture>
     }
 
     [Fact]
-    public async Task Clock_in_break_and_clock_out_give_the_hours_less_the_break()
+    public async Task Clock_in_break_and_clock_out_give_the_hours_less_the_break_also_when_clocking_out_on_a_break()
     {
         using var d = await OpenAsync();
         Assert.True((await d.Clock.ClockInAsync(d.Amy.Id)).Ok);
@@ -66,6 +66,11 @@ public class TimeClockTests : IClassFixture<CloudStubFixture>
         Assert.Equal((1.98m, 1, false), (result.Hours!.Hours, result.Hours.BreakMinutes, result.Hours.OnClock));
         Assert.EndsWith($"{1.98m:0.##} hours.", result.Message);
         Assert.False((await d.Clock.ClockOutAsync(d.Amy.Id)).Ok);
+
+        // A clock-out during a break ends the break and counts it.
+        Assert.True((await d.Clock.ClockInAsync(d.Amy.Id)).Ok);
+        Assert.True((await d.Clock.StartBreakAsync(d.Amy.Id)).Ok);
+        Assert.Equal(2, (await d.Clock.ClockOutAsync(d.Amy.Id)).Hours!.BreakMinutes);
     }
 
     [Fact]
