@@ -310,11 +310,6 @@ namespace SalonManagement.Views.Appointments
         }
 
         /// <summary>
-        /// Scrolls the schedule so the selected time is visible.
-        /// </summary>
-        private void OpenTechDetail(TimeSpan? scrollTo = null) => ScrollScheduleTo(scrollTo);
-
-        /// <summary>
         /// Nothing happens without a time, a view model or the scroller. The offset is measured
         /// from the day's opening time at the current slot width.
         /// </summary>
@@ -361,11 +356,9 @@ namespace SalonManagement.Views.Appointments
                     // case-insensitive substring match on the name.
                     if (!string.IsNullOrWhiteSpace(filter.Tech) && !lane.TechnicianName.Contains(filter.Tech, StringComparison.OrdinalIgnoreCase))
                         continue;
-                    // Local copy used inside the lambda below.
-                    var lane2 = lane;
                     var employee = lane.EmployeeId == null
                         ? null
-                        : _vm.EmployeesList.FirstOrDefault(e => e.Id == lane2.EmployeeId);
+                        : _vm.EmployeesList.FirstOrDefault(e => e.Id == lane.EmployeeId);
                     var visual = AppointmentTimelinePresenter.Visualize(
                         lane, employee, _vm.DayOpen, _vm.DayClose, _vm.IsDayClosed, filter, Clock());
                     // Available-only is applied after visualizing because HasAvailability depends
@@ -412,19 +405,16 @@ namespace SalonManagement.Views.Appointments
             _slotWidth = AppointmentTimelinePresenter.SlotWidthFor(_hostWidth, _vm!.DayOpen, _vm.DayClose);
             _boardWidth = AppointmentTimelinePresenter.BoardWidth(_vm.DayOpen, _vm.DayClose, _slotWidth);
             var ticks = AppointmentTimelinePresenter.Ticks(_vm.DayOpen, _vm.DayClose);
-            const double nameWidth = 196;
-            // Must stay equal to the 96 used for the row canvas and tick lines in BuildRow.
-            const double rowHeight = 96;
 
-            HeaderHost.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(nameWidth) });
+            HeaderHost.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(AppointmentTimelinePresenter.NameGutter) });
             HeaderHost.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(_boardWidth) });
-            BodyHost.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(nameWidth) });
+            BodyHost.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(AppointmentTimelinePresenter.NameGutter) });
             BodyHost.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(_boardWidth) });
 
             var headerCanvas = new Canvas
             {
                 Width = _boardWidth,
-                Height = 50,
+                Height = AppointmentTimelinePresenter.TimeHeaderHeight,
                 Background = ColorBrush(243, 250, 247, 255)
             };
             foreach (var tick in ticks)
@@ -433,7 +423,7 @@ namespace SalonManagement.Views.Appointments
                 headerCanvas.Children.Add(new Rectangle
                 {
                     Width = 1,
-                    Height = 50,
+                    Height = AppointmentTimelinePresenter.TimeHeaderHeight,
                     Fill = ColorBrush(216, 239, 234, 180)
                 });
                 // The rectangle was just added, so [^1] is that rectangle.
@@ -456,7 +446,7 @@ namespace SalonManagement.Views.Appointments
 
             var nameHeader = new Border
             {
-                Height = 50,
+                Height = AppointmentTimelinePresenter.TimeHeaderHeight,
                 Padding = new Thickness(10, 0, 8, 0),
                 Child = new TextBlock
                 {
@@ -473,7 +463,7 @@ namespace SalonManagement.Views.Appointments
 
             for (var i = 0; i < lanes.Count; i++)
             {
-                BodyHost.RowDefinitions.Add(new RowDefinition { Height = new GridLength(rowHeight) });
+                BodyHost.RowDefinitions.Add(new RowDefinition { Height = new GridLength(AppointmentTimelinePresenter.RowHeight) });
                 var nameCell = BuildNameCell(lanes[i]);
                 Grid.SetRow(nameCell, i);
                 BodyHost.Children.Add(nameCell);
@@ -556,7 +546,7 @@ namespace SalonManagement.Views.Appointments
             var canvas = new Canvas
             {
                 Width = _boardWidth,
-                Height = 96,
+                Height = AppointmentTimelinePresenter.RowHeight,
                 Background = index % 2 == 0
                     ? ColorBrush(248, 252, 251, 255)
                     : ColorBrush(243, 250, 247, 255)
@@ -566,7 +556,7 @@ namespace SalonManagement.Views.Appointments
                 canvas.Children.Add(new Rectangle
                 {
                     Width = 1,
-                    Height = 96,
+                    Height = AppointmentTimelinePresenter.RowHeight,
                     Fill = ColorBrush(216, 239, 234, 160)
                 });
                 Canvas.SetLeft(canvas.Children[^1], AppointmentTimelinePresenter.HorzOffset(tick.Time, _vm.DayOpen, _slotWidth));
@@ -691,7 +681,7 @@ namespace SalonManagement.Views.Appointments
         /// result is never below 28.
         /// </summary>
         private double BlockWidth(BoardBlock block) =>
-            Math.Max(28, block.SpanMinutes / 30.0 * _slotWidth - 4);
+            Math.Max(28, block.SpanMinutes / (double)AppointmentTimelinePresenter.StepMinutes * _slotWidth - 4);
 
         /// <summary>
         /// Removes the previous line and badge by their "now" Tag before drawing, because the timer
@@ -834,8 +824,6 @@ namespace SalonManagement.Views.Appointments
                     if (!string.IsNullOrWhiteSpace(techRow.Detail))
                         techStack.Children.Add(LeftText(techRow.Detail, 12, FontWeights.Normal, muted));
 
-                    // Copy of the chip time captured by the click handler.
-                    var openTech = chip.Time;
                     var techButton = new Button
                     {
                         Content = techStack,
@@ -848,7 +836,7 @@ namespace SalonManagement.Views.Appointments
                         HorizontalContentAlignment = HorizontalAlignment.Left,
                         VerticalContentAlignment = VerticalAlignment.Top
                     };
-                    techButton.Click += (_, _) => OpenTechDetail(openTech);
+                    techButton.Click += (_, _) => ScrollScheduleTo(chip.Time);
                     column.Children.Add(techButton);
                 }
 
@@ -895,7 +883,7 @@ namespace SalonManagement.Views.Appointments
                 {
                     // The last half hour is cut at closing time. Example: close at 18:15 makes the
                     // 18:00 row cover 18:00 to 18:15.
-                    var slotEnd = slot.Add(TimeSpan.FromMinutes(30));
+                    var slotEnd = slot.Add(TimeSpan.FromMinutes(AppointmentTimelinePresenter.StepMinutes));
                     if (slotEnd > dayClose)
                         slotEnd = dayClose;
 
@@ -991,7 +979,7 @@ namespace SalonManagement.Views.Appointments
             if (_vm == null || sender is not Button { Tag: TimeSpan time })
                 return;
 
-            OpenTechDetail(time);
+            ScrollScheduleTo(time);
         }
 
         /// <summary>
@@ -1002,8 +990,7 @@ namespace SalonManagement.Views.Appointments
             if (_vm == null) return DateTime.Now;
             if (!_vm.IsTodaySelected)
             {
-                var open = _vm.SelectedDate.Date.Add(_vm.DayOpen);
-                return open;
+                return _vm.SelectedDate.Date.Add(_vm.DayOpen);
             }
             return DateTime.Now;
         }

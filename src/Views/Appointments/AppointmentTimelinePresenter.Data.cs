@@ -135,7 +135,7 @@ public static class AppointmentTimelinePresenter
 
         // A closed day reports no open slots even though lanes stay staffed; each lane's free
         // slots are counted over its own shift, not the salon's hours.
-        var open_Slots = dayClosed
+        var openSlots = dayClosed
             ? 0
             : staffed.Sum(l => FreeTickCount(l.Items, l.ShiftOpen, l.ShiftClose));
         var busyNow = onShift.Count(l => IsBusyAt(l.Items, now));
@@ -150,7 +150,7 @@ public static class AppointmentTimelinePresenter
             items.Count(a => a.Status is AppointmentStatus.Scheduled or AppointmentStatus.CheckedIn),
             items.Count(a => a.Status == AppointmentStatus.InProgress),
             items.Count(a => a.Status == AppointmentStatus.CheckedIn),
-            open_Slots,
+            openSlots,
             utilization
         );
     }
@@ -263,7 +263,7 @@ public static class AppointmentTimelinePresenter
                 utilization,
                 booked,
                 available,
-                HeatBrush(utilization)
+                HeatColor(utilization)
             ));
         }
 
@@ -578,7 +578,7 @@ public static class AppointmentTimelinePresenter
             .OrderBy(s => s)
             .ToList();
 
-    public static Color HeatBrush(int percent)
+    public static Color HeatColor(int percent)
     {
         // Bucketed, not gradated — dispatch reads busyness at a glance and needs the
         // thresholds to mean the same thing in every cell.

@@ -33,7 +33,7 @@ namespace SalonManagement.Views.Controls
         private bool           _isDocked;
         private string         _digits = string.Empty;
         private string         _numberText = string.Empty;
-        private DependencyPropertyDescriptor _passwordCharDesc;
+        private DependencyPropertyDescriptor _revealDesc;
 
         public KioskTimeKeyboard()
         {
@@ -354,7 +354,7 @@ namespace SalonManagement.Views.Controls
             }
         }
 
-        private void OnSpecial(object sender, RoutedEventArgs e)
+        private void OnDecimalPoint(object sender, RoutedEventArgs e)
         {
             if (!IsTimeMode)
             {
@@ -588,15 +588,15 @@ namespace SalonManagement.Views.Controls
         {
             // The watch follows KioskField.RevealProperty on the given box; DetachSecretWatch must
             // run before _target changes, or the handler stays attached to the old field.
-            _passwordCharDesc = DependencyPropertyDescriptor.FromProperty(KioskField.RevealProperty, typeof(TextBox));
-            _passwordCharDesc?.AddValueChanged(box, OnSecretChanged);
+            _revealDesc = DependencyPropertyDescriptor.FromProperty(KioskField.RevealProperty, typeof(TextBox));
+            _revealDesc?.AddValueChanged(box, OnSecretChanged);
         }
 
         private void DetachSecretWatch()
         {
-            if (_target != null && _passwordCharDesc != null)
-                _passwordCharDesc.RemoveValueChanged(_target, OnSecretChanged);
-            _passwordCharDesc = null;
+            if (_target != null && _revealDesc != null)
+                _revealDesc.RemoveValueChanged(_target, OnSecretChanged);
+            _revealDesc = null;
         }
 
         private void OnSecretChanged(object sender, EventArgs e)

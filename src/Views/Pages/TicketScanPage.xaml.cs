@@ -68,7 +68,7 @@ public partial class TicketScanPage : UserControl
 
         // Focus moving onto the pad's own keys must not re-dock it, or tapping a key would steal
         // the target.
-        if (e.NewFocus is DependencyObject fo && NumberKeyboard.Contains(fo))
+        if (e.NewFocus is DependencyObject focused && NumberKeyboard.Contains(focused))
             return;
 
         // Any other focus falls back to the scan box; the IsLoaded check avoids docking during
