@@ -25,8 +25,8 @@ public sealed class AppointmentScheduleService : IAppointmentScheduleService
     {
         // UTC values are converted to local time. The result is marked Unspecified so that all
         // comparisons use wall-clock times of the same kind.
-        var v = value.Kind == DateTimeKind.Utc ? value.ToLocalTime() : value;
-        return DateTime.SpecifyKind(v.Date.Add(v.TimeOfDay), DateTimeKind.Unspecified);
+        var local = value.Kind == DateTimeKind.Utc ? value.ToLocalTime() : value;
+        return DateTime.SpecifyKind(local.Date.Add(local.TimeOfDay), DateTimeKind.Unspecified);
     }
 
     public static DateTime WallDate(DateTime value) => WallClock(value).Date;
@@ -88,7 +88,7 @@ public sealed class AppointmentScheduleService : IAppointmentScheduleService
         bool assignLater = false)
     {
         var duration = Math.Max(15, durationMinutes);
-        var d = day.Date;
+        var date = day.Date;
         var now = DateTime.Now;
 
         var (dayOpen, dayClose) = ResolveWindow(open, close);
@@ -102,10 +102,10 @@ public sealed class AppointmentScheduleService : IAppointmentScheduleService
         // Slots are stepped every 30 minutes, and only those that finish by closing are included.
         for (var minutes = dayOpen; minutes + duration <= dayClose; minutes += StepMinutes)
         {
-            var stepLocal = WallClock(d.AddMinutes(minutes));
+            var stepLocal = WallClock(date.AddMinutes(minutes));
             // A slot that started up to five minutes ago still counts as current, so it stays
             // bookable. Past slots are still listed, only marked closed.
-            var isPast = d == now.Date && stepLocal < now.AddMinutes(-5);
+            var isPast = date == now.Date && stepLocal < now.AddMinutes(-5);
             var probeTech = assignLater ? null : preferredEmployeeId;
             var place = Place(stepLocal, duration, busy, technicians, probeTech,
                 autoAssign: !assignLater && !preferredEmployeeId.HasValue,

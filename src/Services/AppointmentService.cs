@@ -114,12 +114,12 @@ public class AppointmentService : IAppointmentService
         // second save then stores the ExternalId and any offline or conflict note.
         await _appointments.AddAsync(appointment);
 
-        var firstPart = await WriteCloudAsync(appointment);
+        var cloud = await WriteCloudAsync(appointment);
         // A conflict does not block a new booking; the desk copy stays and the change log records
         // that the public book refused it.
-        if (firstPart.Kind == CloudWriteKind.Conflict)
+        if (cloud.Kind == CloudWriteKind.Conflict)
             StampChange(appointment, actorName, "Saved at the desk — public book did not take that time yet");
-        else if (firstPart.Kind == CloudWriteKind.Offline)
+        else if (cloud.Kind == CloudWriteKind.Offline)
             StampChange(appointment, actorName, "Offline — not on the public book yet");
         await _appointments.UpdateAsync(appointment);
 
@@ -609,8 +609,8 @@ public class AppointmentService : IAppointmentService
             var close = (int)settings.CloseTime.TotalMinutes;
             // Zero or negative settings fall back to 9:00 (540 minutes); a close at or before open
             // falls back to 19:30 (1170 minutes).
-            if (open <= 0) open = 9 * 60;
-            if (close <= open) close = 19 * 60 + 30;
+            if (open <= 0) open = AppointmentScheduleService.OpenMinutes;
+            if (close <= open) close = AppointmentScheduleService.CloseMinutes;
             var employees = (await _employees.GetAllAsync())
                 .Where(e => e.IsFloorStaff)
                 .ToList();
@@ -918,9 +918,9 @@ public class AppointmentService : IAppointmentService
     {
         // Ask the turn engine first; then pick the tech with the fewest
         // tickets, then the lowest turn score.
-        var family = await _engine.GetNextTechnicianForServiceAsync(serviceId, priorityRuleEnabled: true, customerName: customerName);
-        if (family.Technician is not null)
-            return family.Technician.Id;
+        var assignment = await _engine.GetNextTechnicianForServiceAsync(serviceId, priorityRuleEnabled: true, customerName: customerName);
+        if (assignment.Technician is not null)
+            return assignment.Technician.Id;
 
         var ranked = await _engine.ScoreAvailableTechniciansAsync(serviceId);
         var pick = ranked.OrderBy(s => s.TurnCount).ThenBy(s => s.TurnScore).Select(s => s.EmployeeId).FirstOrDefault();
@@ -1059,7 +1059,7 @@ public class AppointmentService : IAppointmentService
             AppointmentId = appointment.Id,
             ServiceId = service.Id,
             SortOrder = index,
-            DurationMinutes = service.DurationMinutes > 0 ? service.DurationMinutes : 30
+            DurationMinutes = service.DurationMinutes > 0 ? service.DurationMinutes : AppointmentScheduleService.DefaultServiceMinutes
         }).ToList();
     }
 
@@ -1084,7 +1084,7 @@ public class AppointmentService : IAppointmentService
                 // The context's own copy, so the cloud write's service names come from the new lines.
                 Service = await _db.Services.FindAsync(service.Id),
                 SortOrder = order++,
-                DurationMinutes = service.DurationMinutes > 0 ? service.DurationMinutes : 30
+                DurationMinutes = service.DurationMinutes > 0 ? service.DurationMinutes : AppointmentScheduleService.DefaultServiceMinutes
             });
         }
     }

@@ -352,11 +352,11 @@ public class AuthService : IAuthService
             }
 
             var justClockedIn = false;
-            string base_;
+            string baseMessage;
             if (employee.Role is EmployeeRole.Receptionist)
             {
-                base_ = await EnsurePayrollClockInAsync(employee);
-                justClockedIn = base_.Contains("clocked in", StringComparison.OrdinalIgnoreCase);
+                baseMessage = await EnsurePayrollClockInAsync(employee);
+                justClockedIn = baseMessage.Contains("clocked in", StringComparison.OrdinalIgnoreCase);
             }
             else
             {
@@ -371,12 +371,12 @@ public class AuthService : IAuthService
 
                 var (floorIn, time) = await ClockInToFloorAsync(employee);
                 justClockedIn = floorIn;
-                base_ = justClockedIn
+                baseMessage = justClockedIn
                     ? $"{employee.FullName} is on the floor at {time}."
                     : $"{employee.FullName} is already on the floor.";
             }
 
-            var message = await AppendNoticesAsync(employee.Id, base_);
+            var message = await AppendNoticesAsync(employee.Id, baseMessage);
 
             if (intent == StaffLoginIntent.ScanTicket)
                 return StaffArrivalResult.TicketScan(employee, justClockedIn, message);

@@ -698,7 +698,7 @@ public sealed class BarcodeCameraService : IBarcodeCameraService
             object focus = Enum.Parse(propType, "Focus");
             object auto = Enum.Parse(modeType, "Auto");
             // Property Focus, value 0, mode Auto.
-            setProp.Invoke(device, new[] { focus, 0 as object, auto });
+            setProp.Invoke(device, new[] { focus, 0, auto });
         }
         catch
         {

@@ -76,7 +76,7 @@ public class DashboardService : IDashboardService
         // Returning rate counts distinct names case-insensitively; a client is returning if the
         // same name completed a turn in the 30 days before this day, e.g. 3 of 8 names seen before
         // gives 37.5.
-        var ids = turns.Select(t => t.CustomerName).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        var customerNames = turns.Select(t => t.CustomerName).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         var lookback = day.AddDays(-30);
         var priorNames = await _db.Turns.AsNoTracking()
             .Where(t => t.IsCompleted && t.Timestamp >= lookback && t.Timestamp < day)
@@ -88,9 +88,9 @@ public class DashboardService : IDashboardService
         // so the set re-applies case-insensitive matching.
         var priorSet = new HashSet<string>(priorNames, StringComparer.OrdinalIgnoreCase);
 
-        var returning = ids.Count(n => priorSet.Contains(n));
+        var returning = customerNames.Count(n => priorSet.Contains(n));
         // No turns today gives 0 rather than dividing by zero.
-        var returnRate = ids.Count == 0 ? 0 : (double)returning / ids.Count * 100.0;
+        var returnRate = customerNames.Count == 0 ? 0 : (double)returning / customerNames.Count * 100.0;
 
         var snap = await _stats.GetSalonSnapshotAsync(day);
 

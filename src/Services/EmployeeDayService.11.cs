@@ -13,7 +13,6 @@ public partial class EmployeeDayService : IEmployeeDayService
         DateTime? fromDate = null,
         DateTime? toDate = null)
     {
-        var eid = employeeId;
         var ticketSearch = (ticketNumber ?? string.Empty).Trim();
         var hasTicketSearch = !string.IsNullOrWhiteSpace(ticketSearch);
 
@@ -34,8 +33,8 @@ public partial class EmployeeDayService : IEmployeeDayService
             .Include(t => t.Tips)
             .AsQueryable();
 
-        if (eid.HasValue)
-            rows = rows.Where(t => t.EmployeeId == eid || t.PartnerEmployeeId == eid);
+        if (employeeId.HasValue)
+            rows = rows.Where(t => t.EmployeeId == employeeId || t.PartnerEmployeeId == employeeId);
 
         // Ticket searches are not date-filtered in the query because the label match below cannot
         // run in the database; the date window is applied afterwards only if a date was given.
@@ -70,8 +69,8 @@ public partial class EmployeeDayService : IEmployeeDayService
             ServiceName = t.Service?.Name ?? "—",
             TechnicianName = t.Employee?.FullName ?? $"#{t.EmployeeId}",
             // A dual ticket gives each technician half; the all-staff report counts it once in full.
-            Amount = eid.HasValue && t.IsDualTicket ? Math.Round(t.Price / 2m, 2) : t.Price,
-            TipAmount = t.Tips.Where(x => eid == null || x.EmployeeId == eid).Sum(x => x.Amount),
+            Amount = employeeId.HasValue && t.IsDualTicket ? Math.Round(t.Price / 2m, 2) : t.Price,
+            TipAmount = t.Tips.Where(x => employeeId == null || x.EmployeeId == employeeId).Sum(x => x.Amount),
             TurnCredit = t.TurnCredit,
             Status = TicketDisplay.DisplayStatus(t.Status),
             StatusText = TicketDisplay.StatusText(t.Status),
@@ -79,7 +78,7 @@ public partial class EmployeeDayService : IEmployeeDayService
             CheckOutText = t.CheckOutTime?.ToString("t") ?? "—",
             TurnTypeText = t.TurnType.ToString(),
             TipSplitText = t.Tips.Count > 1 ? $"Split ×{t.Tips.Count}" : "Individual",
-            RoleOnTicket = eid.HasValue && t.PartnerEmployeeId == eid ? "Partner" : "Primary",
+            RoleOnTicket = employeeId.HasValue && t.PartnerEmployeeId == employeeId ? "Partner" : "Primary",
             ActivityTime = t.Timestamp,
             DateText = t.Timestamp.ToString("ddd M/d")
         }).ToList();
@@ -99,8 +98,8 @@ public partial class EmployeeDayService : IEmployeeDayService
 
             // Only the tip's own EmployeeId is matched here, unlike turns, which also match on
             // PartnerEmployeeId.
-            if (eid.HasValue)
-                tipsIn = tipsIn.Where(t => t.EmployeeId == eid);
+            if (employeeId.HasValue)
+                tipsIn = tipsIn.Where(t => t.EmployeeId == employeeId);
 
             var tips = await tipsIn.OrderByDescending(t => t.CreatedAt).ToListAsync();
             foreach (var tipRow in tips.Where(t => !t.TurnId.HasValue || !turnIds.Contains(t.TurnId.Value)))
@@ -142,7 +141,7 @@ public partial class EmployeeDayService : IEmployeeDayService
 
         // The stats end date is inclusive, so one day is taken off the exclusive bound. For a
         // single day from 3/5, the range passed is 3/5 to 3/5.
-        var stats = await _stats.GetRangeAsync(eid, from, toExclusive.AddDays(-1));
+        var stats = await _stats.GetRangeAsync(employeeId, from, toExclusive.AddDays(-1));
 
         return new EmployeeReportResult
         {

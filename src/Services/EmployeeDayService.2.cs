@@ -129,8 +129,8 @@ public partial class EmployeeDayService : IEmployeeDayService
 
         // A split partner counts as assigned, so either half of a dual ticket can hand it off.
         var assignedPair = turn.EmployeeId == actorEmployeeId || turn.PartnerEmployeeId == actorEmployeeId;
-        var manager = actor.Role is EmployeeRole.Manager or EmployeeRole.Owner or EmployeeRole.Receptionist;
-        if (!assignedPair && !manager)
+        var deskStaff = actor.Role is EmployeeRole.Manager or EmployeeRole.Owner or EmployeeRole.Receptionist;
+        if (!assignedPair && !deskStaff)
             return TicketScanResult.Fail("Only the assigned technician (or desk) can switch tech on this ticket.");
 
         if (toEmployeeId == turn.EmployeeId)

@@ -35,10 +35,10 @@ public partial class EmployeeDayService : IEmployeeDayService
             // If they were on break, END the break cleanly.
             if (status.IsOnBreak)
             {
-                var r = await _timeClock.EndBreakAsync(employeeId);
+                var endBreak = await _timeClock.EndBreakAsync(employeeId);
                 // If the time clock cannot end the break, the flag is cleared directly on the
                 // daily status so the tech still counts as back on the floor.
-                if (!r.Ok)
+                if (!endBreak.Ok)
                 {
                     status.IsOnBreak = false;
                     await _employees.UpsertDailyStatusAsync(status);
@@ -52,10 +52,10 @@ public partial class EmployeeDayService : IEmployeeDayService
         }
 
         // Otherwise — clock them in.
-        var ci = await _timeClock.ClockInAsync(employeeId);
+        var clockIn = await _timeClock.ClockInAsync(employeeId);
         // On success the method returns here, so the flag, pay-summary, audit and publish steps
         // below run only when ClockInAsync did not report Ok.
-        if (ci.Ok)
+        if (clockIn.Ok)
         {
             var current = await _employees.GetDailyStatusAsync(employeeId, DateTime.Today);
             return (true, true, false, current?.LoginTime?.ToString("t") ?? DateTime.Now.ToString("t"), string.Empty);

@@ -53,13 +53,12 @@ public partial class EmployeeDayService : IEmployeeDayService
         decimal totalAmount = completedTickets.Sum(t => t.IsDualTicket && t.PartnerEmployeeId.HasValue ? t.Price / 2 : t.Price);
         var allTickets = todayTurns.Where(t => t.Status != TicketStatus.Cancelled);
         decimal allTicketsAmount = allTickets.Sum(t => t.IsDualTicket && t.PartnerEmployeeId.HasValue ? t.Price / 2 : t.Price);
-        var cutCompletedTickets = todayTurns.Where(t => t.Status == TicketStatus.Completed || t.IsCompleted);
-        decimal cutTurns = cutCompletedTickets.Sum(t => t.TurnCredit);
+        decimal turnTotal = completedTickets.Sum(t => t.TurnCredit);
         var settings = await _settings.GetAsync();
         // With half-turn pairing on, turns come from the daily status record rather than from
         // summing ticket credits.
         if (settings.HalfTurnPairingEnabled && status != null)
-            cutTurns = status.TotalTurns;
+            turnTotal = status.TotalTurns;
 
         var (waitText, waitMins) = EstimateWait(turns, employeeId);
 
@@ -77,7 +76,7 @@ public partial class EmployeeDayService : IEmployeeDayService
             Tickets = rows,
             TotalAmount = allTicketsAmount > 0 ? allTicketsAmount : totalAmount,
             TotalTips = tips.Sum(t => t.Amount),
-            TotalTurns = cutTurns > 0 ? cutTurns :
+            TotalTurns = turnTotal > 0 ? turnTotal :
                 (settings.HalfTurnPairingEnabled && status != null
                     ? status.TotalTurns
                     : todayTurns.Where(t => t.IsCompleted || t.Status == TicketStatus.Completed).Sum(t => t.TurnCredit)),

@@ -143,15 +143,15 @@ public partial class EmployeeDayService : IEmployeeDayService
         // The assigned technician and the paired partner both count as owners. Only they can
         // finish a ticket that is in service. A Waiting ticket booked to someone else is handed
         // over instead of refused.
-        var setupPairedAccess = turn.EmployeeId == employeeId ||
+        var assignedPair = turn.EmployeeId == employeeId ||
             turn.PartnerEmployeeId == employeeId;
-        if (!setupPairedAccess && turn.Status == TicketStatus.CheckedIn)
+        if (!assignedPair && turn.Status == TicketStatus.CheckedIn)
         {
             var other = turn.Employee?.FullName ?? "another technician";
             return TicketScanResult.Fail($"{TicketOf(turn)} is already in service with {other}.");
         }
 
-        if (!setupPairedAccess && turn.Status == TicketStatus.Waiting)
+        if (!assignedPair && turn.Status == TicketStatus.Waiting)
         {
             // The floor check runs before the hand-off is saved. Otherwise a technician who may
             // not start tickets would still take the ticket over.
@@ -211,8 +211,7 @@ public partial class EmployeeDayService : IEmployeeDayService
         {
             await CheckOutTicketAsync(turn.Id, employeeId);
             var row = await ReloadRowAsync(turn.Id, employeeId);
-            const string headline = "Finished";
-            return TicketScanResult.Success(headline,
+            return TicketScanResult.Success("Finished",
                 $"{employee.FullName} finished {row?.ServiceName ?? "service"} · {TicketOf(turn)}", row);
         }
 

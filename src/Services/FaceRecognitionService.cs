@@ -151,44 +151,44 @@ public class FaceRecognitionService : IFaceRecognitionService
 
         // Keeps each person's highest similarity over all probes and all of that person's gallery
         // photos.
-        var best = new Dictionary<int, (Employee Employee, double Distance)>();
+        var best = new Dictionary<int, (Employee Employee, double Similarity)>();
         foreach (var probe in probes)
         {
             foreach (var pick in gallery
-                         .Select(g => (g.Employee, Distance: FaceBiometrics.Similarity(probe, g.Descriptor)))
+                         .Select(g => (g.Employee, Similarity: FaceBiometrics.Similarity(probe, g.Descriptor)))
                          .GroupBy(x => x.Employee.Id)
-                         .Select(g => g.MaxBy(x => x.Distance)))
+                         .Select(g => g.MaxBy(x => x.Similarity)))
             {
-                if (!best.TryGetValue(pick.Employee.Id, out var cur) || pick.Distance > cur.Distance)
-                    best[pick.Employee.Id] = (pick.Employee, pick.Distance);
+                if (!best.TryGetValue(pick.Employee.Id, out var cur) || pick.Similarity > cur.Similarity)
+                    best[pick.Employee.Id] = (pick.Employee, pick.Similarity);
             }
         }
 
-        var ranked = best.Values.OrderByDescending(v => v.Distance).ToList();
+        var ranked = best.Values.OrderByDescending(v => v.Similarity).ToList();
         // best is never empty here because gallery is non-empty and at least one probe exists.
         var winner = ranked.First();
         // Zero stands in for the runner-up when only one person is known.
-        var runnerUp = best.Values.Where(v => v.Employee.Id != winner.Employee.Id).Select(v => v.Distance).DefaultIfEmpty(0).Max();
+        var runnerUp = best.Values.Where(v => v.Employee.Id != winner.Employee.Id).Select(v => v.Similarity).DefaultIfEmpty(0).Max();
 
         // Reject if the best probe still looks too much like a plain generic face
         // (camera covered / pointed at wall) — generic must not beat real match.
         var genericMax = probes.Max(p => FaceBiometrics.Similarity(p, generic));
         // The winner must beat the generic face by more than 0.01; for example a winner of 0.40
         // against a generic score of 0.395 is rejected.
-        var winnerBelowGeneric = winner.Distance > genericMax + 0.01;
+        var winnerBeatsGeneric = winner.Similarity > genericMax + 0.01;
 
         // Three rejections: too dissimilar, no better than a blank face, or too close to a
         // different person (for example 0.40 against 0.38 fails the 0.03 margin).
-        if (winner.Distance < threshold
-            || !winnerBelowGeneric
-            || (distinctPeople > 1 && winner.Distance - runnerUp < MatchMargin))
+        if (winner.Similarity < threshold
+            || !winnerBeatsGeneric
+            || (distinctPeople > 1 && winner.Similarity - runnerUp < MatchMargin))
         {
-            StatusMessage = $"Face not recognized ({winner.Distance:P0}). Look straight at the camera, or use passcode.";
+            StatusMessage = $"Face not recognized ({winner.Similarity:P0}). Look straight at the camera, or use passcode.";
             return null;
         }
 
         StatusMessage = $"Matched {winner.Employee.FullName}";
-        return new FaceMatchResult(winner.Employee.Id, winner.Employee.FullName, winner.Distance);
+        return new FaceMatchResult(winner.Employee.Id, winner.Employee.FullName, winner.Similarity);
     }
 
     public async Task<FaceMatchResult?> SimulateIdentifyAsync(int employeeId)
@@ -326,10 +326,10 @@ public class FaceRecognitionService : IFaceRecognitionService
             double bestSharp = 0;
             foreach (var f in frames)
             {
-                var fb = FaceBiometrics.DetectFace(f);
-                if (fb == null) continue;
-                var s = FaceBiometrics.Sharpness(f, fb.Value);
-                if (s > bestSharp) { bestSharp = s; best = f; bestFace = fb.Value; }
+                var faceBox = FaceBiometrics.DetectFace(f);
+                if (faceBox == null) continue;
+                var s = FaceBiometrics.Sharpness(f, faceBox.Value);
+                if (s > bestSharp) { bestSharp = s; best = f; bestFace = faceBox.Value; }
             }
             if (best == null) return null;
             // A name is passed instead of an id, so SaveTemplate writes no sidecar for this

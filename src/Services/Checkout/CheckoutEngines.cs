@@ -79,12 +79,12 @@ public sealed class CheckoutCalculator : ICheckoutCalculator
         // Tax is on the post-discount amount, rounded half away from zero: taxable 100.00 at
         // 8.875% gives 8.875, stored as 8.88.
         var taxTotal = Math.Round(taxable * taxRatePercent / 100m, 2, MidpointRounding.AwayFromZero);
-        var t = Math.Max(0, tip);
-        var dep = Math.Max(0, depositPaid);
+        var tipAmount = Math.Max(0, tip);
+        var deposit = Math.Max(0, depositPaid);
         // A deposit larger than the amount due floors the grand total at zero and yields no
         // refund; e.g. taxable 50, tax 4, tip 10, deposit 70 gives 0.
-        var grand = Math.Max(0, taxable + taxTotal + t - dep);
-        return new CheckoutTotals(serviceTotal, retailTotal, appliedDiscount, taxable, taxTotal, t, dep, grand);
+        var grand = Math.Max(0, taxable + taxTotal + tipAmount - deposit);
+        return new CheckoutTotals(serviceTotal, retailTotal, appliedDiscount, taxable, taxTotal, tipAmount, deposit, grand);
     }
 }
 

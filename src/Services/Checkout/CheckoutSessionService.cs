@@ -39,8 +39,7 @@ public sealed class CheckoutSessionService : ICheckoutSessionService
 
     public async Task<TicketScanResult> CompleteAsync(CheckoutDraft draft, int cashierEmployeeId)
     {
-        var lookupAfter = draft.Ticket;
-        var discountExtra = draft.DiscountTotal;
+        var discountTotal = draft.DiscountTotal;
 
         // The membership discount is added to the draft discount before totals are computed, so a
         // customer who joins gets the discount on this same ticket; enrollment itself only happens
@@ -49,17 +48,17 @@ public sealed class CheckoutSessionService : ICheckoutSessionService
         {
             var m = await _membership.EvaluateAsync(draft.Ticket.CustomerName, draft.Ticket.ServiceTotal);
             if (m.Qualifies)
-                discountExtra += m.DiscountAmount;
+                discountTotal += m.DiscountAmount;
         }
 
         // The loyalty preview is always fetched, but its dollar value only reduces the total when
         // the customer chose to redeem.
         var loyPreview = await _loyalty.PreviewAsync(draft.Ticket.CustomerName, draft.Ticket.ServiceTotal);
         if (draft.RedeemLoyalty)
-            discountExtra += loyPreview.RedeemDollar;
+            discountTotal += loyPreview.RedeemDollar;
 
         var totals = _calc.Compute(draft.Ticket.ServiceTotal, draft.RetailTotal, draft.DepositPaid,
-            discountExtra, draft.TipTotal, _options.TaxRatePercent);
+            discountTotal, draft.TipTotal, _options.TaxRatePercent);
 
         var err = CheckoutValidators.Payments(totals.GrandTotal, draft.Payments.Select(p => p.Amount).ToList());
         if (err is not null) return TicketScanResult.Fail(err);
@@ -89,7 +88,7 @@ public sealed class CheckoutSessionService : ICheckoutSessionService
         if (draft.JoinMembership)
             await _membership.EnrollAsync(draft.Ticket.CustomerName, _options.MembershipDiscountPercent);
 
-        var loyRed = await _loyalty.ApplyAsync(draft.Ticket.CustomerName, totals.Taxable, draft.RedeemLoyalty);
+        var loyaltyApplied = await _loyalty.ApplyAsync(draft.Ticket.CustomerName, totals.Taxable, draft.RedeemLoyalty);
 
         // A ticket with no assigned technician credits the cashier, and any mismatch between
         // technician and cashier marks this as a desk checkout.
@@ -146,8 +145,8 @@ public sealed class CheckoutSessionService : ICheckoutSessionService
             AmountPaid = paid,
             Status = CheckoutStatus.Completed,
             MembershipJoined = draft.JoinMembership,
-            LoyaltyEarned = loyRed.Item1,
-            LoyaltyRedeemed = loyRed.RedeemDollar,
+            LoyaltyEarned = loyaltyApplied.Item1,
+            LoyaltyRedeemed = loyaltyApplied.RedeemDollar,
             CompletedAt = DateTime.Now,
             Notes = string.IsNullOrWhiteSpace(draft.Notes) ? null : draft.Notes.Trim()
         };
@@ -259,7 +258,7 @@ public sealed class CheckoutSessionService : ICheckoutSessionService
             await _analytics.TrackAsync(CheckoutAnalyticsKind.MembershipPurchased, tx.Id, draft.Ticket.TurnId, "VIP");
         if (draft.RedeemLoyalty)
             await _analytics.TrackAsync(CheckoutAnalyticsKind.LoyaltyRedeemed, tx.Id, draft.Ticket.TurnId,
-                loyRed.RedeemDollar.ToString("0.00"));
+                loyaltyApplied.RedeemDollar.ToString("0.00"));
         if (!string.IsNullOrWhiteSpace(draft.AcceptedRetailItem))
             await _analytics.TrackAsync(CheckoutAnalyticsKind.RetailUpsellAccepted, tx.Id, draft.Ticket.TurnId,
                 draft.AcceptedRetailItem);
