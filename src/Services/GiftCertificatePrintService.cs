@@ -297,22 +297,22 @@ namespace SalonManagement.Services
                 BorderBrush = accent,
                 BorderThickness = new Thickness(7d, 1.25d, 1.25d, 1.25d),
                 CornerRadius = new CornerRadius(16d),
-                Padding = new Thickness(design.IsLandscape ? 20 : 20, 16, 18, 14),
+                Padding = new Thickness(20, 16, 18, 14),
                 Child = body,
             };
         }
 
         private UIElement PortraitBody(GiftCard card, bool remaining, string greeting, string to, BitmapSource qr, Brush accent, Brush ink, Brush muted, GiftCertificateDesign design)
         {
-            var stack = new Grid();
-            stack.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // letterhead
-            stack.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // greeting
+            var grid = new Grid();
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // letterhead
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // greeting
             // The star row takes whatever height the auto rows leave, so the amount floats in the
             // middle of the card. Every other row is only as tall as its content.
-            stack.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); // amount
-            stack.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // names
-            stack.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // scan row
-            stack.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // policy
+            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); // amount
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // names
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // scan row
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // policy
 
             var header = Letterhead(design, accent, muted, center: true);
             Grid.SetRow(header, 0);
@@ -327,20 +327,20 @@ namespace SalonManagement.Services
 
             // Each child's row is set explicitly, so the order of adding only affects drawing
             // order, not placement.
-            stack.Children.Add(header);
-            stack.Children.Add(greetingText);
-            stack.Children.Add(amount);
-            stack.Children.Add(names);
-            stack.Children.Add(scan);
+            grid.Children.Add(header);
+            grid.Children.Add(greetingText);
+            grid.Children.Add(amount);
+            grid.Children.Add(names);
+            grid.Children.Add(scan);
 
             // Policy footer sits in its own final row.
             var policy = PolicyBlock(card, design, muted);
             // Row 5 is always filled. When the policy is hidden it holds an empty TextBlock that
             // takes no height.
             Grid.SetRow(policy, 5);
-            stack.Children.Add(policy);
+            grid.Children.Add(policy);
 
-            return stack;
+            return grid;
         }
 
         private UIElement LandscapeBody(GiftCard card, bool remaining, string greeting, string to, BitmapSource qr, Brush accent, Brush ink, Brush muted, GiftCertificateDesign design)

@@ -14,8 +14,7 @@ namespace SalonManagement.Services
 
         public void SetLanguage(string code)
         {
-            var normalized = Normalize(code);
-            CurrentCode = normalized;
+            CurrentCode = Normalize(code);
             ApplyResources();
             LanguageChanged?.Invoke(this, EventArgs.Empty);
         }

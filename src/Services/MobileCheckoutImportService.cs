@@ -512,10 +512,10 @@ public sealed class MobileCheckoutImportService : IMobileCheckoutImportService
 
     private static string NormalizeReceiptDelivery(string? raw)
     {
-        var v = (raw ?? string.Empty).Trim();
-        if (v.Equals("Sms", StringComparison.OrdinalIgnoreCase) || v.Equals("Text", StringComparison.OrdinalIgnoreCase))
+        var delivery = (raw ?? string.Empty).Trim();
+        if (delivery.Equals("Sms", StringComparison.OrdinalIgnoreCase) || delivery.Equals("Text", StringComparison.OrdinalIgnoreCase))
             return "Sms";
-        if (v.Equals("None", StringComparison.OrdinalIgnoreCase) || v.Equals("No", StringComparison.OrdinalIgnoreCase) || v.Equals("Skip", StringComparison.OrdinalIgnoreCase))
+        if (delivery.Equals("None", StringComparison.OrdinalIgnoreCase) || delivery.Equals("No", StringComparison.OrdinalIgnoreCase) || delivery.Equals("Skip", StringComparison.OrdinalIgnoreCase))
             return "None";
         // Anything unrecognised, including empty, means print.
         return "Print";
@@ -540,31 +540,31 @@ public sealed class MobileCheckoutImportService : IMobileCheckoutImportService
     private static CheckoutPaymentMethod MapPaymentMethod(string? raw)
     {
         // A missing or unrecognised method is recorded as cash.
-        var v = (raw ?? "Cash").Trim();
-        if (v.Equals("Card", StringComparison.OrdinalIgnoreCase) ||
-            v.Equals("CreditCard", StringComparison.OrdinalIgnoreCase))
+        var method = (raw ?? "Cash").Trim();
+        if (method.Equals("Card", StringComparison.OrdinalIgnoreCase) ||
+            method.Equals("CreditCard", StringComparison.OrdinalIgnoreCase))
         {
             return CheckoutPaymentMethod.CreditCard;
         }
 
-        if (v.Equals("Venmo", StringComparison.OrdinalIgnoreCase))
+        if (method.Equals("Venmo", StringComparison.OrdinalIgnoreCase))
             return CheckoutPaymentMethod.Venmo;
-        if (v.Equals("Zelle", StringComparison.OrdinalIgnoreCase))
+        if (method.Equals("Zelle", StringComparison.OrdinalIgnoreCase))
             return CheckoutPaymentMethod.Zelle;
-        if (v.Equals("CashApp", StringComparison.OrdinalIgnoreCase) || v.Equals("Cash App", StringComparison.OrdinalIgnoreCase))
+        if (method.Equals("CashApp", StringComparison.OrdinalIgnoreCase) || method.Equals("Cash App", StringComparison.OrdinalIgnoreCase))
             return CheckoutPaymentMethod.CashApp;
-        if (v.Equals("GiftCard", StringComparison.OrdinalIgnoreCase) || v.Equals("Gift card", StringComparison.OrdinalIgnoreCase))
+        if (method.Equals("GiftCard", StringComparison.OrdinalIgnoreCase) || method.Equals("Gift card", StringComparison.OrdinalIgnoreCase))
             return CheckoutPaymentMethod.GiftCard;
-        if (v.Equals("StripePayByLink", StringComparison.OrdinalIgnoreCase) ||
-            v.Equals("PayByLink", StringComparison.OrdinalIgnoreCase) ||
-            v.Equals("Stripe Link", StringComparison.OrdinalIgnoreCase))
+        if (method.Equals("StripePayByLink", StringComparison.OrdinalIgnoreCase) ||
+            method.Equals("PayByLink", StringComparison.OrdinalIgnoreCase) ||
+            method.Equals("Stripe Link", StringComparison.OrdinalIgnoreCase))
         {
             return CheckoutPaymentMethod.StripePayByLink;
         }
 
-        if (v.Equals("StripeTapToPay", StringComparison.OrdinalIgnoreCase) ||
-            v.Equals("TapToPay", StringComparison.OrdinalIgnoreCase) ||
-            v.Equals("Tap to Pay", StringComparison.OrdinalIgnoreCase))
+        if (method.Equals("StripeTapToPay", StringComparison.OrdinalIgnoreCase) ||
+            method.Equals("TapToPay", StringComparison.OrdinalIgnoreCase) ||
+            method.Equals("Tap to Pay", StringComparison.OrdinalIgnoreCase))
         {
             return CheckoutPaymentMethod.StripeTapToPay;
         }

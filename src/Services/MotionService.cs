@@ -334,8 +334,7 @@ public sealed class MotionService : IMotionService, IDisposable
         if (MatchesEmptyScene(e))
             return true;
 
-        var dropTarget = GetSessionDropTarget();
-        return e.OccupancyLevel <= dropTarget;
+        return e.OccupancyLevel <= GetSessionDropTarget();
     }
 
     private double GetSessionDropTarget()

@@ -134,11 +134,11 @@ public sealed class PayrollApiHost : IPayrollApiHost, IDisposable
             // Trailing slashes are trimmed and case is lowered, so "/API/Health/" matches
             // "/api/health"; the root path becomes empty and returns 404.
             var path = (ctx.Request.Url?.AbsolutePath ?? "/").TrimEnd('/').ToLowerInvariant();
-            var q = ctx.Request.QueryString;
+            var query = ctx.Request.QueryString;
             // Missing or unparsable dates default to the last seven days including today; for
             // example, on the 10th the range is the 4th through the 10th.
-            var from = ParseDay(q["periodStart"] ?? q["from"], DateTime.Today.AddDays(-6));
-            var to = ParseDay(q["periodEnd"] ?? q["to"], DateTime.Today);
+            var from = ParseDay(query["periodStart"] ?? query["from"], DateTime.Today.AddDays(-6));
+            var to = ParseDay(query["periodEnd"] ?? query["to"], DateTime.Today);
 
             // The handlers share the app's DbContext, so each request runs inside the gate.
             object? body = await _gate.RunAsync<object?>(async () => path switch

@@ -48,10 +48,10 @@ public sealed partial class PayrollLaborService
             {
                 e.RawHours = PayrollHours.Raw(e.ClockIn, e.ClockOut, e.BreakMinutes);
                 var worked = counts ? e.RawHours : 0m;
-                var (r0, d0, x0) = PayrollHours.SplitDaily(dayHours, rules);
-                var (r1, d1, x1) = PayrollHours.SplitDaily(dayHours + worked, rules);
-                e.RegularHours = r1 - r0;
-                e.OvertimeHours = d1 + x1 - d0 - x0;
+                var (regularBefore, dailyBefore, doubleBefore) = PayrollHours.SplitDaily(dayHours, rules);
+                var (regularAfter, dailyAfter, doubleAfter) = PayrollHours.SplitDaily(dayHours + worked, rules);
+                e.RegularHours = regularAfter - regularBefore;
+                e.OvertimeHours = dailyAfter + doubleAfter - dailyBefore - doubleBefore;
                 dayHours += worked;
                 e.UpdatedAt = DateTime.UtcNow;
                 if (e.Id == 0) _db.PayrollTimeEntries.Add(e);

@@ -107,7 +107,7 @@ public class PayrollService : IPayrollService
 
             // A dual ticket with a partner splits the price in half for each of the two people.
             // Without a partner the full price goes to whoever matches.
-            decimal materialSales = turns.Where(t => t.EmployeeId == emp.Id || t.PartnerEmployeeId == emp.Id)
+            decimal serviceSales = turns.Where(t => t.EmployeeId == emp.Id || t.PartnerEmployeeId == emp.Id)
                 .Sum(t => t.IsDualTicket && t.PartnerEmployeeId.HasValue ? t.Price / 2m : t.Price);
             decimal empTips = tips.Where(t => t.EmployeeId == emp.Id).Sum(t => t.Amount);
 
@@ -138,7 +138,7 @@ public class PayrollService : IPayrollService
             }
             if (emp.SalaryType is SalaryType.Commission or SalaryType.Hybrid)
             {
-                commissionPay = Math.Round(materialSales * commissionPercent / 100m, 2);
+                commissionPay = Math.Round(serviceSales * commissionPercent / 100m, 2);
             }
 
             decimal gross = regularPay + overtimePay + salaryPay + commissionPay + empTips;
@@ -260,7 +260,7 @@ public class PayrollService : IPayrollService
         {
             return 0m;
         }
-        decimal raw = (decimal)((logout ?? DateTime.Now) - login.Value).TotalHours - (decimal)breakMinutes / 60m;
+        decimal raw = (decimal)((logout ?? DateTime.Now) - login.Value).TotalHours - breakMinutes / 60m;
         return Math.Max(0m, Math.Round(raw, 2));
     }
 

@@ -264,17 +264,17 @@ public sealed class SalonCheckinApiClient : ISalonCheckinApiClient
 
     private static bool IsLikelyPhone(string value)
     {
-        string compact = value ?? string.Empty;
-        string digits = new(compact.Where(char.IsDigit).ToArray());
+        string text = value ?? string.Empty;
+        string digits = new(text.Where(char.IsDigit).ToArray());
         // Only 10 or 11 digits count as a phone here. Anything with a known ticket prefix or a
         // JSON opening brace is excluded, so PickTicket still matches those by id.
         if (digits.Length is < 10 or > 11) return false;
-        return !SalonCheckinTicketCode.IsCheckinTicket(compact)
-               && !SalonCheckinTicketCode.IsShortSequence(compact)
-               && !compact.StartsWith("T-", StringComparison.OrdinalIgnoreCase)
-               && !compact.StartsWith("APT-", StringComparison.OrdinalIgnoreCase)
-               && !compact.StartsWith("CHECKIN:", StringComparison.OrdinalIgnoreCase)
-               && !compact.StartsWith('{');
+        return !SalonCheckinTicketCode.IsCheckinTicket(text)
+               && !SalonCheckinTicketCode.IsShortSequence(text)
+               && !text.StartsWith("T-", StringComparison.OrdinalIgnoreCase)
+               && !text.StartsWith("APT-", StringComparison.OrdinalIgnoreCase)
+               && !text.StartsWith("CHECKIN:", StringComparison.OrdinalIgnoreCase)
+               && !text.StartsWith('{');
     }
 
     private static string? ToApiPhone(string scanCode)

@@ -74,8 +74,7 @@ public static class SalonCheckinTicketCode
             return false;
         }
 
-        var totalDigits = digits.Length;
-        if (totalDigits is >= 7 and <= 11 && digits.Length == t.Count(char.IsDigit))
+        if (digits.Length is >= 7 and <= 11 && digits.Length == t.Count(char.IsDigit))
         {
             return false;
         }

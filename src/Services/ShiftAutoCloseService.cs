@@ -253,10 +253,7 @@ public sealed class ShiftAutoCloseService : IShiftAutoCloseService, IDisposable
         ResolvedBusinessDay day = schedule.Resolve(businessDate, settings.OpenTime, settings.CloseTime);
         if (day.IsClosed) return; // the salon wasn't open — don't close shifts
 
-        TimeSpan open = day.Open;
-        TimeSpan close = day.Close;
-
-        DateTime closeAt = BusinessHoursSchedule.CloseInstant(businessDate, open, close);
+        DateTime closeAt = BusinessHoursSchedule.CloseInstant(businessDate, day.Open, day.Close);
         DateTime trigger = closeAt.AddMinutes(grace);
 
         // E.g. closing at 19:00 with 15 minutes grace: nothing happens before 19:15.

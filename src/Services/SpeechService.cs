@@ -266,8 +266,7 @@ public sealed class SpeechService : ISpeechService, IDisposable
         // listening to SAPI as well.
         if (!_azureFailed && _azureOptions.IsConfigured)
         {
-            var ok = await TryStartAzureListeningAsync(phrases);
-            if (ok) return;
+            if (await TryStartAzureListeningAsync(phrases)) return;
         }
         RunOnUi(() => StartWindowsListening(phrases));
     }
@@ -328,7 +327,7 @@ public sealed class SpeechService : ISpeechService, IDisposable
             await reco.StopContinuousRecognitionAsync().ConfigureAwait(false);
         }
         catch { }
-        try { ((Microsoft.CognitiveServices.Speech.Recognizer)reco).Dispose(); } catch { }
+        try { reco.Dispose(); } catch { }
         if (_reco == null) IsListening = false;
     }
 

@@ -10,7 +10,7 @@ public static class TechnicianCategoryRules
     {
         // Blank entries are ignored and names trimmed, so " Nails " matches "nails".
         var assigned = (assignedCategories ?? []).Where(s => !string.IsNullOrWhiteSpace(s))
-            .Select(s => s.Trim()).ToList() ?? [];
+            .Select(s => s.Trim()).ToList();
         // No assigned categories means the technician is unrestricted, and a blank category
         // requires nothing; both allow.
         if (assigned.Count == 0)
@@ -31,7 +31,7 @@ public static class TechnicianCategoryRules
             .Where(s => !string.IsNullOrWhiteSpace(s))
             .Select(s => s.Trim())
             .Distinct(StringComparer.OrdinalIgnoreCase)
-            .ToList() ?? [];
+            .ToList();
         if (required.Count == 0)
             return true;
         return required.All(cat => CanPerform(assignedCategories, cat));

@@ -74,7 +74,7 @@ public class TechnicianStatsService : ITechnicianStatsService
             .Include(t => t.Service)
             .Include(t => t.Employee)
             .Where(t => t.Timestamp >= from && t.Timestamp < toExclusive
-                && (int)t.Status != (int)TicketStatus.Cancelled);
+                && t.Status != TicketStatus.Cancelled);
 
         if (technicianId.HasValue)
             turnQuery = turnQuery.Where(t =>

@@ -112,8 +112,7 @@ internal static partial class TicketCode39Reader
     private static string? DecodeRow(byte[] lum)
     {
         // Both polarities are tried, so light-on-dark prints also decode.
-        var decoded = DecodePolarity(lum, darkIsLow: true);
-        return decoded ?? DecodePolarity(lum, darkIsLow: false);
+        return DecodePolarity(lum, darkIsLow: true) ?? DecodePolarity(lum, darkIsLow: false);
     }
 
     private static string? DecodePolarity(byte[] lum, bool darkIsLow)
@@ -339,8 +338,7 @@ internal static partial class TicketCode39Reader
 
     private static byte[] Stretch(byte[] lum)
     {
-        var outLen = lum.Length * 2;
-        var stretched = new byte[outLen];
+        var stretched = new byte[lum.Length * 2];
         for (var i = 0; i < lum.Length; i++)
         {
             stretched[i * 2] = lum[i];

@@ -287,10 +287,7 @@ public sealed class TimeClockService : ITimeClockService
             {
                 status.IsOnBreak = false;
                 if (_breakStarted.TryRemove(employeeId, out var started))
-                {
-                    var minutes = Math.Max(1, (int)Math.Round((when - started).TotalMinutes));
-                    status.BreakMinutes += minutes;
-                }
+                    status.BreakMinutes += Math.Max(1, (int)Math.Round((when - started).TotalMinutes));
             }
 
             status.LogoutTime = when;

@@ -141,14 +141,12 @@ public class TipService : ITipService
         var day = (date ?? DateTime.Today).Date;
         var end = day.AddDays(1);
 
-        var raw = await _db.Tips
+        return await _db.Tips
             .AsNoTracking()
             .Where(t => t.CreatedAt >= day && t.CreatedAt < end)
             .GroupBy(t => t.EmployeeId)
             .Select(g => new { EmployeeId = g.Key, Total = g.Sum(t => (double)t.Amount) })
             .ToDictionaryAsync(x => x.EmployeeId, x => (decimal)x.Total);
-
-        return raw;
     }
 
     public async Task<decimal> GetTotalTipsTodayAsync(int? employeeId = null)

@@ -45,8 +45,7 @@ public class TurnEngine : ITurnEngine
         // The duplicate check runs before any assignment, including a requested one.
         if (settings.EnableFraudPrevention && !string.IsNullOrWhiteSpace(customerName))
         {
-            var dup = await HasOpenDuplicateAsync(customerName, serviceId);
-            if (dup)
+            if (await HasOpenDuplicateAsync(customerName, serviceId))
                 return TurnAssignmentResult.NoAvailable("Fraud prevention: this customer already has this service waiting.");
         }
 
@@ -473,15 +472,15 @@ public class TurnEngine : ITurnEngine
 
     private static double HybridScore(RawCandidate c, SalonSettings settings, double turnNorm, double revNorm, double speedNorm)
     {
-        var w1 = settings.WeightTurnCount;
-        var w2 = settings.WeightRevenue;
-        var w3 = settings.WeightCategoryMatch;
-        var w4 = settings.WeightSpeed;
+        var turnWeight = settings.WeightTurnCount;
+        var revenueWeight = settings.WeightRevenue;
+        var categoryWeight = settings.WeightCategoryMatch;
+        var speedWeight = settings.WeightSpeed;
 
         // The category term is a penalty, so a better match lowers the score. The late penalty is
         // added on top, which also raises the score.
         var categoryPenalty = 1.0 - Clamp01(c.CategoryMatch);
-        var score = w1 * turnNorm + w2 * revNorm + w3 * categoryPenalty + w4 * speedNorm;
+        var score = turnWeight * turnNorm + revenueWeight * revNorm + categoryWeight * categoryPenalty + speedWeight * speedNorm;
 
         if (settings.EnableLatePenalty && c.Duty == TechnicianDutyStatus.LateArrival)
             score += settings.LatePenaltyValue;

@@ -376,10 +376,10 @@ public class TurnQueueService : ITurnQueueService
         // status.
         if (turn.PartnerEmployeeId is { } partnerId)
         {
-            var partner = await _employees.GetDailyStatusAsync(partnerId, DateTime.Today)
+            var partnerStatus = await _employees.GetDailyStatusAsync(partnerId, DateTime.Today)
                 ?? new EmployeeDailyStatus { EmployeeId = partnerId, Date = DateTime.Today };
-            HalfTurnPairing.ApplyToDailyStatus(partner, credit, salonSettings, completedAt);
-            await _employees.UpsertDailyStatusAsync(partner);
+            HalfTurnPairing.ApplyToDailyStatus(partnerStatus, credit, salonSettings, completedAt);
+            await _employees.UpsertDailyStatusAsync(partnerStatus);
         }
 
         // Credit technician stats
