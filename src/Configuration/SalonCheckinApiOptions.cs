@@ -38,8 +38,7 @@ public static class SalonCheckinApiOptionsStore
             return options.SalonId.Trim();
         }
 
-        var fromFile = ReadFileSalonId();
-        return fromFile ?? string.Empty;
+        return ReadFileSalonId() ?? string.Empty;
     }
 
     public static void SaveSalonId(SalonCheckinApiOptions options, string salonId)
@@ -87,8 +86,8 @@ public static class SalonCheckinApiOptionsStore
             // file is treated as absent.
             if (!doc.RootElement.TryGetProperty(SalonCheckinApiOptions.SectionName, out var section)) return null;
             if (!section.TryGetProperty(nameof(SalonCheckinApiOptions.SalonId), out var idEl)) return null;
-            var v = idEl.GetString()?.Trim();
-            return string.IsNullOrWhiteSpace(v) ? null : v;
+            var salonId = idEl.GetString()?.Trim();
+            return string.IsNullOrWhiteSpace(salonId) ? null : salonId;
         }
         catch
         {

@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using SalonManagement.Data;
 using SalonManagement.Models;
 using SalonManagement.Repositories.Interfaces;
+using SalonManagement.Services;
 namespace SalonManagement.Repositories;
 /// <summary>
 /// Settings live in a single row: reads take the first row, writes update that row or create it.
@@ -68,7 +69,7 @@ public class SalonSettingsRepository : ISalonSettingsRepository
                 row.LateTechClientAlertEnabled = settings.LateTechClientAlertEnabled;
                 // Zero or negative minutes become 15, so a cleared field never stores a
                 // non-positive alert delay.
-                row.LateTechClientAlertMinutes = settings.LateTechClientAlertMinutes <= 0 ? 15 : settings.LateTechClientAlertMinutes;
+                row.LateTechClientAlertMinutes = settings.LateTechClientAlertMinutes <= 0 ? AppointmentLateTechAlertService.DefaultMinutes : settings.LateTechClientAlertMinutes;
                 row.GiftCertificatePrintEnabled = settings.GiftCertificatePrintEnabled;
                 row.GiftCertificatePrinterName = settings.GiftCertificatePrinterName;
                 row.GiftReceiptPrintEnabled = settings.GiftReceiptPrintEnabled;
@@ -76,7 +77,7 @@ public class SalonSettingsRepository : ISalonSettingsRepository
                 row.MobileCheckoutPrintEnabled = settings.MobileCheckoutPrintEnabled;
                 row.OvertimeWorkingClearEnabled = settings.OvertimeWorkingClearEnabled;
                 // Only a positive multiplier is kept; 0 or -1 becomes 2.0.
-                row.OvertimeWorkingClearMultiplier = settings.OvertimeWorkingClearMultiplier > 0 ? settings.OvertimeWorkingClearMultiplier : 2.0;
+                row.OvertimeWorkingClearMultiplier = settings.OvertimeWorkingClearMultiplier > 0 ? settings.OvertimeWorkingClearMultiplier : OvertimeWorkingClearService.DefaultMultiplier;
                 // The Normalize helpers map the incoming values before storage, so raw input is
                 // not written as is.
                 row.GiftCertificateOrientation = GiftCertificateOrientations.Normalize(settings.GiftCertificateOrientation);

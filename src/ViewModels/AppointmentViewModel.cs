@@ -1116,7 +1116,7 @@ public partial class AppointmentViewModel : ViewModelBase
                 {
                     ServiceId = service.Id,
                     SortOrder = index,
-                    DurationMinutes = service.DurationMinutes > 0 ? service.DurationMinutes : 30,
+                    DurationMinutes = service.DurationMinutes > 0 ? service.DurationMinutes : AppointmentScheduleService.DefaultServiceMinutes,
                 })
                 .ToList(),
         };
@@ -1265,8 +1265,7 @@ public partial class AppointmentViewModel : ViewModelBase
             // technician's code still checks that client in. Only the message differs.
             if (_auth.IsAuthenticated && !CanManageAppointments)
             {
-                var mine = checkedIn.EmployeeId;
-                if (mine != _auth.CurrentEmployee?.Id)
+                if (checkedIn.EmployeeId != _auth.CurrentEmployee?.Id)
                 {
                     StatusMessage = _loc.T("ApptOtherTech");
                     return;
@@ -2015,10 +2014,10 @@ public partial class AppointmentViewModel : ViewModelBase
             return;
         }
 
-        // The value 10 is passed as a fixed figure to the buffer hint text.
+        // The hint shows the schedule's buffer between one technician's clients.
         DurationHint = nextOpen is null
-            ? _loc.T("ApptBufferHint", _schedule.FormatDuration(duration), 10)
-            : _loc.T("ApptBufferNext", _schedule.FormatDuration(duration), 10, nextOpen.Value.ToString("t"));
+            ? _loc.T("ApptBufferHint", _schedule.FormatDuration(duration), AppointmentScheduleService.BufferMinutes)
+            : _loc.T("ApptBufferNext", _schedule.FormatDuration(duration), AppointmentScheduleService.BufferMinutes, nextOpen.Value.ToString("t"));
     }
 
     private void ApplyDayFilter()

@@ -117,9 +117,9 @@ public partial class MarketingViewModel : ViewModelBase
         if (!result.Changed) return;
         // The event may be raised off the UI thread, so the reload is posted to the dispatcher.
         // Nothing happens once the application is gone.
-        var dispatcher = System.Windows.Application.Current;
-        if (dispatcher is null) return;
-        dispatcher.Dispatcher.BeginInvoke(() =>
+        var app = System.Windows.Application.Current;
+        if (app is null) return;
+        app.Dispatcher.BeginInvoke(() =>
         {
             // The list is reloaded only while the clients panel is showing. A result with no
             // source flag leaves the status text as it was.

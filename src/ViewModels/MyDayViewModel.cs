@@ -260,8 +260,8 @@ public partial class MyDayViewModel : ViewModelBase
         try
         {
             IsBusy = true;
-            var clear = await _day.CancelOpenTicketClientLeftAsync(row.TurnId, _auth.CurrentEmployee.Id);
-            StatusMessage = clear.Ok ? clear.Message : clear.Message;
+            var result = await _day.CancelOpenTicketClientLeftAsync(row.TurnId, _auth.CurrentEmployee.Id);
+            StatusMessage = result.Message;
             await LoadAsync();
         }
         catch (Exception ex)

@@ -52,7 +52,7 @@ public partial class SettingsViewModel : ViewModelBase
     [ObservableProperty] private bool _mobileClockRejectMock = true;
 
 
-    [ObservableProperty] private int _lateTechClientAlertMinutes = 15;
+    [ObservableProperty] private int _lateTechClientAlertMinutes = AppointmentLateTechAlertService.DefaultMinutes;
     [ObservableProperty] private string _giftCertificatePrinterName = string.Empty;
     [ObservableProperty] private bool _giftReceiptPrintEnabled = true;
     [ObservableProperty] private string _receiptPrinterName = string.Empty;
@@ -227,7 +227,7 @@ public partial class SettingsViewModel : ViewModelBase
         LateTechClientAlertEnabled = s.LateTechClientAlertEnabled;
         // Only 5 to 60 minutes is accepted. Anything outside that range, including 0, is replaced
         // with the 15-minute default. For example, 3 becomes 15 and 45 stays 45.
-        LateTechClientAlertMinutes = s.LateTechClientAlertMinutes < 5 || s.LateTechClientAlertMinutes > 60 ? 15 : s.LateTechClientAlertMinutes;
+        LateTechClientAlertMinutes = s.LateTechClientAlertMinutes < 5 || s.LateTechClientAlertMinutes > 60 ? AppointmentLateTechAlertService.DefaultMinutes : s.LateTechClientAlertMinutes;
         GiftCertificatePrintEnabled = s.GiftCertificatePrintEnabled;
         GiftCertificatePrinterName = s.GiftCertificatePrinterName ?? string.Empty;
         GiftReceiptPrintEnabled = s.GiftReceiptPrintEnabled;

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using SalonManagement.Services;
 using SalonManagement.Services.Interfaces;
-using PowerOptions = SalonManagement.Services.PcPower.PcPowerOptions;
+using SalonManagement.Services.PcPower;
 
 namespace SalonManagement.Services.Interfaces;
 
@@ -22,10 +22,9 @@ public interface IPcPowerService
     void Start();
     void Stop();
     /// <summary>
-    /// PowerOptions is the alias for PcPowerOptions set in the using list. Apply returns a string,
-    /// not a bool.
+    /// Apply returns a string, not a bool.
     /// </summary>
-    string Apply(PowerOptions options);
+    string Apply(PcPowerOptions options);
     /// <summary>
     /// Every action method from here down is synchronous and returns nothing.
     /// </summary>

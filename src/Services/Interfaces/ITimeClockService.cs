@@ -13,8 +13,7 @@ public sealed class TimeClockIdentifyResult
     public Employee? Employee { get; init; }
 
     /// <summary>Present only when <see cref="Ok"/> is false because the lookup
-    /// was a name fragment matching more than one employee — the V1 panel
-    /// disambiguation list (V1_SPEC §4.1 step 5). The host renders these and
+    /// was a name fragment matching more than one employee. The host renders these and
     /// lets the operator pick by PIN.</summary>
     public IReadOnlyList<Employee>? Ambiguous { get; init; }
 }

@@ -2,7 +2,7 @@ using SalonManagement.Models;
 
 namespace SalonManagement.Services.Interfaces;
 
-/// <summary>V1 §5: Turn (Auto-Distributed) picks a technician via the five-factor
+/// <summary>Turn (Auto-Distributed) picks a technician via the five-factor
 /// normalized TurnScore formula; Normal (Sequential) picks the lowest turn count.
 /// Both paths emit a transparent <see cref="TurnAssignmentResult"/> and write an
 /// immutable <c>TurnAssignmentLog</c> row inside the same SaveChanges batch.</summary>

@@ -1040,8 +1040,8 @@ public partial class CheckoutViewModel : ViewModelBase
     {
         if (_ticket == null) return;
         var settings = await _settings.GetAsync();
-        var newTip = DualTicket.ReceiptAddon();
-        var body = $"{settings.SalonName}\n{TicketNumber}\n{CustomerName}\n{ServiceName}\n{newTip}\nTotal {GrandTotal:C}\nThank you";
+        var dualAddon = DualTicket.ReceiptAddon();
+        var body = $"{settings.SalonName}\n{TicketNumber}\n{CustomerName}\n{ServiceName}\n{dualAddon}\nTotal {GrandTotal:C}\nThank you";
         _receipts.Print(body, settings.SalonName, settings.ReceiptPrinterName);
     }
 
