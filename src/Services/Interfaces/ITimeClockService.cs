@@ -2,32 +2,40 @@ using SalonManagement.Models;
 
 namespace SalonManagement.Services.Interfaces;
 
-/// <summary>Outcome of an identify lookup.</summary>
-public sealed class TimeClockIdentifyResult
+/// <summary>
+/// Backs the kiosk Time Clock — identify an Employee + action (in / out / break-start / break-end),
+/// write a TimeClock row.
+///
+/// Also exposes the per-day "cumulative hours worked today" total used by the dashboard
+/// Today's Hours widget.
+/// </summary>
+public interface ITimeClockService
 {
     /// <summary>
-    /// Ok is false for unknown, archived or out-of-range lookups, and Message carries the reason.
+    /// Resolves a clock-in identifier scan into an Employee.
+    /// <paramref name="method"/> tells the implementation how to interpret <paramref name="value"/>.
     /// </summary>
-    public bool Ok { get; init; }
-    public string Message { get; init; } = string.Empty;
-    public Employee? Employee { get; init; }
+    Task<TimeClockIdentifyResult> IdentifyAsync(string method, string value);
 
-    /// <summary>Present only when <see cref="Ok"/> is false because the lookup
-    /// was a name fragment matching more than one employee — the V1 panel
-    /// disambiguation list (V1_SPEC §4.1 step 5). The host renders these and
-    /// lets the operator pick by PIN.</summary>
-    public IReadOnlyList<Employee>? Ambiguous { get; init; }
-}
+    /// <summary>Records ClockIn for the given employee.</summary>
+    Task<TimeClockActionResult> ClockInAsync(int employeeId);
 
-/// <summary>Outcome of a clock-in / clock-out call.</summary>
-public sealed class TimeClockActionResult
-{
+    /// <summary>Records ClockOut for the given employee.</summary>
+    Task<TimeClockActionResult> ClockOutAsync(int employeeId);
+
+    /// <summary>Starts a break.</summary>
+    Task<TimeClockActionResult> StartBreakAsync(int employeeId);
+
+    /// <summary>Ends an in-progress break.</summary>
+    Task<TimeClockActionResult> EndBreakAsync(int employeeId);
+
     /// <summary>
-    /// Hours is filled only on success, so callers should check Ok before reading it.
+    /// Stamps a punch that the tech's phone captured at the given moment.
     /// </summary>
-    public bool Ok { get; init; }
-    public string Message { get; init; } = string.Empty;
+    Task<TimeClockActionResult> ApplyRemotePunchAsync(int employeeId, string punchType, DateTime punchedAt);
 
-    /// <summary>Today's hours after the action — populated on success.</summary>
-    public TodayHoursSnapshot? Hours { get; init; }
+    /// <summary>
+    /// Returns the cumulative hours a technician has worked so far today.
+    /// </summary>
+    Task<TodayHoursSnapshot> GetTodayHoursAsync(int employeeId);
 }
