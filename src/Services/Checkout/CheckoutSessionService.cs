@@ -74,16 +74,13 @@ public sealed class CheckoutSessionService : ICheckoutSessionService
 
         // Gift cards are redeemed only after payments and tip splits are validated, so a failed
         // check never consumes a card balance; a missing code aborts before any card is redeemed.
-        if (!draft.SkipGiftCardRedeem && draft.Payments.Any(p =>
-                p.Method == CheckoutPaymentMethod.GiftCard && string.IsNullOrWhiteSpace(p.GiftCardCode)))
+        var giftPayments = draft.SkipGiftCardRedeem
+            ? []
+            : draft.Payments.Where(p => p.Method == CheckoutPaymentMethod.GiftCard).ToList();
+        if (giftPayments.Any(p => string.IsNullOrWhiteSpace(p.GiftCardCode)))
             return TicketScanResult.Fail("Enter a gift card code.");
-        foreach (var gift in draft.Payments.Where(p => p.Method == CheckoutPaymentMethod.GiftCard))
-        {
-            if (draft.SkipGiftCardRedeem) continue;
-            if (string.IsNullOrWhiteSpace(gift.GiftCardCode))
-                return TicketScanResult.Fail("Enter a gift card code.");
-            await _giftCards.RedeemAsync(gift.GiftCardCode, gift.Amount, draft.Ticket.ServiceId, cashierEmployeeId);
-        }
+        foreach (var gift in giftPayments)
+            await _giftCards.RedeemAsync(gift.GiftCardCode!, gift.Amount, draft.Ticket.ServiceId, cashierEmployeeId);
 
         if (draft.JoinMembership)
             await _membership.EnrollAsync(draft.Ticket.CustomerName, _options.MembershipDiscountPercent);
