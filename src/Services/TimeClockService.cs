@@ -177,7 +177,7 @@ public sealed class TimeClockService : ITimeClockService
 
         var now = DateTime.Now;
         if (status.IsOnBreak && _breakStarted.TryRemove(employeeId, out var started))
-            status.BreakMinutes += Math.Max(1, (int)Math.Round((now - started).TotalMinutes));
+            status.BreakMinutes += ElapsedBreakMinutes(started, now);
         status.LogoutTime = now;
         status.IsOnBreak = false;
         await _employees.UpsertDailyStatusAsync(status);
@@ -213,7 +213,7 @@ public sealed class TimeClockService : ITimeClockService
         status.IsOnBreak = false;
         var minutes = 1;
         if (_breakStarted.TryRemove(employeeId, out var started))
-            minutes = Math.Max(1, (int)Math.Round((DateTime.Now - started).TotalMinutes));
+            minutes = ElapsedBreakMinutes(started, DateTime.Now);
         status.BreakMinutes += minutes;
         await _employees.UpsertDailyStatusAsync(status);
         await _audit.LogAsync("BreakEnd", employee.FullName + " break end", employeeId);
@@ -287,7 +287,7 @@ public sealed class TimeClockService : ITimeClockService
             {
                 status.IsOnBreak = false;
                 if (_breakStarted.TryRemove(employeeId, out var started))
-                    status.BreakMinutes += Math.Max(1, (int)Math.Round((when - started).TotalMinutes));
+                    status.BreakMinutes += ElapsedBreakMinutes(started, when);
             }
 
             status.LogoutTime = when;
@@ -336,7 +336,7 @@ public sealed class TimeClockService : ITimeClockService
             status.IsOnBreak = false;
             var minutes = 1;
             if (_breakStarted.TryRemove(employeeId, out var started))
-                minutes = Math.Max(1, (int)Math.Round((when - started).TotalMinutes));
+                minutes = ElapsedBreakMinutes(started, when);
             status.BreakMinutes += minutes;
             await _employees.UpsertDailyStatusAsync(status);
             await _audit.LogAsync("MobileBreakEnd",
@@ -401,4 +401,8 @@ public sealed class TimeClockService : ITimeClockService
         Ok = false,
         Message = message
     };
+
+    /// <summary>A break counts whole minutes, rounded, and at least one.</summary>
+    private static int ElapsedBreakMinutes(DateTime started, DateTime ended) =>
+        Math.Max(1, (int)Math.Round((ended - started).TotalMinutes));
 }
