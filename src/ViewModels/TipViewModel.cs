@@ -52,18 +52,10 @@ public partial class TipViewModel : ViewModelBase
     private async Task LoadAsync()
     {
         // Null scope asks the service for every employee's tips; staff are scoped to their own id,
-        // and if no employee is signed in nothing is requested and the view is left empty.
+        // and if no employee is signed in nothing is requested, so the staff view stays empty.
         var scopeId = IsOwnerOrManager ? null : _auth.CurrentEmployee?.Id;
-        if (!IsOwnerOrManager && scopeId == null)
-        {
-            TipsToday = new ObservableCollection<Tip>();
-            EmployeesList = new ObservableCollection<Employee>();
-            SelectedEmployee = null;
-            EodSummary = new ObservableCollection<string> { "No tips recorded yet today." };
-            TotalToday = 0;
-            return;
-        }
-        var list = await _tips.GetTipsTodayAsync(scopeId);
+        var unscopedStaff = !IsOwnerOrManager && scopeId == null;
+        IReadOnlyList<Tip> list = unscopedStaff ? [] : await _tips.GetTipsTodayAsync(scopeId);
         TipsToday = new ObservableCollection<Tip>(list);
 
         if (IsOwnerOrManager)
@@ -94,7 +86,7 @@ public partial class TipViewModel : ViewModelBase
                 : new ObservableCollection<string> { "No tips recorded yet today." };
         }
 
-        TotalToday = await _tips.GetTotalTipsTodayAsync(scopeId);
+        TotalToday = unscopedStaff ? 0 : await _tips.GetTotalTipsTodayAsync(scopeId);
     }
 
     [RelayCommand]
