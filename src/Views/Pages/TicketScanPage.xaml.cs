@@ -21,13 +21,13 @@ public partial class TicketScanPage : UserControl
         // there, which then docks the pad.
         AddHandler(PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(OnPreviewMouseDownForPad),
             handledEventsToo: true);
-        NumberKeyboard.Completed += OnNumberPadDone;
     }
 
     private TicketScanViewModel? Vm => DataContext as TicketScanViewModel;
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
+        // Subscribed on every load, as OnUnloaded lets go; the removal first keeps it single.
         NumberKeyboard.Completed -= OnNumberPadDone;
         NumberKeyboard.Completed += OnNumberPadDone;
         // Deferred to Input priority so focus lands after layout and template setup finish;
