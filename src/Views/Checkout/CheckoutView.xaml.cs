@@ -68,7 +68,7 @@ public partial class CheckoutView : UserControl
         // The Border inside the template is in the visual tree; TextBlock instances may be logical children.
         while (node is not null)
         {
-            if (node is TextBox tb2) return tb2;
+            if (node is TextBox textBox) return textBox;
             node = GetVisualOrLogicalParent(node);
         }
         return null;
