@@ -65,7 +65,6 @@ public partial class EmployeeDayService : IEmployeeDayService
         var techDay = await _stats.GetForTechnicianAsync(employeeId, day);
 
         // The amount falls back to completed takings only when the non-cancelled sum is zero.
-        // Turns likewise fall back when the credit sum is zero or negative.
         return new EmployeeDayBoard
         {
             EmployeeName = emp.FullName,
@@ -76,10 +75,7 @@ public partial class EmployeeDayService : IEmployeeDayService
             Tickets = rows,
             TotalAmount = allTicketsAmount > 0 ? allTicketsAmount : totalAmount,
             TotalTips = tips.Sum(t => t.Amount),
-            TotalTurns = turnTotal > 0 ? turnTotal :
-                (settings.HalfTurnPairingEnabled && status != null
-                    ? status.TotalTurns
-                    : todayTurns.Where(t => t.IsCompleted || t.Status == TicketStatus.Completed).Sum(t => t.TurnCredit)),
+            TotalTurns = turnTotal,
             OpenTickets = rows.Count(r => r.Status == TicketStatus.Waiting || r.Status == TicketStatus.CheckedIn),
             CompletedTickets = rows.Count(r => r.Status == TicketStatus.Completed),
 
