@@ -61,6 +61,14 @@ public class StaffScreensTests : LocalAppDataTest, IClassFixture<CloudStubFixtur
         Assert.Empty(vm.QueueItems);
         var turn = await s.T.Db.Turns.AsNoTracking().SingleAsync();
         Assert.Equal((TicketStatus.Completed, true), (turn.Status, turn.IsCompleted));
+
+        // The queue read beside a background service's work in the gate finishes without an error.
+        var busy = Task.Run(async () =>
+        {
+            for (var i = 0; i < 300; i++) await s.T.Gate.RunAsync(() => s.T.Db.Turns.AsNoTracking().ToListAsync());
+        });
+        while (!busy.IsCompleted) await Task.Run(s.Queue.GetQueueAsync);
+        await busy;
     }
 
     [Fact]
