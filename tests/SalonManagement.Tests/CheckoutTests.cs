@@ -127,6 +127,16 @@ public class CheckoutTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
             (tx.Id, tx.Status, tx.GrandTotal, tx.AmountPaid, tx.TipTotal, tx.IsDeskCheckout));
         Assert.Equal([30m, 18m], tx.Payments.OrderBy(p => p.Id).Select(p => p.Amount));
         Assert.Equal(8m, Assert.Single(tx.TipAllocations).Amount);
+
+        // The desk's ticket and sale reads beside a background import's work in the gate finish without an error.
+        var repo = s.Sp.GetRequiredService<ICheckoutRepository>();
+        var busy = Task.Run(async () =>
+        {
+            for (var i = 0; i < 300; i++) await s.T.Gate.RunAsync(() => s.T.Db.Turns.AsNoTracking().ToListAsync());
+        });
+        while (!busy.IsCompleted)
+            await Task.Run(async () => (await s.Tickets.LoadAsync(ticket.TurnId, s.Desk.Id), await repo.GetByTurnAsync(ticket.TurnId)));
+        await busy;
     }
 
     [Fact]

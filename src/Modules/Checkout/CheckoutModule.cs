@@ -24,7 +24,7 @@ public static class CheckoutModule
         });
 
         // The repository is a singleton, so it holds one context for the whole app lifetime and
-        // shares it across every caller.
+        // shares it across every caller; each of its calls runs inside SalonDbGate.
         services.AddSingleton<ICheckoutRepository, CheckoutRepository>();
         services.AddSingleton<ICheckoutTicketAdapter, CheckoutTicketAdapter>();
         services.AddSingleton<ICheckoutCalculator, CheckoutCalculator>();

@@ -12,11 +12,13 @@ public sealed class CheckoutTicketAdapter : ICheckoutTicketAdapter
 {
     private readonly SalonDbContext _db;
     private readonly IEmployeeRepository _employees;
+    private readonly SalonDbGate _gate;
 
-    public CheckoutTicketAdapter(SalonDbContext db, IEmployeeRepository employees)
+    public CheckoutTicketAdapter(SalonDbContext db, IEmployeeRepository employees, SalonDbGate gate)
     {
         _db = db;
         _employees = employees;
+        _gate = gate;
     }
 
     /// <inheritdoc />
@@ -27,24 +29,24 @@ public sealed class CheckoutTicketAdapter : ICheckoutTicketAdapter
     {
         // No-tracking read: the snapshot is display-only and must not hold entities in the shared
         // context.
-        var turn = await _db.Turns
+        var turn = await _gate.RunAsync(() => _db.Turns
             .AsNoTracking()
             .Include(t => t.Service)
             .Include(t => t.Employee)
             .Include(t => t.PartnerEmployee)
             .Include(t => t.Tips)
-            .FirstOrDefaultAsync(t => t.Id == turnId, cancellationToken);
+            .FirstOrDefaultAsync(t => t.Id == turnId, cancellationToken), cancellationToken);
 
         if (turn == null) return null;
 
         // Only the newest history row carrying the prefix counts, so a later note replaces an
         // earlier service list.
-        string? notesLine = await _db.TurnHistories
+        string? notesLine = await _gate.RunAsync(() => _db.TurnHistories
             .AsNoTracking()
             .Where(h => h.TurnId == turnId && h.Notes != null && h.Notes.StartsWith("SVCIDS:"))
             .OrderByDescending(h => h.Id)
             .Select(h => h.Notes)
-            .FirstOrDefaultAsync(cancellationToken);
+            .FirstOrDefaultAsync(cancellationToken), cancellationToken);
 
         List<int> serviceIds = new();
         string serviceName = turn.Service?.Name ?? "Service";
@@ -66,11 +68,11 @@ public sealed class CheckoutTicketAdapter : ICheckoutTicketAdapter
 
             if (serviceIds.Count > 0)
             {
-                var names = await _db.Services
+                var names = await _gate.RunAsync(() => _db.Services
                     .AsNoTracking()
                     .Where(s => serviceIds.Contains(s.Id))
                     .Select(s => s.Name)
-                    .ToListAsync(cancellationToken);
+                    .ToListAsync(cancellationToken), cancellationToken);
 
                 // Names come back in database order, not note order; if none of the ids match a
                 // service, the turn's own service name stays.
