@@ -288,8 +288,9 @@ public class GiftCardService : IGiftCardService
                 ApplyLocalRedeem(card, last.AmountUsed);
                 await _giftCards.UpdateAsync(card);
                 // The VOID row is closed as "voided" so the sync loop for pending voids never
-                // retries it.
+                // retries it, and its RedeemId is cleared so the redeem it names stays open.
                 voidRow.ExternalRef = "voided";
+                voidRow.RedeemId = string.Empty;
                 await _giftCards.UpdateTransactionAsync(voidRow);
                 throw new InvalidOperationException(
                     string.IsNullOrWhiteSpace(remote.Message)
@@ -474,6 +475,14 @@ public class GiftCardService : IGiftCardService
                 }
 
                 var remote = await _api.RedeemGiftCardWriteAsync(g.Code, row.AmountUsed, row.RedeemId);
+                // A queued redeem the cloud refuses is undone here as RedeemAsync undoes one, so it
+                // is not resent on every sync.
+                if (remote.Kind == CloudWriteKind.Conflict)
+                {
+                    await ReverseLocalRedeemAsync(g, row);
+                    count++;
+                    continue;
+                }
                 if (remote.Kind == CloudWriteKind.Ok && remote.Card != null)
                 {
                     ApplyCloud(g, remote.Card);
@@ -702,7 +711,11 @@ public class GiftCardService : IGiftCardService
         if (remote.Kind != CloudWriteKind.Ok || remote.Card == null)
             return false;
 
+        // The cloud has not yet seen the desk's queued redeems on this card, so the local balance
+        // stands until they are sent.
+        var balance = card.CurrentBalance;
         ApplyCloud(card, remote.Card);
+        card.CurrentBalance = balance;
         if (string.IsNullOrWhiteSpace(card.Code))
             card.Code = IGiftCardService.NormalizeCode(remote.Card.Code);
         await _giftCards.UpdateAsync(card);

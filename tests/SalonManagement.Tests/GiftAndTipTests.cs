@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using SalonManagement.Configuration;
 using SalonManagement.Models;
 using SalonManagement.Repositories;
 using SalonManagement.Services;
@@ -62,6 +63,31 @@ public class GiftAndTipTests : LocalAppDataTest, IClassFixture<CloudStubFixture>
         Assert.Equal(50m, (await gifts.VoidLastRedeemAsync(card.Code)).CurrentBalance);
         Assert.Equal(50m, (await api.LookupGiftCardAsync(card.Code))!.ResolvedBalance);
         Assert.Null(await gifts.GetLastUnvoidedRedeemAsync(card.Code));
+    }
+
+    [Fact]
+    public async Task Cloud_refusals_undo_the_desks_own_debit_and_leave_nothing_pending()
+    {
+        var (gifts, t, api) = await DeskAsync("salon-gift-refuse");
+        var offline = new GiftCardService(new GiftCardRepository(t.Db, t.Gate), new QrCodeService(), new AuditService(t.Db),
+            new SalonCheckinApiClient(new HttpClient(), new SalonCheckinApiOptions(), new CloudSessionStore(), new SmsStoreWalletClient()));
+
+        // A redeem queued offline that the cloud refuses on sync (another desk spent the balance).
+        var card = await SellAsync(gifts, 50m);
+        await offline.RedeemAsync(card.Code, 40m);
+        Assert.Equal(CloudWriteKind.Ok, (await api.RedeemGiftCardWriteAsync(card.Code, 30m, "other-desk")).Kind);
+        await gifts.SyncCloudWalletAsync();
+        Assert.DoesNotContain(await t.Db.GiftCardTransactions.AsNoTracking().ToListAsync(), x => x.ExternalRef == "pending");
+        Assert.Equal(20m, (await gifts.LookupAsync(card.Code))!.CurrentBalance);
+
+        // A card sold offline is uploaded at its first redeem, which the cloud refuses (it expired
+        // there at midnight): the desk keeps the card's value.
+        var lastDay = await offline.SellAsync(new GiftCardSaleRequest
+        {
+            Amount = 50m, PurchaserName = "Lan Tran", PurchaserPhone = "(555) 201-4567", PaymentMethod = "Cash", ExpiresAt = DateTime.Today
+        });
+        await Assert.ThrowsAsync<InvalidOperationException>(() => gifts.RedeemAsync(lastDay.Code, 20m));
+        Assert.Equal(50m, (await gifts.LookupAsync(lastDay.Code))!.CurrentBalance);
     }
 
     [Fact]
