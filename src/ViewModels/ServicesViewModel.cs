@@ -703,8 +703,9 @@ namespace SalonManagement.ViewModels
             EditDuration = value.DurationMinutes.ToString();
             // The credit is shown using TurnCredits.FromService, not the raw TurnCredit field.
             EditTurnCredit = TurnCredits.FromService(value).ToString("0.##");
+            // Names are compared trimmed, as the categories seeded from services are.
             EditCategory = Categories.FirstOrDefault(c =>
-                string.Equals(c.Name, value.Category, StringComparison.OrdinalIgnoreCase))
+                string.Equals(c.Name.Trim(), value.Category.Trim(), StringComparison.OrdinalIgnoreCase))
                 ?? Categories.FirstOrDefault();
             // Upsells load in the background. A quick change of selection can let a slower,
             // earlier load fill the list last.

@@ -239,6 +239,23 @@ public class AppointmentTests : LocalAppDataTest, IClassFixture<CloudStubFixture
     }
 
     [Fact]
+    public async Task A_service_whose_category_has_stray_spaces_is_saved_in_that_category()
+    {
+        using var s = await OpenAsync("salon-cat-space");
+        s.T.Db.Services.AddRange(new Service { Name = "Acrylic Fill", Category = "Acrylic", Price = 35m, DurationMinutes = 40 },
+            new Service { Name = "Pedicure", Category = "Nails ", Price = 40m, DurationMinutes = 45 });
+        await s.T.Db.SaveChangesAsync();
+        var vm = new ServicesViewModel(new ServiceRepository(s.T.Db, s.T.Gate), s.T.Db, s.T.Gate,
+            new CatalogSyncService(s.Api, s.T.Db, s.T.Gate, s.Settings, s.Employees), new LanguageService(), DispatchProxy.Create<IAuthService, Owner>());
+        for (int i = 0; i < 200 && vm.EditCategory is null; i++) await Task.Delay(50);
+
+        // The page seeds Acrylic and Nails from the services; Pedicure opens and saves in Nails.
+        vm.SelectedService = vm.Services.Single(x => x.Name == "Pedicure");
+        await vm.SaveSelectedCommand.ExecuteAsync(null);
+        Assert.Equal("Nails", (await s.T.Db.Services.AsNoTracking().SingleAsync(x => x.Name == "Pedicure")).Category.Trim());
+    }
+
+    [Fact]
     public async Task Client_directory_puller_merges_cloud_and_kiosk_clients_by_phone()
     {
         using var s = await OpenAsync("salon-dir");
