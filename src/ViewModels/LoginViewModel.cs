@@ -331,6 +331,12 @@ namespace SalonManagement.ViewModels
             try
             {
                 var r = await _auth.ArriveVerifiedAsync(employee.Id, "Passcode", LoginIntent);
+                // A confirmed pick closes the picker, as Cancel does, so the sign-in area returns.
+                if (r.Ok)
+                {
+                    ShowAmbiguousPicker = false;
+                    AmbiguousMatches.Clear();
+                }
                 ApplyArrival(r);
             }
             finally
